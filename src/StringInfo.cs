@@ -1,0 +1,12 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class StringInfo : MonoBehaviour
+{
+    [SerializeField] Text text;
+
+    void Start()
+    {
+        
+    }
+}
