@@ -3,7 +3,7 @@ using System.Collections;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using SQL;
+using static SQL;
 using System.IO;
 
 public class AddExtCollectionFromPrefab : MonoBehaviour

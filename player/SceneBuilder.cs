@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.UIElements;
+using Button = UnityEngine.UI.Button;
+using Object = UnityEngine.Object;
+
+namespace Vocalise.Player
+{
+    // Сцена, как её держал бы Unity: объект на каждый контроллер с его полями, виджеты и префабы.
+    public sealed class SceneBuilder : IDisposable
+    {
+        private readonly List<GameObject> _roots = new List<GameObject>();
+        private readonly Dictionary<string, Object> _shared = new Dictionary<string, Object>();
+        private readonly List<Component> _components = new List<Component>();
+
+        // Порядок — как порядок выполнения скриптов: сначала те, кто регистрируется в ApplicationData.
+        private static readonly Type[][] SceneObjects =
+        {
+            new[] { typeof(UIDocument), typeof(InitUIToolkit), typeof(UIToolkitToCanvas) },
+            new[] { typeof(KARAOKECONTROLLER) },
+            new[] { typeof(AudioSourceBackground) },
+            new[] { typeof(VideoPlayerBackground) },
+            new[] { typeof(CollectionController) },
+            new[] { typeof(StringInfo) },
+            new[] { typeof(GameUpdater) },
+            new[] { typeof(PlaylistController) },
+            new[] { typeof(SeconddScreen) },
+            new[] { typeof(NetworkDropdownFiller) },
+            new[] { typeof(FileServer) },
+            new[] { typeof(ScoreKarManager) },
+            new[] { typeof(HotkeyManager) },
+            new[] { typeof(TabsController) },
+            new[] { typeof(ResolutionSwitch) },
+            new[] { typeof(DragDropReceiver) },
+            new[] { typeof(TextMeshProUGUI), typeof(TextMarquee) },
+            new[] { typeof(TextMeshProUGUI), typeof(ClickTMPToOpenURL) },
+            new[] { typeof(TextMeshProUGUI), typeof(TMP_LinkOpener) },
+            new[] { typeof(FavouriteCollectionController) },
+            new[] { typeof(SingleInstanceFileReceiver) },
+            new[] { typeof(UnityMainThreadDispatcher) },
+            new[] { typeof(ViewPrefController) },
+            new[] { typeof(CommandLine) },
+        };
+
+        public static SceneBuilder Build()
+        {
+            Engine.Init();
+            var scene = new SceneBuilder();
+            scene.Populate();
+            foreach (var root in scene._roots) root.SetActive(true);
+            return scene;
+        }
+
+        public T Get<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault();
+
+        public void Dispose() => Engine.Shutdown();
+
+        private void Populate()
+        {
+            var canvas = Root("Canvas", typeof(Canvas));
+            _shared["dialogCanvas"] = Child(canvas.transform, "DialogCanvas", typeof(Canvas)).transform;
+            _shared["dialogPrefab"] = DialogPrefab();
+            _shared["hotkeyElementPrefab"] = HotkeyRowPrefab();
+            _shared["darkBackgroundKarContainer"] = Child(canvas.transform, "DarkBackground", typeof(Image), typeof(CanvasGroup)).GetComponent<Image>();
+
+            foreach (var types in SceneObjects)
+            {
+                var go = Child(canvas.transform, types.Last().Name);
+                _components.AddRange(types.Select(go.AddComponent));
+            }
+            foreach (var c in _components.ToList()) Fill(c);
+        }
+
+        private GameObject DialogPrefab()
+        {
+            var root = Prefabs.Create("Dialog");
+            Fill(root.AddComponent<Dialog>());
+            return root;
+        }
+
+        private GameObject HotkeyRowPrefab()
+        {
+            var root = Prefabs.Create("HotkeyRow");
+            Widget(typeof(TextMeshProUGUI), root.transform, "ActionName");
+            Widget(typeof(TextMeshProUGUI), root.transform, "Keys");
+            Widget(typeof(Button), root.transform, "Record");
+            return root;
+        }
+
+        // Поля сцены: общий объект с тем же именем, контроллер сцены этого типа или новый виджет.
+        private void Fill(Component component)
+        {
+            for (var type = component.GetType(); type.Assembly == typeof(ApplicationData).Assembly; type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    bool serialized = field.IsPublic || field.IsDefined(typeof(SerializeField));
+                    if (!serialized || !typeof(Object).IsAssignableFrom(field.FieldType) || (Object)field.GetValue(component) != null) continue;
+                    field.SetValue(component, Resolve(field, component.transform));
+                }
+            }
+        }
+
+        private Object Resolve(FieldInfo field, Transform owner)
+        {
+            var type = field.FieldType;
+            if (_shared.TryGetValue(field.Name, out var shared) && type.IsInstanceOfType(shared)) return shared;
+            if (typeof(MonoBehaviour).IsAssignableFrom(type) && type.Assembly == typeof(ApplicationData).Assembly)
+                return _components.FirstOrDefault(type.IsInstanceOfType);
+            if (type == typeof(GameObject)) return Child(owner, field.Name, typeof(CanvasGroup));
+            if (type == typeof(Transform) || type == typeof(RectTransform)) return Child(owner, field.Name).transform;
+            if (type == typeof(RenderTexture)) return new RenderTexture(1920, 1080, 24);
+            if (type == typeof(PanelSettings)) return ScriptableObject.CreateInstance<PanelSettings>();
+            if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract) return Widget(type, owner, field.Name);
+            return null;
+        }
+
+        // Виджет, как его создаёт меню Unity: у кнопки — картинка и подпись.
+        private Component Widget(Type type, Transform parent, string name)
+        {
+            var go = Child(parent, name);
+            if (typeof(Selectable).IsAssignableFrom(type)) go.AddComponent<Image>();
+            var widget = go.AddComponent(type);
+            if (type == typeof(Button)) Child(go.transform, "Text", typeof(TextMeshProUGUI));
+            return widget;
+        }
+
+        private GameObject Root(string name, params Type[] types)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            _roots.Add(go);
+            foreach (var t in types) go.AddComponent(t);
+            return go;
+        }
+
+        private static GameObject Child(Transform parent, string name, params Type[] types)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent);
+            foreach (var t in types) go.AddComponent(t);
+            return go;
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Vocalise.Tests
+{
+    public class SceneTests
+    {
+        [Fact]
+        public void SceneStartsAndRunsFramesWithoutException()
+        {
+            var exceptions = new List<string>();
+            Application.LogCallback onLog = (message, stack, type) =>
+            {
+                if (type == LogType.Exception) exceptions.Add(message);
+            };
+            Application.logMessageReceived += onLog;
+            try
+            {
+                using (var scene = TestScene.Start())
+                {
+                    TestScene.Seconds(2f);
+                    Assert.NotNull(InitUIToolkit.Instance.playlistStartBtn);
+                    Assert.Same(scene.Get<KARAOKECONTROLLER>(), ApplicationData.KARAOKECONTROLLER);
+                    Assert.Same(scene.Get<ViewPrefController>(), ApplicationData.viewPrefController);
+                }
+                Assert.Empty(exceptions);
+            }
+            finally
+            {
+                Application.logMessageReceived -= onLog;
+            }
+        }
+
+        [Fact]
+        public void WelcomeDialogShowsOncePerVersion()
+        {
+            using (TestScene.Start(firstStart: true))
+            {
+                var welcome = Assert.Single(TestScene.Dialogs());
+                Assert.Equal("Добро пожаловать в Vocalise " + ApplicationData.CurrrentVersion, welcome.titleText.text);
+            }
+            using (TestScene.Start(firstStart: false))
+            {
+                Assert.Empty(TestScene.Dialogs());
+            }
+        }
+    }
+}
