@@ -5,8 +5,6 @@ using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UIElements;
-using Button = UnityEngine.UI.Button;
 using Object = UnityEngine.Object;
 
 namespace Vocalise.Player
@@ -21,7 +19,7 @@ namespace Vocalise.Player
         // Порядок — как порядок выполнения скриптов: сначала те, кто регистрируется в ApplicationData.
         private static readonly Type[][] SceneObjects =
         {
-            new[] { typeof(UIDocument), typeof(InitUIToolkit), typeof(UIToolkitToCanvas) },
+            new[] { typeof(UnityEngine.UIElements.UIDocument), typeof(InitUIToolkit), typeof(UIToolkitToCanvas) },
             new[] { typeof(KARAOKECONTROLLER) },
             new[] { typeof(AudioSourceBackground) },
             new[] { typeof(VideoPlayerBackground) },
@@ -45,6 +43,12 @@ namespace Vocalise.Player
             new[] { typeof(UnityMainThreadDispatcher) },
             new[] { typeof(ViewPrefController) },
             new[] { typeof(CommandLine) },
+        };
+
+        // Слушатели, назначенные в инспекторе: контроллер, его поле-виджет и метод контроллера.
+        private static readonly (Type owner, string widget, string method)[] Listeners =
+        {
+            (typeof(GameUpdater), "buttonForseUpdate", nameof(GameUpdater.ForceUpdate)),
         };
 
         public static SceneBuilder Build()
@@ -74,7 +78,26 @@ namespace Vocalise.Player
                 _components.AddRange(types.Select(go.AddComponent));
             }
             foreach (var c in _components.ToList()) Fill(c);
+            foreach (var (owner, widget, method) in Listeners)
+            {
+                var target = _components.First(owner.IsInstanceOfType);
+                Event(Field(target, widget)).AddPersistentListener(target, method);
+            }
+            ((Selectable)Field(_components.OfType<GameUpdater>().First(), "buttonForseUpdate")).interactable = false;
         }
+
+        private static Object Field(Component owner, string name)
+            => (Object)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(owner);
+
+        private static UnityEngine.Events.UnityEventBase Event(Object widget) => widget switch
+        {
+            Button button => button.onClick,
+            Toggle toggle => toggle.onValueChanged,
+            Slider slider => slider.onValueChanged,
+            TMP_InputField field => field.onEndEdit,
+            TMP_Dropdown dropdown => dropdown.onValueChanged,
+            _ => throw new ArgumentException("no event on " + widget)
+        };
 
         private GameObject DialogPrefab()
         {
@@ -115,7 +138,7 @@ namespace Vocalise.Player
             if (type == typeof(GameObject)) return Child(owner, field.Name, typeof(CanvasGroup));
             if (type == typeof(Transform) || type == typeof(RectTransform)) return Child(owner, field.Name).transform;
             if (type == typeof(RenderTexture)) return new RenderTexture(1920, 1080, 24);
-            if (type == typeof(PanelSettings)) return ScriptableObject.CreateInstance<PanelSettings>();
+            if (type == typeof(UnityEngine.UIElements.PanelSettings)) return ScriptableObject.CreateInstance<UnityEngine.UIElements.PanelSettings>();
             if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract) return Widget(type, owner, field.Name);
             return null;
         }

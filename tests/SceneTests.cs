@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -10,27 +8,15 @@ namespace Vocalise.Tests
         [Fact]
         public void SceneStartsAndRunsFramesWithoutException()
         {
-            var exceptions = new List<string>();
-            Application.LogCallback onLog = (message, stack, type) =>
+            using var exceptions = new LogCapture(LogType.Exception);
+            using (var scene = TestScene.Start())
             {
-                if (type == LogType.Exception) exceptions.Add(message);
-            };
-            Application.logMessageReceived += onLog;
-            try
-            {
-                using (var scene = TestScene.Start())
-                {
-                    TestScene.Seconds(2f);
-                    Assert.NotNull(InitUIToolkit.Instance.playlistStartBtn);
-                    Assert.Same(scene.Get<KARAOKECONTROLLER>(), ApplicationData.KARAOKECONTROLLER);
-                    Assert.Same(scene.Get<ViewPrefController>(), ApplicationData.viewPrefController);
-                }
-                Assert.Empty(exceptions);
+                TestScene.Seconds(2f);
+                Assert.NotNull(InitUIToolkit.Instance.playlistStartBtn);
+                Assert.Same(scene.Get<KARAOKECONTROLLER>(), ApplicationData.KARAOKECONTROLLER);
+                Assert.Same(scene.Get<ViewPrefController>(), ApplicationData.viewPrefController);
             }
-            finally
-            {
-                Application.logMessageReceived -= onLog;
-            }
+            Assert.Empty(exceptions.Messages);
         }
 
         [Fact]

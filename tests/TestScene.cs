@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -22,14 +23,19 @@ namespace Vocalise.Tests
             string dir = Path.Combine(Path.GetTempPath(), "vocalise-tests-" + Environment.ProcessId);
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            // Серверы производителя недоступны: HTTPS уходит на закрытый порт этой машины.
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            Environment.SetEnvironmentVariable("HTTPS_PROXY", $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}");
+            port.Stop();
         }
 
         // Старт программы; firstStart — будто программу запускают впервые (настройки пусты).
-        public static SceneBuilder Start(bool firstStart = true)
+        public static SceneBuilder Start(bool firstStart = true, bool checkUpdates = false)
         {
             Engine.Init();
             if (firstStart) PlayerPrefs.DeleteAll();
-            PlayerPrefs.SetInt("checkUpdateToggle", 0);
+            PlayerPrefs.SetInt("checkUpdateToggle", checkUpdates ? 1 : 0);
             PlayerPrefs.Save();
             var scene = SceneBuilder.Build();
             Frames(1);
@@ -56,5 +62,30 @@ namespace Vocalise.Tests
         }
 
         public static Dialog[] Dialogs() => UnityEngine.Object.FindObjectsByType<Dialog>(FindObjectsSortMode.None);
+    }
+
+    // Сообщения журнала указанного типа, пока захват открыт.
+    public sealed class LogCapture : IDisposable
+    {
+        private readonly LogType _type;
+        private readonly List<string> _messages = new List<string>();
+
+        public LogCapture(LogType type)
+        {
+            _type = type;
+            Application.logMessageReceived += OnLog;
+        }
+
+        public string[] Messages
+        {
+            get { lock (_messages) return _messages.ToArray(); }
+        }
+
+        private void OnLog(string message, string stackTrace, LogType type)
+        {
+            if (type == _type) lock (_messages) _messages.Add(message);
+        }
+
+        public void Dispose() => Application.logMessageReceived -= OnLog;
     }
 }
