@@ -60,6 +60,8 @@ namespace Vocalise.Player
             return scene;
         }
 
+        public GameObject Prefab(string name) => (GameObject)_shared[name];
+
         public T Get<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault();
 
         public void Dispose() => Engine.Shutdown();
@@ -70,6 +72,7 @@ namespace Vocalise.Player
             _shared["dialogCanvas"] = Child(canvas.transform, "DialogCanvas", typeof(Canvas)).transform;
             _shared["dialogPrefab"] = DialogPrefab();
             _shared["hotkeyElementPrefab"] = HotkeyRowPrefab();
+            _shared["addCollectionPrefab"] = AddCollectionPrefab();
             _shared["darkBackgroundKarContainer"] = Child(canvas.transform, "DarkBackground", typeof(Image), typeof(CanvasGroup)).GetComponent<Image>();
 
             foreach (var types in SceneObjects)
@@ -103,6 +106,17 @@ namespace Vocalise.Player
         {
             var root = Prefabs.Create("Dialog");
             Fill(root.AddComponent<Dialog>());
+            return root;
+        }
+
+        private GameObject AddCollectionPrefab()
+        {
+            var root = Prefabs.Create("AddCollection");
+            var form = root.AddComponent<AddExtCollectionFromPrefab>();
+            Fill(form);
+            Event(Field(form, "folderBtn")).AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.OpenFolder));
+            ((Button)Widget(typeof(Button), root.transform, "SendBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.SendRequest));
+            ((Button)Widget(typeof(Button), root.transform, "CancelBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.Destroy));
             return root;
         }
 

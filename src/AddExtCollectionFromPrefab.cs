@@ -24,6 +24,8 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         if (sftpToggle.isOn)
         {
             karaokeList = new Playlist(urlTmpro.text, loginTmpro.text, passwordTmpro.text, nameTmpro.text, true);
+            var hostPort = urlTmpro.text.Split(':');
+            karaokeList.list = PlaylistStatic.GetNewList(await SFTPHelper.ScanAllFilesAsync(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : 22, loginTmpro.text, passwordTmpro.text));
             await karaokeList.InitializePlaylistAsync();
 
         }

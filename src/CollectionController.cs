@@ -1,67 +1,179 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
 
 // Коллекции треков и плейлист
 public class CollectionController : MonoBehaviour
 {
+    private const string LocalName = "Tracks";
+    private const string FavouritesName = "Favourites";
+
     public SQL.Playlist _currentCollection;
     public List<(string Name, string Path, string Teamname)> _allTracksPlaylist = new List<(string Name, string Path, string Teamname)>();
     public ListView _listViewPlaylist;
 
+    private SQL.Playlist _localCollection;
+    private SQL.Playlist _favouriteCollection;
+
     private void Awake()
     {
         ApplicationData.collectionController = this;
+        _localCollection = new SQL.Playlist(LocalName);
+        _favouriteCollection = new SQL.Playlist(FavouritesName);
+        _currentCollection = _localCollection;
     }
 
-    public void ShowPlaylist()
+    private async void Start()
     {
-        // Заполняется в issue 4 (Collections and the playlists database)
+        _listViewPlaylist = InitUIToolkit.Instance.playlistList;
+        ShowPlaylist();
+        ShowCollection();
+
+        // Локальная коллекция, избранное и все сохранённые коллекции из базы
+        _localCollection.list = await LoadTracks(LocalName);
+        _favouriteCollection.list = await LoadTracks(FavouritesName);
+        var infos = await WhenFree(() => SQL.PlaylistsInfo.GetAllPlaylistsInfo()) ?? new List<SQL.PlaylistInfo>();
+        foreach (var info in infos)
+        {
+            if (ApplicationData.globalKaraokeLists.Any(p => p.playlistInfo.Name == info.Name))
+                continue;
+            ApplicationData.globalKaraokeLists.Add(new SQL.Playlist(info, await LoadTracks(info.Name)));
+        }
+
+        ShowCollection();
+        InitUIToolkit.Instance.UpdateViewFromExternalCollections();
+    }
+
+    // SQL сразу возвращается, пока занят другим запросом: ждём, пока освободится, чтобы не потерять вызов
+    private static async UniTask<T> WhenFree<T>(Func<UniTask<T>> call)
+    {
+        while (SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy)
+            await UniTask.Delay(TimeSpan.FromMilliseconds(10));
+        return await call();
+    }
+
+    private static async UniTask WhenFree(Func<UniTask> call)
+    {
+        while (SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy)
+            await UniTask.Delay(TimeSpan.FromMilliseconds(10));
+        await call();
+    }
+
+    private static async UniTask<List<(string name, string path, string created)>> LoadTracks(string tableName)
+    {
+        await WhenFree(() => SQL.PlaylistStatic.CreateTable(tableName));
+        return await WhenFree(() => SQL.PlaylistStatic.GetTracksAsync(tableName)) ?? new List<(string name, string path, string created)>();
     }
 
     public List<string> FindAllKfnFiles(string path)
     {
-        // Заполняется в issue 4 (Collections and the playlists database)
-        return new List<string>();
+        return ApplicationData.FindAllExtFiles(path, "kfn");
     }
 
-    public void OnDragDrop(List<string> files, Vector3 position)
+    // Брошенные на окно файлы .kfn и файлы .kfn из брошенных папок попадают в локальную коллекцию
+    public async void OnDragDrop(List<string> files, Vector3 position)
     {
-        // Заполняется в issue 4 (Collections and the playlists database)
+        var paths = files.SelectMany(f => Directory.Exists(f) ? FindAllKfnFiles(f) : new List<string> { f })
+            .Where(f => Path.GetExtension(f).Equals(".kfn", StringComparison.OrdinalIgnoreCase) && File.Exists(f))
+            .Where(f => _localCollection.list.All(t => t.path != f))
+            .Distinct()
+            .ToList();
+        if (paths.Count == 0)
+            return;
+
+        _localCollection.AddTracks(paths);
+        ShowCollection();
+        ApplicationData.StringInfo.text = $"Добавлено треков: {paths.Count}";
+        await WhenFree(() => SQL.PlaylistStatic.AddTracks(LocalName, paths));
     }
 
-    public void AddTrackToFavourite(string name, string path, VisualElement element)
+    public async void AddTrackToFavourite(string name, string path, VisualElement element)
     {
-        // Заполняется в issue 4 (Collections and the playlists database)
-    }
+        if (_favouriteCollection.list.Any(t => t.path == path))
+            return;
 
-    public void AddToPlaylist(string name, string path, string created)
-    {
-        // Заполняется в issue 4 (Collections and the playlists database)
-    }
-
-    public void AddToOrder(string name, string path, string teamName)
-    {
-        // Заполняется в issue 4 (Collections and the playlists database)
-    }
-
-    public void RemoveTrackFromPlaylist(string name, string path, int index)
-    {
-        // Заполняется в issue 4 (Collections and the playlists database)
+        _favouriteCollection.list.Add((name, path, null));
+        ShowCollection();
+        ApplicationData.StringInfo.text = $"{name} добавлен в избранное";
+        await WhenFree(() => SQL.PlaylistStatic.AddTracks(FavouritesName, name, path));
     }
 
     public void LoadLocalCollection()
     {
-        // Заполняется в issue 4 (Collections and the playlists database)
+        _currentCollection = _localCollection;
+        ShowCollection();
     }
 
     public void LoadFavouriteCollection()
     {
-        // Заполняется в issue 4 (Collections and the playlists database)
+        _currentCollection = _favouriteCollection;
+        ShowCollection();
     }
 
     public void UpdateViewFromExternalCollections(string name)
     {
-        // Заполняется в issue 4 (Collections and the playlists database)
+        var collection = ApplicationData.globalKaraokeLists.FirstOrDefault(p => p.playlistInfo.Name == name);
+        if (collection == null)
+        {
+            ApplicationData.StringInfo.text = $"Коллекция {name} не найдена";
+            return;
+        }
+
+        _currentCollection = collection;
+        ShowCollection();
+    }
+
+    // Список текущей коллекции: строка хранит (путь, название, индекс, дата создания)
+    private void ShowCollection()
+    {
+        var listView = InitUIToolkit.Instance.collectionList;
+        var tracks = _currentCollection.list;
+        listView.itemsSource = tracks;
+        listView.makeItem = () => new Label();
+        listView.bindItem = (element, i) =>
+        {
+            ((Label)element).text = tracks[i].name;
+            element.userData = (tracks[i].path, tracks[i].name, i, tracks[i].created);
+        };
+        listView.Rebuild();
+    }
+
+    public void AddToPlaylist(string name, string path, string created)
+    {
+        _allTracksPlaylist.Add((name, path, null));
+        ShowPlaylist();
+    }
+
+    public void AddToOrder(string name, string path, string teamName)
+    {
+        _allTracksPlaylist.Add((name, path, teamName));
+        ShowPlaylist();
+    }
+
+    public void RemoveTrackFromPlaylist(string name, string path, int index)
+    {
+        if (index < 0 || index >= _allTracksPlaylist.Count || _allTracksPlaylist[index].Path != path)
+            return;
+
+        _allTracksPlaylist.RemoveAt(index);
+        ShowPlaylist();
+    }
+
+    // Плейлист: строка хранит (путь, название, индекс, команда)
+    public void ShowPlaylist()
+    {
+        _listViewPlaylist.itemsSource = _allTracksPlaylist;
+        _listViewPlaylist.makeItem = () => new Label();
+        _listViewPlaylist.bindItem = (element, i) =>
+        {
+            var track = _allTracksPlaylist[i];
+            ((Label)element).text = string.IsNullOrEmpty(track.Teamname) ? track.Name : $"{track.Name} ({track.Teamname})";
+            element.userData = (track.Path, track.Name, i, track.Teamname);
+        };
+        _listViewPlaylist.Rebuild();
     }
 }

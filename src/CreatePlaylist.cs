@@ -75,6 +75,7 @@ public static partial class SQL
                     {
                         Debug.LogWarning(
                             $"[InitPlaylist] Плейлист с именем '{playlistInfo.Name}' уже существует в базе данных.");
+                        complete = true;
                         return;
                     }
                 }

@@ -7,6 +7,6 @@ public class StringInfo : MonoBehaviour
 
     void Start()
     {
-        
+        ApplicationData.StringInfo = text;
     }
 }

@@ -35,7 +35,7 @@ namespace Vocalise.Tests
         {
             using (TestScene.Start())
             {
-                TestScene.Seconds(2.9f);
+                TestScene.Seconds(2.9f - Time.time);
                 Assert.Single(TestScene.Dialogs());
                 TestScene.Seconds(0.2f);
                 Assert.Empty(TestScene.Dialogs());

@@ -11,7 +11,18 @@ namespace Vocalise.Tests
     {
         private static string LogPath => Path.Combine(Application.persistentDataPath, "PlayLogs", $"playlog_{DateTime.Now:yyyy-MM}.json");
 
-        private static PlayLog ReadLog() => File.Exists(LogPath) ? JsonUtility.FromJson<PlayLog>(File.ReadAllText(LogPath)) : null;
+        // Журнал пишется в фоне: пока файл не дописан, его нет.
+        private static PlayLog ReadLog()
+        {
+            try
+            {
+                return JsonUtility.FromJson<PlayLog>(File.ReadAllText(LogPath));
+            }
+            catch (Exception e) when (e is IOException || e is ArgumentException)
+            {
+                return null;
+            }
+        }
 
         [Fact]
         public void PlayLogKeepsEachPlayAndRefusesAnEmptyOne()

@@ -34,11 +34,13 @@ namespace Vocalise.Tests
         public static SceneBuilder Start(bool firstStart = true, bool checkUpdates = false)
         {
             Engine.Init();
+            WhenDatabaseIdle();
+            ApplicationData.globalKaraokeLists.Clear();
             if (firstStart) PlayerPrefs.DeleteAll();
             PlayerPrefs.SetInt("checkUpdateToggle", checkUpdates ? 1 : 0);
             PlayerPrefs.Save();
             var scene = SceneBuilder.Build();
-            Frames(1);
+            WhenDatabaseIdle();
             return scene;
         }
 
@@ -59,6 +61,44 @@ namespace Vocalise.Tests
                 Engine.Step(Frame);
                 Thread.Sleep(5);
             }
+        }
+
+        // Запросы SQL при старте и после действий закончились: база свободна десять кадров подряд.
+        public static void WhenDatabaseIdle()
+        {
+            int idle = 0;
+            Until(() => (idle = SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy ? 0 : idle + 1) >= 10);
+        }
+
+        // Вызов SQL программы, когда база свободна; кадры идут, пока он не завершится.
+        public static T Sql<T>(Func<Cysharp.Threading.Tasks.UniTask<T>> call)
+        {
+            WhenDatabaseIdle();
+            var awaiter = call().GetAwaiter();
+            Until(() => awaiter.IsCompleted);
+            return awaiter.GetResult();
+        }
+
+        public static void Sql(Func<Cysharp.Threading.Tasks.UniTask> call)
+        {
+            WhenDatabaseIdle();
+            var awaiter = call().GetAwaiter();
+            Until(() => awaiter.IsCompleted);
+            awaiter.GetResult();
+        }
+
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "vocalise-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        public static string Touch(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "");
+            return path;
         }
 
         public static Dialog[] Dialogs() => UnityEngine.Object.FindObjectsByType<Dialog>(FindObjectsSortMode.None);
