@@ -15,6 +15,7 @@ namespace Vocalise.Player
         private readonly List<GameObject> _roots = new List<GameObject>();
         private readonly Dictionary<string, Object> _shared = new Dictionary<string, Object>();
         private readonly List<Component> _components = new List<Component>();
+        private bool _inPrefab;
 
         // Порядок — как порядок выполнения скриптов: сначала те, кто регистрируется в ApplicationData.
         private static readonly Type[][] SceneObjects =
@@ -105,7 +106,7 @@ namespace Vocalise.Player
         private GameObject DialogPrefab()
         {
             var root = Prefabs.Create("Dialog");
-            Fill(root.AddComponent<Dialog>());
+            FillPrefab(root.AddComponent<Dialog>());
             return root;
         }
 
@@ -113,7 +114,7 @@ namespace Vocalise.Player
         {
             var root = Prefabs.Create("AddCollection");
             var form = root.AddComponent<AddExtCollectionFromPrefab>();
-            Fill(form);
+            FillPrefab(form);
             Event(Field(form, "folderBtn")).AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.OpenFolder));
             ((Button)Widget(typeof(Button), root.transform, "SendBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.SendRequest));
             ((Button)Widget(typeof(Button), root.transform, "CancelBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.Destroy));
@@ -127,6 +128,13 @@ namespace Vocalise.Player
             Widget(typeof(TextMeshProUGUI), root.transform, "Keys");
             Widget(typeof(Button), root.transform, "Record");
             return root;
+        }
+
+        private void FillPrefab(Component component)
+        {
+            _inPrefab = true;
+            Fill(component);
+            _inPrefab = false;
         }
 
         // Поля сцены: общий объект с тем же именем, контроллер сцены этого типа или новый виджет.
@@ -143,17 +151,25 @@ namespace Vocalise.Player
             }
         }
 
+        // Поле с тем же именем у другого компонента получает тот же объект.
         private Object Resolve(FieldInfo field, Transform owner)
         {
             var type = field.FieldType;
             if (_shared.TryGetValue(field.Name, out var shared) && type.IsInstanceOfType(shared)) return shared;
             if (typeof(MonoBehaviour).IsAssignableFrom(type) && type.Assembly == typeof(ApplicationData).Assembly)
                 return _components.FirstOrDefault(type.IsInstanceOfType);
-            if (type == typeof(GameObject)) return Child(owner, field.Name, typeof(CanvasGroup));
-            if (type == typeof(Transform) || type == typeof(RectTransform)) return Child(owner, field.Name).transform;
+            var fresh = Fresh(type, field.Name, owner);
+            if (fresh != null && !_inPrefab) _shared[field.Name] = fresh;
+            return fresh;
+        }
+
+        private Object Fresh(Type type, string name, Transform owner)
+        {
+            if (type == typeof(GameObject)) return Child(owner, name, typeof(CanvasGroup));
+            if (type == typeof(Transform) || type == typeof(RectTransform)) return Child(owner, name).transform;
             if (type == typeof(RenderTexture)) return new RenderTexture(1920, 1080, 24);
             if (type == typeof(UnityEngine.UIElements.PanelSettings)) return ScriptableObject.CreateInstance<UnityEngine.UIElements.PanelSettings>();
-            if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract) return Widget(type, owner, field.Name);
+            if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract) return Widget(type, owner, name);
             return null;
         }
 

@@ -34,11 +34,11 @@ public class InitUIToolkit : MonoBehaviour
         remoteBtn = Add(new Button(), "remoteBtn");
         audiophoneMuteBtn = Add(new Button(), "audiophoneMuteBtn");
         videophoneMuteBtn = Add(new Button(), "videophoneMuteBtn");
-        MainVolume = Add(new Slider(0f, 1f), "MainVolume");
-        track1VolumeSlider = Add(new Slider(0f, 1f), "track1VolumeSlider");
-        track2VolumeSlider = Add(new Slider(0f, 1f), "track2VolumeSlider");
-        track3VolumeSlider = Add(new Slider(0f, 1f), "track3VolumeSlider");
-        audioPhoneSliderVolume = Add(new Slider(0f, 1f), "audioPhoneSliderVolume");
+        MainVolume = Add(new Slider(0f, 1f) { value = 1f }, "MainVolume");
+        track1VolumeSlider = Add(new Slider(0f, 1f) { value = 1f }, "track1VolumeSlider");
+        track2VolumeSlider = Add(new Slider(0f, 1f) { value = 1f }, "track2VolumeSlider");
+        track3VolumeSlider = Add(new Slider(0f, 1f) { value = 1f }, "track3VolumeSlider");
+        audioPhoneSliderVolume = Add(new Slider(0f, 1f) { value = 1f }, "audioPhoneSliderVolume");
     }
 
     private T Add<T>(T element, string elementName) where T : VisualElement

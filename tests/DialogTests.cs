@@ -5,12 +5,20 @@ namespace Vocalise.Tests
 {
     public class DialogTests
     {
+        // Диалог программы: пустой плейлист не запускается.
+        private static Dialog OpenDialog()
+        {
+            ApplicationData.playlistController.StartPlaylist();
+            TestScene.Frames(1);
+            return Assert.Single(TestScene.Dialogs());
+        }
+
         [Fact]
         public void DialogClosesOnItsOkButton()
         {
-            using (TestScene.Start())
+            using (TestScene.Start(firstStart: false))
             {
-                var dialog = Assert.Single(TestScene.Dialogs());
+                var dialog = OpenDialog();
                 Assert.Equal("Ok", dialog.cancelButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
                 dialog.cancelButton.onClick.Invoke();
                 TestScene.Frames(1);
@@ -21,9 +29,9 @@ namespace Vocalise.Tests
         [Fact]
         public void DialogClosesOnEscape()
         {
-            using (TestScene.Start())
+            using (TestScene.Start(firstStart: false))
             {
-                Assert.Single(TestScene.Dialogs());
+                OpenDialog();
                 Input.Press(KeyCode.Escape);
                 TestScene.Frames(1);
                 Assert.Empty(TestScene.Dialogs());
@@ -33,9 +41,10 @@ namespace Vocalise.Tests
         [Fact]
         public void DialogClosesByItselfAfterThreeSeconds()
         {
-            using (TestScene.Start())
+            using (TestScene.Start(firstStart: false))
             {
-                TestScene.Seconds(2.9f - Time.time);
+                OpenDialog();
+                TestScene.Seconds(2.9f);
                 Assert.Single(TestScene.Dialogs());
                 TestScene.Seconds(0.2f);
                 Assert.Empty(TestScene.Dialogs());
@@ -45,14 +54,14 @@ namespace Vocalise.Tests
         [Fact]
         public void NewDialogClosesTheOneBefore()
         {
-            using (TestScene.Start())
+            using (TestScene.Start(firstStart: false))
             {
-                var welcome = Assert.Single(TestScene.Dialogs());
-                ApplicationData.playlistController.StartPlaylist();
+                var first = OpenDialog();
+                ApplicationData.KARAOKECONTROLLER.StartKFN("/no/such/track.kfn");
                 TestScene.Frames(2);
                 var dialog = Assert.Single(TestScene.Dialogs());
-                Assert.NotSame(welcome, dialog);
-                Assert.Equal("Плейлист пуст!", dialog.messageText.text);
+                Assert.NotSame(first, dialog);
+                Assert.StartsWith("Не удалось открыть трек /no/such/track.kfn", dialog.messageText.text);
             }
         }
     }

@@ -67,7 +67,11 @@ namespace Vocalise.Tests
         public static void WhenDatabaseIdle()
         {
             int idle = 0;
-            Until(() => (idle = SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy ? 0 : idle + 1) >= 10);
+            Until(() =>
+            {
+                Thread.Sleep(10);
+                return (idle = SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy ? 0 : idle + 1) >= 10;
+            });
         }
 
         // Вызов SQL программы, когда база свободна; кадры идут, пока он не завершится.

@@ -132,9 +132,29 @@ namespace UnityEngine
         }
     }
 
+    public enum AudioType { UNKNOWN = 0, MPEG = 13 }
+
+    // Клип из MP3: длина — из кадров MPEG (NLayer), звука нет.
     public class AudioClip : Object
     {
-        public float length { get; protected set; }
+        public float length { get; private set; }
+
+        internal static AudioClip FromMp3(byte[] data, string name)
+        {
+            using var mp3 = new NLayer.MpegFile(new MemoryStream(data));
+            float seconds = (float)mp3.Duration.TotalSeconds;
+            if (seconds <= 0f) throw new InvalidDataException("no MPEG audio frames");
+            return new AudioClip { length = seconds, name = name };
+        }
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            byte B(float v) => (byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
+            return $"{B(color.r):X2}{B(color.g):X2}{B(color.b):X2}{B(color.a):X2}";
+        }
     }
 
     // Источник звука: время идёт с кадрами, в конце клипа воспроизведение останавливается.
@@ -150,20 +170,30 @@ namespace UnityEngine
         public float time { get; set; }
         public bool isPlaying { get; private set; }
         private bool _paused;
+        private float _delay;
 
         public void Play()
         {
             if (clip == null) return;
             time = 0f;
+            _delay = 0f;
             isPlaying = true;
             _paused = false;
             if (!_playing.Contains(this)) _playing.Add(this);
+        }
+
+        // Запуск через delay секунд: до тех пор время клипа стоит на месте.
+        public void PlayDelayed(float delay)
+        {
+            Play();
+            _delay = delay;
         }
 
         public void Stop()
         {
             isPlaying = false;
             _paused = false;
+            _delay = 0f;
             time = 0f;
             _playing.Remove(this);
         }
@@ -188,6 +218,11 @@ namespace UnityEngine
             {
                 if (source.destroyed) { _playing.Remove(source); continue; }
                 if (!source.isPlaying) continue;
+                if (source._delay > 0f)
+                {
+                    source._delay -= deltaTime;
+                    continue;
+                }
                 source.time += deltaTime * source.pitch;
                 if (source.time < source.clip.length) continue;
                 if (source.loop) source.time %= Mathf.Max(source.clip.length, 0.001f);

@@ -1,6 +1,7 @@
 // Stand-in of UnityWebRequest and WWWForm: real HTTP through HttpClient (not Unity's code).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -19,6 +20,25 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; internal set; }
         public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
+        internal virtual void Complete(string url) { }
+    }
+
+    public class DownloadHandlerAudioClip : DownloadHandler
+    {
+        public AudioClip audioClip { get; private set; }
+        public DownloadHandlerAudioClip(string url, AudioType audioType) { }
+        internal override void Complete(string url) => audioClip = AudioClip.FromMp3(data, Path.GetFileNameWithoutExtension(url));
+        public static AudioClip GetContent(UnityWebRequest www) => ((DownloadHandlerAudioClip)www.downloadHandler).audioClip;
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
+        {
+            var request = UnityWebRequest.Get(uri);
+            request.downloadHandler = new DownloadHandlerAudioClip(uri, audioType);
+            return request;
+        }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
@@ -59,16 +79,34 @@ namespace UnityEngine.Networking
             {
                 try
                 {
-                    using var response = await Client.SendAsync(new HttpRequestMessage(_method, url) { Content = _content });
-                    responseCode = (long)response.StatusCode;
-                    downloadHandler.data = await response.Content.ReadAsByteArrayAsync();
-                    result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-                    if (!response.IsSuccessStatusCode) error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                    var uri = new Uri(url);
+                    if (uri.IsFile)
+                    {
+                        downloadHandler.data = await File.ReadAllBytesAsync(uri.LocalPath);
+                        responseCode = 200;
+                    }
+                    else
+                    {
+                        using var response = await Client.SendAsync(new HttpRequestMessage(_method, url) { Content = _content });
+                        responseCode = (long)response.StatusCode;
+                        downloadHandler.data = await response.Content.ReadAsByteArrayAsync();
+                        if (!response.IsSuccessStatusCode) error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                    }
+                    result = error == null ? Result.Success : Result.ProtocolError;
                 }
                 catch (Exception e)
                 {
                     result = Result.ConnectionError;
                     error = e.InnerException?.Message ?? e.Message;
+                }
+                try
+                {
+                    if (result == Result.Success) downloadHandler.Complete(url);
+                }
+                catch (Exception e)
+                {
+                    result = Result.DataProcessingError;
+                    error = e.Message;
                 }
                 finally
                 {
