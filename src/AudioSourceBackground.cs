@@ -1,67 +1,178 @@
+using System;
+using System.Collections;
+using System.IO;
 using UnityEngine;
+using UnityEngine.Networking;
+using Random = UnityEngine.Random;
 
-// Музыка перерыва: mp3 из папки музыки
+public enum AudioPhonePlayingMode
+{
+    InOrder,
+    Shuffle,
+    RepeatOne
+}
+
+// Музыка перерыва: mp3 из папки музыки (ApplicationData.audioBackgroundFiles)
 public class AudioSourceBackground : MonoBehaviour
 {
+    [SerializeField] private AudioSource audioSource;
+
+    private AudioPhonePlayingMode _mode = AudioPhonePlayingMode.InOrder;
+    private int _index = -1;
+    private float _volume = 0.8f;
+    private bool _playlist;
+    private bool _loading;
+    private bool _paused;
+    private Coroutine _fade;
+
     private void Awake()
     {
         ApplicationData.audioSourceBackground = this;
+        audioSource.playOnAwake = false;
+        audioSource.volume = 0f;
+    }
+
+    private void Update()
+    {
+        // Трек доиграл — следующий по режиму
+        if (_playlist && !_loading && !_paused && audioSource.clip != null && !audioSource.isPlaying)
+            NextTrack();
     }
 
     public void StartPlaylist()
     {
-        // Заполняется в issue 6 (Background media)
+        _index = -1;
+        _playlist = true;
+        NextTrack();
     }
 
     public void NextTrack()
     {
-        // Заполняется в issue 6 (Background media)
+        var files = ApplicationData.audioBackgroundFiles;
+        if (files.Count == 0)
+        {
+            Debug.LogWarning("В папке музыки нет mp3: музыка перерыва не играет");
+            StopPlay();
+            return;
+        }
+
+        switch (_mode)
+        {
+            case AudioPhonePlayingMode.Shuffle:
+                int next = Random.Range(0, files.Count - (files.Count > 1 && _index >= 0 ? 1 : 0));
+                _index = _index >= 0 && files.Count > 1 && next >= _index ? next + 1 : next;
+                break;
+            case AudioPhonePlayingMode.RepeatOne:
+                _index = Mathf.Clamp(_index, 0, files.Count - 1);
+                break;
+            default:
+                _index = (_index + 1) % files.Count;
+                break;
+        }
+
+        _playlist = true;
+        StartCoroutine(PlayFile(files[_index]));
+    }
+
+    private IEnumerator PlayFile(string file)
+    {
+        _loading = true;
+        using var request = UnityWebRequestMultimedia.GetAudioClip("file://" + file, AudioType.MPEG);
+        yield return request.SendWebRequest();
+        _loading = false;
+        if (request.result != UnityWebRequest.Result.Success)
+        {
+            Debug.LogWarning($"Не удалось загрузить {Path.GetFileName(file)}: {request.error}");
+            yield break;
+        }
+
+        audioSource.clip = DownloadHandlerAudioClip.GetContent(request);
+        audioSource.Play();
+        if (_paused)
+            audioSource.Pause();
     }
 
     public void StopPlay()
     {
-        // Заполняется в issue 6 (Background media)
+        _playlist = false;
+        _paused = false;
+        StopAllCoroutines();
+        _loading = false;
+        audioSource.Stop();
     }
 
     public void SetMode(int mode)
     {
-        // Заполняется в issue 6 (Background media)
+        _mode = (AudioPhonePlayingMode)mode;
     }
 
     public int GetAudioPhoneModePlaying()
     {
-        // Заполняется в issue 6 (Background media)
-        return 0;
+        return (int)_mode;
     }
 
     public void SetVolume(float volume)
     {
-        // Заполняется в issue 6 (Background media)
+        _volume = volume;
+        audioSource.volume = volume;
+        InitUIToolkit.Instance.audioPhoneSliderVolume.SetValueWithoutNotify(volume);
     }
 
     public float GetVolume()
     {
-        // Заполняется в issue 6 (Background media)
-        return 0f;
+        return _volume;
     }
 
+    // Плавно до громкости volume; музыка запускается или продолжается
     public void FadeIn(float seconds, float volume)
     {
-        // Заполняется в issue 6 (Background media)
+        if (!_playlist)
+            StartPlaylist();
+        _paused = false;
+        audioSource.UnPause();
+        _volume = volume;
+        InitUIToolkit.Instance.audioPhoneSliderVolume.SetValueWithoutNotify(volume);
+        Fade(volume, seconds, false);
     }
 
+    // Плавно до тишины, затем пауза
     public void FadeOut(float seconds)
     {
-        // Заполняется в issue 6 (Background media)
+        Fade(0f, seconds, true);
+    }
+
+    private void Fade(float to, float seconds, bool pauseAtEnd)
+    {
+        if (_fade != null)
+            StopCoroutine(_fade);
+        _fade = StartCoroutine(FadeVolume(to, seconds, pauseAtEnd));
+    }
+
+    private IEnumerator FadeVolume(float to, float seconds, bool pauseAtEnd)
+    {
+        float from = audioSource.volume;
+        for (float elapsed = 0f; elapsed < seconds; elapsed += Time.deltaTime)
+        {
+            audioSource.volume = Mathf.Lerp(from, to, elapsed / seconds);
+            yield return null;
+        }
+        audioSource.volume = to;
+        if (pauseAtEnd)
+        {
+            _paused = true;
+            audioSource.Pause();
+        }
     }
 
     public void ForceMute()
     {
-        // Заполняется в issue 6 (Background media)
+        audioSource.mute = true;
+        InitUIToolkit.Instance.audiophoneMuteBtn.AddToClassList("active");
     }
 
     public void ForceUnmute()
     {
-        // Заполняется в issue 6 (Background media)
+        audioSource.mute = false;
+        InitUIToolkit.Instance.audiophoneMuteBtn.RemoveFromClassList("active");
     }
 }

@@ -31,13 +31,15 @@ namespace Vocalise.Tests
         }
 
         // Старт программы; firstStart — будто программу запускают впервые (настройки пусты).
-        public static SceneBuilder Start(bool firstStart = true, bool checkUpdates = false)
+        // settings — настройки, сохранённые до старта.
+        public static SceneBuilder Start(bool firstStart = true, bool checkUpdates = false, Action settings = null)
         {
             Engine.Init();
             WhenDatabaseIdle();
             ApplicationData.globalKaraokeLists.Clear();
             if (firstStart) PlayerPrefs.DeleteAll();
             PlayerPrefs.SetInt("checkUpdateToggle", checkUpdates ? 1 : 0);
+            settings?.Invoke();
             PlayerPrefs.Save();
             var scene = SceneBuilder.Build();
             WhenDatabaseIdle();

@@ -28,6 +28,31 @@ namespace Vocalise.Tests
             return Enumerable.Repeat(frame, frames).SelectMany(f => f).ToArray();
         }
 
+        // Заголовок PNG с размером картинки.
+        public static string Png(string path, int width, int height)
+        {
+            var bytes = new byte[33];
+            new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R' }.CopyTo(bytes, 0);
+            BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(width)).CopyTo(bytes, 16);
+            BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(height)).CopyTo(bytes, 20);
+            File.WriteAllBytes(path, bytes);
+            return path;
+        }
+
+        // Ролик MP4: атомы ftyp и moov/mvhd с длительностью (timescale 1000).
+        public static string Mp4(string path, float seconds)
+        {
+            var mvhd = new byte[108];
+            BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(108)).CopyTo(mvhd, 0);
+            Encoding.ASCII.GetBytes("mvhd").CopyTo(mvhd, 4);
+            BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(1000)).CopyTo(mvhd, 20);
+            BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder((int)(seconds * 1000))).CopyTo(mvhd, 24);
+            var moov = BitConverter.GetBytes(System.Net.IPAddress.HostToNetworkOrder(116)).Concat(Encoding.ASCII.GetBytes("moov")).Concat(mvhd);
+            var ftyp = new byte[] { 0, 0, 0, 16 }.Concat(Encoding.ASCII.GetBytes("ftypisom")).Concat(new byte[4]);
+            File.WriteAllBytes(path, ftyp.Concat(moov).ToArray());
+            return path;
+        }
+
         public static string Kfn(string path, float seconds = 2f, byte[] key = null, string songIni = SongIni)
         {
             var files = new List<(string name, int type, byte[] data)>

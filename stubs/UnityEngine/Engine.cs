@@ -53,6 +53,7 @@ namespace UnityEngine
                 if (!b.destroyed && b.started && b.isActiveAndEnabled) Call(b, "Update");
             }
             AudioSource.StepAll(deltaTime);
+            Video.VideoPlayer.StepAll(deltaTime);
             foreach (var mb in Behaviours().OfType<MonoBehaviour>())
             {
                 if (mb.destroyed || !mb.isActiveAndEnabled) continue;

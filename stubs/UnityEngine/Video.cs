@@ -1,12 +1,107 @@
-// Stand-in of Unity's VideoPlayer: plays a file by its url in name only, no decoding or picture (not Unity's code).
+// Stand-in of Unity's VideoPlayer (not Unity's code): no decoding and no picture; the time advances with the
+// frames up to the length read from the file's mvhd box, then loopPointReached fires.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
 namespace UnityEngine.Video
 {
+    public enum VideoAudioOutputMode { None, AudioSource, Direct }
+
     public class VideoPlayer : Behaviour
     {
-        public string url { get; set; }
-        public bool isPlaying { get; private set; }
+        public delegate void EventHandler(VideoPlayer source);
+        public event EventHandler loopPointReached;
 
-        public void Play() => isPlaying = !string.IsNullOrEmpty(url);
-        public void Stop() => isPlaying = false;
+        private static readonly List<VideoPlayer> _players = new List<VideoPlayer>();
+        private string _url;
+
+        public string url
+        {
+            get => _url;
+            set
+            {
+                _url = value;
+                time = 0;
+                length = MovieLength(value);
+            }
+        }
+
+        public bool isPlaying { get; private set; }
+        public bool isPaused { get; private set; }
+        public bool isLooping { get; set; }
+        public double time { get; set; }
+        public double length { get; private set; }
+        public RenderTexture targetTexture { get; set; }
+        public VideoAudioOutputMode audioOutputMode { get; set; }
+        public AudioSource targetAudioSource { get; private set; }
+
+        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) => targetAudioSource = source;
+
+        public void Play()
+        {
+            if (string.IsNullOrEmpty(url)) return;
+            isPlaying = true;
+            isPaused = false;
+            if (!_players.Contains(this)) _players.Add(this);
+        }
+
+        public void Pause()
+        {
+            isPlaying = false;
+            isPaused = true;
+        }
+
+        public void Stop()
+        {
+            isPlaying = false;
+            isPaused = false;
+            time = 0;
+            _players.Remove(this);
+        }
+
+        internal static void StepAll(float deltaTime)
+        {
+            foreach (var player in _players.ToList())
+            {
+                if (player.destroyed) { _players.Remove(player); continue; }
+                if (!player.isPlaying) continue;
+                player.time += deltaTime;
+                if (player.time < player.length) continue;
+                if (player.isLooping) player.time = 0;
+                else player.Stop();
+                player.loopPointReached?.Invoke(player);
+            }
+        }
+
+        // Длительность ролика из атома mvhd (timescale и duration).
+        private static double MovieLength(string path)
+        {
+            try
+            {
+                byte[] data = File.ReadAllBytes(path);
+                for (int i = 4; i + 32 < data.Length; i++)
+                {
+                    if (data[i] != 'm' || data[i + 1] != 'v' || data[i + 2] != 'h' || data[i + 3] != 'd') continue;
+                    bool v1 = data[i + 4] == 1;
+                    int at = i + 8 + (v1 ? 16 : 8);
+                    double scale = BigEndian(data, at, 4);
+                    double duration = BigEndian(data, at + 4, v1 ? 8 : 4);
+                    return scale > 0 ? duration / scale : 0;
+                }
+            }
+            catch (IOException)
+            {
+            }
+            return 0;
+        }
+
+        private static long BigEndian(byte[] data, int offset, int count)
+        {
+            long value = 0;
+            for (int i = 0; i < count; i++) value = (value << 8) | data[offset + i];
+            return value;
+        }
     }
 }
