@@ -34,6 +34,7 @@ namespace Vocalise.Player
             new[] { typeof(ScoreKarManager) },
             new[] { typeof(HotkeyManager) },
             new[] { typeof(TabsController) },
+            new[] { typeof(CanvasDivider) },
             new[] { typeof(ResolutionSwitch) },
             new[] { typeof(DragDropReceiver) },
             new[] { typeof(TextMeshProUGUI), typeof(TextMarquee) },
@@ -50,6 +51,8 @@ namespace Vocalise.Player
         private static readonly (Type owner, string widget, string method)[] Listeners =
         {
             (typeof(GameUpdater), "buttonForseUpdate", nameof(GameUpdater.ForceUpdate)),
+            (typeof(ViewPrefController), "audioPhoneToggleCoffee", nameof(ViewPrefController.audioPhoneCoffeeBreakeToggleChoose)),
+            (typeof(ViewPrefController), "videoCoffeeToggleAudio", nameof(ViewPrefController.videoPhoneAudioToggleChoose)),
         };
 
         public static SceneBuilder Build()
@@ -70,10 +73,26 @@ namespace Vocalise.Player
         private void Populate()
         {
             var canvas = Root("Canvas", typeof(Canvas));
+            var screen = (RectTransform)canvas.transform;
+            screen.sizeDelta = new Vector2(Screen.width, Screen.height);
+            screen.position = new Vector3(Screen.width / 2f, Screen.height / 2f);
             _shared["dialogCanvas"] = Child(canvas.transform, "DialogCanvas", typeof(Canvas)).transform;
             _shared["dialogPrefab"] = DialogPrefab();
             _shared["hotkeyElementPrefab"] = HotkeyRowPrefab();
             _shared["addCollectionPrefab"] = AddCollectionPrefab();
+            _shared["contextMenuPrefab"] = ContextMenuPrefab();
+            _shared["trackPrefab"] = TrackPrefab();
+
+            // Настройки: вкладки и кнопки вкладок
+            var tabs = Child(canvas.transform, "canvasOfTabs", typeof(Canvas));
+            var tabButtons = Child(canvas.transform, "canvasOfButtons");
+            foreach (var tab in new[] { "Фон", "Текст", "Экран", "Прочее" })
+            {
+                Child(tabs.transform, tab, typeof(Canvas));
+                Widget(typeof(Button), tabButtons.transform, tab);
+            }
+            _shared["canvasOfTabs"] = tabs.GetComponent<Canvas>();
+            _shared["canvasOfButtons"] = tabButtons;
             _shared["darkBackgroundKarContainer"] = Child(canvas.transform, "DarkBackground", typeof(Image), typeof(CanvasGroup)).GetComponent<Image>();
 
             foreach (var types in SceneObjects)
@@ -88,7 +107,13 @@ namespace Vocalise.Player
                 Event(Field(target, widget)).AddPersistentListener(target, method);
             }
             ((Selectable)Field(_components.OfType<GameUpdater>().First(), "buttonForseUpdate")).interactable = false;
+            var score = _components.OfType<ScoreKarManager>().First();
+            SetField(score, "showScoreClip", AudioClip.Create("score", 44100, 1, 44100, false));
+            ((CanvasGroup)Field(score, "scoreCanvasGroup")).alpha = 0f;
         }
+
+        private static void SetField(Component owner, string name, object value)
+            => owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(owner, value);
 
         private static Object Field(Component owner, string name)
             => (Object)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(owner);
@@ -118,6 +143,20 @@ namespace Vocalise.Player
             Event(Field(form, "folderBtn")).AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.OpenFolder));
             ((Button)Widget(typeof(Button), root.transform, "SendBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.SendRequest));
             ((Button)Widget(typeof(Button), root.transform, "CancelBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.Destroy));
+            return root;
+        }
+
+        private GameObject ContextMenuPrefab()
+        {
+            var root = Prefabs.Create("ContextMenu");
+            FillPrefab(root.AddComponent<PrefabContextMenu>());
+            return root;
+        }
+
+        private GameObject TrackPrefab()
+        {
+            var root = Prefabs.Create("Track");
+            FillPrefab(root.AddComponent<prefabTrack>());
             return root;
         }
 

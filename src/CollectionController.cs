@@ -131,13 +131,13 @@ public class CollectionController : MonoBehaviour
     private void ShowCollection()
     {
         var listView = InitUIToolkit.Instance.collectionList;
-        var tracks = _currentCollection.list;
-        listView.itemsSource = tracks;
+        listView.itemsSource = _currentCollection.list;
         listView.makeItem = () => new Label();
         listView.bindItem = (element, i) =>
         {
-            ((Label)element).text = tracks[i].name;
-            element.userData = (tracks[i].path, tracks[i].name, i, tracks[i].created);
+            var track = ((string name, string path, string created))listView.itemsSource[i];
+            ((Label)element).text = track.name;
+            element.userData = (track.path, track.name, i, track.created);
         };
         listView.Rebuild();
     }

@@ -182,6 +182,7 @@ public class HotkeyManager : MonoBehaviour
         hotkeys.Add(new Hotkey("StartTrack", KeyCode.Return, StartTrack));
         hotkeys.Add(new Hotkey("Collection/Playlist", KeyCode.Tab, () => StartCoroutine(TabCollectionPlaylist())));
         hotkeys.Add(new Hotkey("DeleteFromPlaylist", KeyCode.Delete, DeleteTrackFromPlaylist));
+        initHotkeys();
     }
 
     private void AddTrackToFavourites()

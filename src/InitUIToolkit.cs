@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -6,10 +9,15 @@ public class InitUIToolkit : MonoBehaviour
 {
     public static InitUIToolkit Instance;
 
+    [SerializeField] private GameObject addCollectionPrefab; // форма добавления коллекции
+    [SerializeField] private Transform dialogCanvas;
+    [SerializeField] private Canvas QRCanvas; // холст с QR веб-пульта
+
     public VisualElement root;
     public TextField searchField;
     public ListView collectionList;
     public ListView playlistList;
+    public VisualElement collectionsMenu;
     public Button playlistStartBtn;
     public Button secscreenBtn;
     public Button remoteBtn;
@@ -29,6 +37,7 @@ public class InitUIToolkit : MonoBehaviour
         searchField = Add(new TextField(), "searchField");
         collectionList = Add(new ListView(), "collectionList");
         playlistList = Add(new ListView(), "playlistList");
+        collectionsMenu = Add(new VisualElement(), "collectionsMenu");
         playlistStartBtn = Add(new Button(), "playlistStartBtn");
         secscreenBtn = Add(new Button(), "secscreenBtn");
         remoteBtn = Add(new Button(), "remoteBtn");
@@ -39,6 +48,44 @@ public class InitUIToolkit : MonoBehaviour
         track2VolumeSlider = Add(new Slider(0f, 1f) { value = 1f }, "track2VolumeSlider");
         track3VolumeSlider = Add(new Slider(0f, 1f) { value = 1f }, "track3VolumeSlider");
         audioPhoneSliderVolume = Add(new Slider(0f, 1f) { value = 1f }, "audioPhoneSliderVolume");
+
+        // Список коллекции: трек запускается щелчком или двойным щелчком (doubleClickStartTracks)
+        collectionList.selectionChanged += _ =>
+        {
+            if (!ApplicationData.doubleClickStartTracks) StartSelectedTrack();
+        };
+        collectionList.itemsChosen += _ =>
+        {
+            if (ApplicationData.doubleClickStartTracks) StartSelectedTrack();
+        };
+        searchField.RegisterValueChangedCallback(e => FilterCollection(e.newValue));
+
+        playlistStartBtn.clicked += () =>
+        {
+            if (ApplicationData.playPlaylist) ApplicationData.playlistController.StopPlaylist(true);
+            else ApplicationData.playlistController.StartPlaylist();
+        };
+        secscreenBtn.clicked += () => ApplicationData.secondScreen.ToggleSecondDisplay(secscreenBtn);
+        remoteBtn.clicked += () => QRCanvas.enabled = true;
+        audiophoneMuteBtn.clicked += () =>
+        {
+            var toggle = ApplicationData.viewPrefController.audioPhoneToggleCoffee;
+            toggle.isOn = audiophoneMuteBtn.ClassListContains("active");
+        };
+        videophoneMuteBtn.clicked += () =>
+        {
+            var toggle = ApplicationData.viewPrefController.videoCoffeeToggleAudio;
+            toggle.isOn = videophoneMuteBtn.ClassListContains("active");
+        };
+
+        MainVolume.RegisterValueChangedCallback(e =>
+        {
+            ApplicationData.masterVolume = e.newValue;
+            ApplicationData.KARAOKECONTROLLER.UpdateVolume();
+        });
+        foreach (var slider in new[] { track1VolumeSlider, track2VolumeSlider, track3VolumeSlider })
+            slider.RegisterValueChangedCallback(e => ApplicationData.KARAOKECONTROLLER.UpdateVolume());
+        audioPhoneSliderVolume.RegisterValueChangedCallback(e => ApplicationData.audioSourceBackground.SetVolume(e.newValue));
     }
 
     private T Add<T>(T element, string elementName) where T : VisualElement
@@ -48,13 +95,55 @@ public class InitUIToolkit : MonoBehaviour
         return element;
     }
 
-    public void UpdateViewFromExternalCollections()
+    private void StartSelectedTrack()
     {
-        // Заполняется в issue 7 (The main window)
+        var row = collectionList.GetRootElementForIndex(collectionList.selectedIndex);
+        if (row?.userData is ValueTuple<string, string, int, string> item)
+            ApplicationData.KARAOKECONTROLLER.StartKFN(item.Item1);
     }
 
+    // Поиск: в списке остаются треки, в названии которых есть все слова запроса
+    private void FilterCollection(string query)
+    {
+        var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .Select(w => FileServer.RemoveDiacritics(w).ToLowerInvariant()).ToArray();
+        collectionList.itemsSource = ApplicationData.collectionController._currentCollection.list
+            .Where(t => words.All(w => FileServer.RemoveDiacritics(t.name).ToLowerInvariant().Contains(w)))
+            .ToList();
+        collectionList.Rebuild();
+    }
+
+    // Меню коллекций: локальная, избранное, добавленные и добавление новой
+    public void UpdateViewFromExternalCollections()
+    {
+        var controller = ApplicationData.collectionController;
+        collectionsMenu.Clear();
+        MenuItem("Tracks", controller.LoadLocalCollection);
+        MenuItem("Favourites", controller.LoadFavouriteCollection);
+        foreach (var collection in ApplicationData.globalKaraokeLists)
+        {
+            string name = collection.playlistInfo.Name;
+            MenuItem(name, () => controller.UpdateViewFromExternalCollections(name));
+        }
+        MenuItem("Добавить из папки", () => OpenAddCollection().SetupForFolder());
+        MenuItem("Добавить FTP", () => OpenAddCollection().SetupForFTP());
+        MenuItem("Добавить HTTP", () => OpenAddCollection().SetupForHTTP());
+    }
+
+    private void MenuItem(string text, Action action)
+    {
+        collectionsMenu.Add(new Button(action) { text = text, name = text });
+    }
+
+    private AddExtCollectionFromPrefab OpenAddCollection()
+    {
+        return Instantiate(addCollectionPrefab, dialogCanvas).GetComponent<AddExtCollectionFromPrefab>();
+    }
+
+    // Чувствительность прокрутки списков
     public void SetScrollSens(float sens)
     {
-        // Заполняется в issue 7 (The main window)
+        foreach (var list in new[] { collectionList, playlistList })
+            list.Q<ScrollView>().mouseWheelScrollSize = 18f * sens;
     }
 }

@@ -30,6 +30,8 @@ namespace UnityEngine
             QuitRequested = false;
             Time.Reset();
             Input.Reset();
+            Display.SetDisplays((1920, 1080));
+            Screen.SetResolution(1920, 1080, FullScreenMode.Windowed);
             PlayerPrefs.Reload();
         }
 

@@ -139,6 +139,9 @@ namespace UnityEngine
     {
         public float length { get; private set; }
 
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, length = (float)lengthSamples / frequency };
+
         internal static AudioClip FromMp3(byte[] data, string name)
         {
             using var mp3 = new NLayer.MpegFile(new MemoryStream(data));

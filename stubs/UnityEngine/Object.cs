@@ -15,7 +15,8 @@ namespace UnityEngine
         private static int _nextId;
         private readonly int _id = ++_nextId;
         internal bool destroyed;
-        public string name { get; set; }
+        private string _name;
+        public virtual string name { get => _name; set => _name = value; }
 
         public int GetInstanceID() => _id;
 
@@ -114,7 +115,6 @@ namespace UnityEngine
             if (type == typeof(RectTransform) || type == typeof(Transform)) return transform;
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
             if (activeInHierarchy) Engine.Awaken(c);
             return c;
@@ -142,6 +142,12 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+
+        public override string name
+        {
+            get => gameObject?.name;
+            set => gameObject.name = value;
+        }
         public Transform transform => gameObject.transform;
         public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();

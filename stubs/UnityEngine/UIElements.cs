@@ -140,17 +140,29 @@ namespace UnityEngine.UIElements
         protected override float Coerce(float v) => Mathf.Clamp(v, Mathf.Min(lowValue, highValue), Mathf.Max(lowValue, highValue));
     }
 
+    public class ScrollView : VisualElement
+    {
+        public float mouseWheelScrollSize { get; set; } = 18f;
+    }
+
     // Список без виртуализации: Rebuild создаёт и связывает элемент для каждой строки.
     public class ListView : VisualElement
     {
         private readonly List<VisualElement> _rows = new List<VisualElement>();
+        private readonly ScrollView _scrollView = new ScrollView();
         private int _selectedIndex = -1;
 
         public IList itemsSource { get; set; }
         public Func<VisualElement> makeItem { get; set; }
         public Action<VisualElement, int> bindItem { get; set; }
+        public event Action<IEnumerable<object>> selectionChanged;
+        public event Action<IEnumerable<object>> itemsChosen;
 
-        public ListView() { focusable = true; }
+        public ListView()
+        {
+            focusable = true;
+            Add(_scrollView);
+        }
 
         public int selectedIndex
         {
@@ -159,26 +171,36 @@ namespace UnityEngine.UIElements
             {
                 int count = itemsSource?.Count ?? 0;
                 int v = value < 0 || value >= count ? -1 : value;
+                if (v == _selectedIndex) return;
                 _selectedIndex = v;
+                selectionChanged?.Invoke(v < 0 ? new object[0] : new[] { itemsSource[v] });
             }
         }
 
         public void Rebuild()
         {
             _rows.Clear();
-            Clear();
+            _scrollView.Clear();
             for (int i = 0; i < (itemsSource?.Count ?? 0); i++)
             {
                 var row = makeItem();
                 bindItem?.Invoke(row, i);
                 _rows.Add(row);
-                Add(row);
+                _scrollView.Add(row);
             }
             if (_selectedIndex >= _rows.Count) _selectedIndex = -1;
         }
 
         public void RefreshItems() => Rebuild();
         public VisualElement GetRootElementForIndex(int index) => index >= 0 && index < _rows.Count ? _rows[index] : null;
+
+        // Подача указателя для тестов и проб: щелчок (clickCount 2 — двойной) по строке.
+        public void ClickItem(int index, int clickCount = 1)
+        {
+            Focus();
+            selectedIndex = index;
+            if (clickCount >= 2 && _selectedIndex >= 0) itemsChosen?.Invoke(new[] { itemsSource[_selectedIndex] });
+        }
     }
 
     public class PanelSettings : ScriptableObject
