@@ -51,8 +51,55 @@ namespace Vocalise.Player
         private static readonly (Type owner, string widget, string method)[] Listeners =
         {
             (typeof(GameUpdater), "buttonForseUpdate", nameof(GameUpdater.ForceUpdate)),
-            (typeof(ViewPrefController), "audioPhoneToggleCoffee", nameof(ViewPrefController.audioPhoneCoffeeBreakeToggleChoose)),
+            (typeof(ViewPrefController), "videoCoffeeToggle", nameof(ViewPrefController.videoPhoneCoffeeBreakeToggleChoose)),
             (typeof(ViewPrefController), "videoCoffeeToggleAudio", nameof(ViewPrefController.videoPhoneAudioToggleChoose)),
+            (typeof(ViewPrefController), "audioPhoneToggleCoffee", nameof(ViewPrefController.audioPhoneCoffeeBreakeToggleChoose)),
+            (typeof(ViewPrefController), "videoFromKfnToggle", nameof(ViewPrefController.videoFromKfnToggleChoose)),
+            (typeof(ViewPrefController), "videoPhoneDurationPicture", nameof(ViewPrefController.videoPhoneDurationPictureChange)),
+            (typeof(ViewPrefController), "karaokeDelay", nameof(ViewPrefController.KaraokeDelayChange)),
+            (typeof(ViewPrefController), "fontSize", nameof(ViewPrefController.fontSizeChoose)),
+            (typeof(ViewPrefController), "fontSizeSlider", nameof(ViewPrefController.fontSizeSliderChoose)),
+            (typeof(ViewPrefController), "darkBackgroundKar", nameof(ViewPrefController.darkBackgroundKarToggleChoose)),
+            (typeof(ViewPrefController), "darkBackgroundLyrSlider", nameof(ViewPrefController.darkBackgroundKarToggleChoose)),
+            (typeof(ViewPrefController), "upperCase", nameof(ViewPrefController.upperCaseToggleChoose)),
+            (typeof(ViewPrefController), "typeAnimationTMP_Dd", nameof(ViewPrefController.typeAnimationTMP_DdChoose)),
+            (typeof(ViewPrefController), "logoToggle", nameof(ViewPrefController.logoToggleChoose)),
+            (typeof(ViewPrefController), "logoToggleCoffee", nameof(ViewPrefController.logoToggleCoffeeChoose)),
+            (typeof(ViewPrefController), "marquee", nameof(ViewPrefController.marqueeChoose)),
+            (typeof(ViewPrefController), "marqueeToggle", nameof(ViewPrefController.marqueeToggleChoose)),
+            (typeof(ViewPrefController), "marqueeToggleCoffee", nameof(ViewPrefController.marqueeCoffeeBreakeToggle)),
+            (typeof(ViewPrefController), "playlistDelay", nameof(ViewPrefController.playlistDelayChoose)),
+            (typeof(ViewPrefController), "showNextTrackTittleToggle", nameof(ViewPrefController.ShowNextTrackTittleToggle)),
+            (typeof(ViewPrefController), "doubleClickStartTracksToggle", nameof(ViewPrefController.doubleClickStartTracksToggleChoose)),
+            (typeof(ViewPrefController), "findAllTabsToggle", nameof(ViewPrefController.findAllTabsToggleChoose)),
+            (typeof(ViewPrefController), "scrollSensSlider", nameof(ViewPrefController.ScrollSensChoose)),
+            (typeof(ViewPrefController), "hideTittleToggle", nameof(ViewPrefController.hideTittleToggleChoose)),
+            (typeof(ViewPrefController), "showQRAtStart", nameof(ViewPrefController.showQRAtStartToggleChoose)),
+            (typeof(ViewPrefController), "tooltipsToggle", nameof(ViewPrefController.tooltipsToggleChoose)),
+            (typeof(ViewPrefController), "orderDelayTMP", nameof(ViewPrefController.OrderDelayChoose)),
+            (typeof(ViewPrefController), "checkUpdateToggle", nameof(ViewPrefController.checkUpdateToggleChoose)),
+        };
+
+        // Кнопки настроек без поля в контроллере: кнопка на каждый метод.
+        private static readonly string[] SettingsButtons =
+        {
+            nameof(ViewPrefController.videoPhoneFolderChoose), nameof(ViewPrefController.videoPhoneCoffeeBreakeFolderChoose),
+            nameof(ViewPrefController.audioPhoneFolderChoose), nameof(ViewPrefController.basePathChoose),
+            nameof(ViewPrefController.fontChoose), nameof(ViewPrefController.logoChoose),
+            nameof(ViewPrefController.colorFutureChoose), nameof(ViewPrefController.colorPastChoose),
+            nameof(ViewPrefController.colorNextChoose), nameof(ViewPrefController.colorSave),
+            nameof(ViewPrefController.DeleteAllPlayerPrefs),
+        };
+
+        // Поля под другим именем, что указывают на тот же объект сцены.
+        private static readonly Dictionary<string, string> SameObject = new Dictionary<string, string>
+        {
+            ["tmpToUpdate"] = "tmp3KaraokeLine",
+            ["tmp3KaraokeLineToUpdateOutline"] = "tmp3KaraokeLine",
+            ["tittleNextTrack"] = "nextTrackNameTXT",
+            ["canvasQR"] = "QRCanvas",
+            ["scorePointsTMP"] = "scoreInputdield",
+            ["modeScoreTMP"] = "modeDropdown",
         };
 
         public static SceneBuilder Build()
@@ -100,16 +147,38 @@ namespace Vocalise.Player
                 var go = Child(canvas.transform, types.Last().Name);
                 _components.AddRange(types.Select(go.AddComponent));
             }
+            var marquee = _components.OfType<TextMarquee>().First();
+            _shared["marqueeTMP"] = marquee.GetComponent<TextMeshProUGUI>();
             foreach (var c in _components.ToList()) Fill(c);
+            marquee.transform.SetParent(((GameObject)_shared["marqueeContainer"]).transform);
+            ((Component)_shared["nextTrackNameTXT"]).gameObject.AddComponent<CanvasGroup>();
+
+            var settings = _components.OfType<ViewPrefController>().First();
+            foreach (var method in SettingsButtons)
+                ((Button)Widget(typeof(Button), settings.transform, method)).onClick.AddPersistentListener(settings, method);
+            ((TMP_Dropdown)Field(settings, "typeAnimationTMP_Dd")).AddOptions(new List<string> { "Обычное заполнение", "Заполнение с глитчами", "Заполнение тикером" });
+            ((TMP_Dropdown)Field(settings, "modeScoreTMP")).AddOptions(new List<string> { "Не показывать", "Из поля", "50–75", "76–85", "86–95", "96–100" });
+            Range((Slider)Field(settings, "fontSizeSlider"), 10f, 300f, true);
+            Range((Slider)Field(settings, "darkBackgroundLyrSlider"), 0f, 1f, false);
+            Range((Slider)Field(settings, "scrollSensSlider"), 0.1f, 5f, false);
             foreach (var (owner, widget, method) in Listeners)
             {
                 var target = _components.First(owner.IsInstanceOfType);
                 Event(Field(target, widget)).AddPersistentListener(target, method);
             }
+            Event(Field(settings, "scorePointsTMP")).AddPersistentListener(settings, nameof(ViewPrefController.scorePointsTMPChoose), Field(settings, "scorePointsTMP"));
+            Event(Field(settings, "modeScoreTMP")).AddPersistentListener(settings, nameof(ViewPrefController.modeScoreTMPChoose), Field(settings, "modeScoreTMP"));
             ((Selectable)Field(_components.OfType<GameUpdater>().First(), "buttonForseUpdate")).interactable = false;
             var score = _components.OfType<ScoreKarManager>().First();
             SetField(score, "showScoreClip", AudioClip.Create("score", 44100, 1, 44100, false));
             ((CanvasGroup)Field(score, "scoreCanvasGroup")).alpha = 0f;
+        }
+
+        private static void Range(Slider slider, float min, float max, bool wholeNumbers)
+        {
+            slider.minValue = min;
+            slider.maxValue = max;
+            slider.wholeNumbers = wholeNumbers;
         }
 
         private static void SetField(Component owner, string name, object value)
@@ -194,6 +263,8 @@ namespace Vocalise.Player
         private Object Resolve(FieldInfo field, Transform owner)
         {
             var type = field.FieldType;
+            if (SameObject.TryGetValue(field.Name, out var same) && _shared.TryGetValue(same, out var other))
+                return type == typeof(GameObject) ? ((Component)other).gameObject : other;
             if (_shared.TryGetValue(field.Name, out var shared) && type.IsInstanceOfType(shared)) return shared;
             if (typeof(MonoBehaviour).IsAssignableFrom(type) && type.Assembly == typeof(ApplicationData).Assembly)
                 return _components.FirstOrDefault(type.IsInstanceOfType);
