@@ -24,6 +24,7 @@ public class AudioSourceBackground : MonoBehaviour
     private bool _loading;
     private bool _paused;
     private Coroutine _fade;
+    private Coroutine _load;
 
     private void Awake()
     {
@@ -71,7 +72,9 @@ public class AudioSourceBackground : MonoBehaviour
         }
 
         _playlist = true;
-        StartCoroutine(PlayFile(files[_index]));
+        if (_load != null)
+            StopCoroutine(_load);
+        _load = StartCoroutine(PlayFile(files[_index]));
     }
 
     private IEnumerator PlayFile(string file)

@@ -14,11 +14,11 @@ namespace Vocalise.Tests
         private static T Part<T>(Component owner, string name) where T : Component
             => owner.GetComponentsInChildren<T>(true).Single(c => c.name == name);
 
-        // Названия клипов музыки перерыва по мере их смены, пока их не наберётся count.
-        private static List<string> Clips(AudioSource source, int count)
+        // Названия клипов музыки перерыва по мере их смены (после текущего), пока их не наберётся count.
+        private static List<string> Clips(AudioSource source, int count, AudioClip current = null)
         {
             var names = new List<string>();
-            AudioClip last = null;
+            AudioClip last = current ?? source.clip;
             TestScene.Until(() =>
             {
                 if (source.clip != null && source.clip != last && source.isPlaying)
@@ -41,12 +41,14 @@ namespace Vocalise.Tests
         public void BreakMusicGoesFromFileToFileInEachModeAndStops()
         {
             string dir = TestScene.TempDir();
-            foreach (var name in new[] { "a", "b", "c" }) File.WriteAllBytes(Path.Combine(dir, name + ".mp3"), TestTracks.Mp3(0.2f));
+            foreach (var name in new[] { "a", "b", "c" }) File.WriteAllBytes(Path.Combine(dir, name + ".mp3"), TestTracks.Mp3(0.3f));
             using (var scene = StartWithMusic(dir))
             {
                 var music = ApplicationData.audioSourceBackground;
                 var source = Part<AudioSource>(music, "audioSource");
-                Assert.Equal(new[] { "a", "b", "c", "a" }, Clips(source, 4));
+                var current = source.clip;
+                music.StartPlaylist();
+                Assert.Equal(new[] { "a", "b", "c", "a" }, Clips(source, 4, current));
 
                 music.SetMode((int)AudioPhonePlayingMode.RepeatOne);
                 var repeated = Clips(source, 3);
