@@ -41,8 +41,8 @@ public class FileServer : MonoBehaviour
             TextAsset htmlOrderAsset = Resources.Load<TextAsset>("index_order");
             htmlOrderContent = (htmlOrderAsset != null) ? htmlOrderAsset.text : htmlContent;
 
-            StartServer();
             isRunning = true;
+            StartServer();
             Debug.Log($"Server initialized on port {port}");
         }
         catch (Exception ex)
@@ -90,9 +90,6 @@ public class FileServer : MonoBehaviour
         {
             listener = new HttpListener();
             
-            listener.Prefixes.Add($"http://localhost:{port + current}/");
-            listener.Prefixes.Add($"http://127.0.0.1:{port + current}/");
-            listener.Prefixes.Add($"http://{IPManager.GetIP(ADDRESSFAM.IPv4)}:{port + current}/");
             listener.Prefixes.Add($"http://*:{port + current}/");
             
             try
