@@ -57,24 +57,26 @@ public class AudioSourceBackground : MonoBehaviour
             return;
         }
 
-        switch (_mode)
-        {
-            case AudioPhonePlayingMode.Shuffle:
-                int next = Random.Range(0, files.Count - (files.Count > 1 && _index >= 0 ? 1 : 0));
-                _index = _index >= 0 && files.Count > 1 && next >= _index ? next + 1 : next;
-                break;
-            case AudioPhonePlayingMode.RepeatOne:
-                _index = Mathf.Clamp(_index, 0, files.Count - 1);
-                break;
-            default:
-                _index = (_index + 1) % files.Count;
-                break;
-        }
-
+        _index = NextIndex((int)_mode, _index, files.Count);
         _playlist = true;
         if (_load != null)
             StopCoroutine(_load);
         _load = StartCoroutine(PlayFile(files[_index]));
+    }
+
+    // Следующий файл по режиму (у фона те же режимы): по порядку, случайный другой, повтор того же
+    public static int NextIndex(int mode, int index, int count)
+    {
+        switch ((AudioPhonePlayingMode)mode)
+        {
+            case AudioPhonePlayingMode.Shuffle:
+                int next = Random.Range(0, count - (count > 1 && index >= 0 ? 1 : 0));
+                return index >= 0 && count > 1 && next >= index ? next + 1 : next;
+            case AudioPhonePlayingMode.RepeatOne:
+                return Mathf.Clamp(index, 0, count - 1);
+            default:
+                return (index + 1) % count;
+        }
     }
 
     private IEnumerator PlayFile(string file)

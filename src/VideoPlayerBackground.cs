@@ -5,7 +5,6 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;
-using Random = UnityEngine.Random;
 
 public enum VideoPhonePlayingMode
 {
@@ -80,20 +79,7 @@ public class VideoPlayerBackground : MonoBehaviour
         if (_files.Count == 0)
             return;
 
-        switch (_mode)
-        {
-            case VideoPhonePlayingMode.Shuffle:
-                int next = Random.Range(0, _files.Count - (_files.Count > 1 && _index >= 0 ? 1 : 0));
-                _index = _index >= 0 && _files.Count > 1 && next >= _index ? next + 1 : next;
-                break;
-            case VideoPhonePlayingMode.RepeatOne:
-                _index = Mathf.Clamp(_index, 0, _files.Count - 1);
-                break;
-            default:
-                _index = (_index + 1) % _files.Count;
-                break;
-        }
-
+        _index = AudioSourceBackground.NextIndex((int)_mode, _index, _files.Count);
         string file = _files[_index];
         string ext = Path.GetExtension(file).ToLowerInvariant();
         if (ext == ".png" || ext == ".jpg" || ext == ".jpeg")

@@ -80,7 +80,7 @@ namespace Vocalise.Tests
             string dir = TestScene.TempDir();
             TestScene.Touch(Path.Combine(dir, "Artist - Song.kfn"));
             TestScene.Touch(Path.Combine(dir, "more", "Other.kfn"));
-            int port = FreePort();
+            int port = TestScene.FreePort();
             await using var server = new StandInServer(dir, Path.Combine(dir, "uploads"), dir, null, 0, port);
             await server.StartAsync();
 
@@ -206,15 +206,6 @@ namespace Vocalise.Tests
                 Assert.Equal(("/a/two.kfn", "Two", 0, "Team Rocket"), list.GetRootElementForIndex(0).userData);
                 Assert.Equal(("/a/three.kfn", "Three", 1, (string)null), list.GetRootElementForIndex(1).userData);
             }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

@@ -24,10 +24,16 @@ namespace Vocalise.Tests
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
             // Серверы производителя недоступны: HTTPS уходит на закрытый порт этой машины.
-            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            port.Start();
-            Environment.SetEnvironmentVariable("HTTPS_PROXY", $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}");
-            port.Stop();
+            Environment.SetEnvironmentVariable("HTTPS_PROXY", $"http://127.0.0.1:{FreePort()}");
+        }
+
+        public static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         // Старт программы; firstStart — будто программу запускают впервые (настройки пусты).

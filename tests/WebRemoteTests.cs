@@ -191,7 +191,7 @@ namespace Vocalise.Tests
         {
             string dir = TestScene.TempDir();
             TestScene.Touch(Path.Combine(dir, "Remote.kfn"));
-            int port = FreePort();
+            int port = TestScene.FreePort();
             await using var stand = new StandInServer(dir, Path.Combine(dir, "uploads"), dir, null, 0, port);
             await stand.StartAsync();
             using (TestScene.Start(firstStart: false))
@@ -259,15 +259,6 @@ namespace Vocalise.Tests
             {
                 taken.Stop();
             }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }
