@@ -70,6 +70,35 @@ namespace Vocalise.Tests
         }
 
         [Fact]
+        public void SongAndBreakShowWhatTheSettingsSay()
+        {
+            string dir = TestScene.TempDir();
+            string path = TestTracks.Kfn(Path.Combine(dir, "song.kfn"), 1f);
+            string video = TestTracks.Mp4(Path.Combine(dir, "song.mp4"), 1f);
+            using (var scene = TestScene.Start())
+            {
+                ApplicationData.videoFromKFNPlaying = ApplicationData.hideTittle = true;
+                ApplicationData.logoToggle = ApplicationData.marqueeCoffeeBreakeToggle = true;
+                ApplicationData.logoCoffeeBreakeToggle = ApplicationData.marqueeToggle = false;
+                var logo = Widget<UnityEngine.UI.Image>(Player, "logoImage");
+                var marquee = Widget<CanvasGroup>(Player, "marqueeContainer");
+                var lyricsBackground = UnityEngine.Object.FindObjectsByType<CanvasGroup>(FindObjectsSortMode.None).Single(c => c.name == "DarkBackground");
+                var kfnVideo = Widget<UnityEngine.Video.VideoPlayer>(Player, "videoPlayerKFN");
+                Play(path);
+
+                Assert.Equal((Color.white, 0f, 1f), (logo.color, marquee.alpha, lyricsBackground.alpha));
+                Assert.Equal(0f, Player.panelTitle.GetComponent<CanvasGroup>().alpha);
+                Assert.True(kfnVideo.isPlaying);
+                Assert.Equal(video, kfnVideo.url);
+
+                TestScene.Until(() => !Player.isPlaying);
+                Assert.Equal((Color.clear, 1f, 0f), (logo.color, marquee.alpha, lyricsBackground.alpha));
+                Assert.False(kfnVideo.isPlaying);
+                ApplicationData.videoFromKFNPlaying = ApplicationData.hideTittle = ApplicationData.logoToggle = ApplicationData.marqueeCoffeeBreakeToggle = false;
+            }
+        }
+
+        [Fact]
         public void PauseHoldsTheTimeThenStopAndRestart()
         {
             string path = TestTracks.Kfn(Path.Combine(TestScene.TempDir(), "song.kfn"));
