@@ -90,8 +90,6 @@ namespace TMPro
                 onValueChanged.Invoke(value);
             }
         }
-
-        public void SetTextWithoutNotify(string value) => _text = value ?? "";
     }
 
     public class TMP_Dropdown : Selectable
@@ -106,7 +104,6 @@ namespace TMPro
         public class DropdownEvent : UnityEvent<int> { }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public List<OptionData> options { get; set; } = new List<OptionData>();
-        public string captionText { get; private set; } = "";
         private int _value;
 
         public int value
@@ -117,7 +114,6 @@ namespace TMPro
                 int v = options.Count > 0 ? Mathf.Clamp(value, 0, options.Count - 1) : value;
                 if (v == _value) return;
                 _value = v;
-                RefreshShownValue();
                 onValueChanged.Invoke(v);
             }
         }
@@ -126,6 +122,6 @@ namespace TMPro
         public void ClearOptions() => options.Clear();
         public void AddOptions(List<string> labels) => options.AddRange(labels.Select(l => new OptionData(l)));
         public void AddOptions(List<OptionData> data) => options.AddRange(data);
-        public void RefreshShownValue() => captionText = _value >= 0 && _value < options.Count ? options[_value].text : "";
+        public void RefreshShownValue() { }
     }
 }

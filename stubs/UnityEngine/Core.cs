@@ -33,7 +33,6 @@ namespace UnityEngine
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
         public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
 
         public static void OpenURL(string url) => Console.WriteLine("OpenURL: " + url);
         public static void Quit() => Engine.Quit();
@@ -101,16 +100,6 @@ namespace UnityEngine
             lock (_lock) _store = new Store();
         }
 
-        public static void DeleteKey(string key)
-        {
-            lock (_lock)
-            {
-                Data.ints.Remove(key);
-                Data.floats.Remove(key);
-                Data.strings.Remove(key);
-            }
-        }
-
         public static int GetInt(string key, int defaultValue = 0)
         {
             lock (_lock) return Data.ints.TryGetValue(key, out var v) ? v : defaultValue;
@@ -153,7 +142,6 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         public string text { get; }
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
         public TextAsset(string text) { this.text = text; }
     }
 
@@ -217,12 +205,8 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
         public static float time { get; private set; }
-        public static float unscaledTime => time;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)(DateTime.UtcNow - _start).TotalSeconds;
-        private static DateTime _start = DateTime.UtcNow;
 
         internal static void Reset()
         {
@@ -244,7 +228,6 @@ namespace UnityEngine
         private static readonly System.Random _random = new System.Random();
         public static int Range(int minInclusive, int maxExclusive) => minInclusive >= maxExclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_random.NextDouble() * (maxInclusive - minInclusive);
-        public static float value => (float)_random.NextDouble();
     }
 
     public static class QualitySettings

@@ -28,12 +28,10 @@ namespace UnityEngine
         private static HashSet<KeyCode> _down = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
 
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetMouseButtonDown(int button) => _down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => _held.Contains(KeyCode.Mouse0 + button);
 
         public static void Press(params KeyCode[] keys)
         {
@@ -74,18 +72,16 @@ namespace UnityEngine
     public class Display
     {
         public static Display[] displays { get; private set; } = { new Display(1920, 1080) };
-        public static Display main => displays[0];
 
         public int systemWidth { get; }
         public int systemHeight { get; }
         public int renderingWidth { get; private set; }
-        public int renderingHeight { get; private set; }
         public bool active { get; private set; }
 
         private Display(int width, int height)
         {
             systemWidth = renderingWidth = width;
-            systemHeight = renderingHeight = height;
+            systemHeight = height;
         }
 
         public void Activate() => active = true;
@@ -93,7 +89,6 @@ namespace UnityEngine
         public void SetParams(int width, int height, int x, int y)
         {
             renderingWidth = width;
-            renderingHeight = height;
         }
 
         // Подача для тестов: какие мониторы подключены.

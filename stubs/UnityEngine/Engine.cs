@@ -257,11 +257,8 @@ namespace UnityEngine
         private static void InitClone(GameObject from, GameObject to)
         {
             typeof(GameObject).GetField("components", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(to, new List<Component>());
-            foreach (var f in new[] { "_activeSelf", "<tag>k__BackingField" })
-            {
-                var fi = typeof(GameObject).GetField(f, BindingFlags.Instance | BindingFlags.NonPublic);
-                fi.SetValue(to, fi.GetValue(from));
-            }
+            var active = typeof(GameObject).GetField("_activeSelf", BindingFlags.Instance | BindingFlags.NonPublic);
+            active.SetValue(to, active.GetValue(from));
             to.name = from.name;
             to.isAsset = false;
             Engine.Register(to);

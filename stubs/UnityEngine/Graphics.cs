@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
     public class Texture : Object
     {
@@ -104,7 +103,6 @@ namespace UnityEngine
         private readonly HashSet<string> _keywords = new HashSet<string>();
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Camera : Behaviour { }
@@ -112,8 +110,6 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public int targetDisplay { get; set; }
-        public RenderMode renderMode { get; set; }
-        public int sortingOrder { get; set; }
         public static void ForceUpdateCanvases() { }
     }
 
@@ -172,7 +168,6 @@ namespace UnityEngine
         private static readonly List<AudioSource> _playing = new List<AudioSource>();
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
@@ -232,7 +227,7 @@ namespace UnityEngine
                     source._delay -= deltaTime;
                     continue;
                 }
-                source.time += deltaTime * source.pitch;
+                source.time += deltaTime;
                 if (source.time < source.clip.length) continue;
                 if (source.loop) source.time %= Mathf.Max(source.clip.length, 0.001f);
                 else source.Stop();

@@ -40,7 +40,6 @@ namespace UnityEngine
             Engine.ScheduleDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
@@ -87,7 +86,6 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && !Root.isAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal GameObject Root => transform.parent == null ? this : transform.parent.gameObject.Root;
-        public string tag { get; set; } = "Untagged";
 
         public void SetActive(bool value)
         {
@@ -122,8 +120,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
-        public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -149,7 +145,6 @@ namespace UnityEngine
             set => gameObject.name = value;
         }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
@@ -157,12 +152,11 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform _parent;
         internal List<Transform> children = new List<Transform>();
         public Vector3 position { get; set; }
-        public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent
         {
@@ -172,7 +166,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public Transform root => _parent == null ? this : _parent.root;
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -180,8 +173,6 @@ namespace UnityEngine
             _parent = newParent;
             newParent?.children.Add(this);
         }
-
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
     // Экранный прямоугольник: position — центр на экране, sizeDelta — размер.

@@ -39,7 +39,6 @@ namespace UnityEngine.Events
         }
 
         public void RemoveAllListeners() => runtime.Clear();
-        public int GetPersistentEventCount() => _persistent.Count;
 
         protected void InvokeAll(object arg)
         {
@@ -107,7 +106,6 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public virtual Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => (RectTransform)transform;
     }
 
@@ -116,7 +114,6 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -166,8 +163,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(value);
             }
         }
-
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
     }
 
     public class Slider : Selectable
@@ -223,7 +218,6 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
         public Camera pressEventCamera { get; set; }
-        public int clickCount { get; set; } = 1;
     }
 
     // Передаёт события указателя записям triggers по их типу.

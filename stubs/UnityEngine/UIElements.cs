@@ -25,10 +25,6 @@ namespace UnityEngine.UIElements
         public object userData { get; set; }
         public VisualElement parent { get; private set; }
         public bool enabledSelf { get; private set; } = true;
-        public bool focusable { get; set; }
-        public int childCount => _children.Count;
-        public VisualElement this[int index] => _children[index];
-        public IEnumerable<string> GetClasses() => _classes;
 
         public FocusController focusController => parent != null ? parent.focusController : _focusController ??= new FocusController();
 
@@ -85,8 +81,8 @@ namespace UnityEngine.UIElements
     public class Button : TextElement
     {
         public event Action clicked;
-        public Button() { focusable = true; }
-        public Button(Action clickEvent) : this() { clicked += clickEvent; }
+        public Button() { }
+        public Button(Action clickEvent) { clicked += clickEvent; }
 
         // Щелчок по кнопке (недоступная кнопка не реагирует).
         public void Click()
@@ -97,7 +93,6 @@ namespace UnityEngine.UIElements
 
     public class ChangeEvent<T>
     {
-        public T previousValue { get; internal set; }
         public T newValue { get; internal set; }
     }
 
@@ -105,7 +100,6 @@ namespace UnityEngine.UIElements
     {
         private readonly List<EventCallback<ChangeEvent<T>>> _callbacks = new List<EventCallback<ChangeEvent<T>>>();
         private T _value;
-        public string label { get; set; }
 
         public virtual T value
         {
@@ -114,7 +108,7 @@ namespace UnityEngine.UIElements
             {
                 value = Coerce(value);
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
-                var evt = new ChangeEvent<T> { previousValue = _value, newValue = value };
+                var evt = new ChangeEvent<T> { newValue = value };
                 _value = value;
                 foreach (var cb in _callbacks.ToList()) cb(evt);
             }
@@ -123,12 +117,11 @@ namespace UnityEngine.UIElements
         protected virtual T Coerce(T v) => v;
         public void SetValueWithoutNotify(T newValue) => _value = Coerce(newValue);
         public bool RegisterValueChangedCallback(EventCallback<ChangeEvent<T>> callback) { _callbacks.Add(callback); return true; }
-        public bool UnregisterValueChangedCallback(EventCallback<ChangeEvent<T>> callback) => _callbacks.Remove(callback);
     }
 
     public class TextField : BaseField<string>
     {
-        public TextField() { focusable = true; SetValueWithoutNotify(""); }
+        public TextField() { SetValueWithoutNotify(""); }
     }
 
     public class Slider : BaseField<float>
@@ -160,7 +153,6 @@ namespace UnityEngine.UIElements
 
         public ListView()
         {
-            focusable = true;
             Add(_scrollView);
         }
 
@@ -191,7 +183,6 @@ namespace UnityEngine.UIElements
             if (_selectedIndex >= _rows.Count) _selectedIndex = -1;
         }
 
-        public void RefreshItems() => Rebuild();
         public VisualElement GetRootElementForIndex(int index) => index >= 0 && index < _rows.Count ? _rows[index] : null;
 
         // Подача указателя для тестов и проб: щелчок (clickCount 2 — двойной) по строке.

@@ -29,34 +29,25 @@ namespace UnityEngine.Video
         }
 
         public bool isPlaying { get; private set; }
-        public bool isPaused { get; private set; }
         public bool isLooping { get; set; }
         public double time { get; set; }
         public double length { get; private set; }
         public RenderTexture targetTexture { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; }
-        public AudioSource targetAudioSource { get; private set; }
-
-        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) => targetAudioSource = source;
+        public void SetTargetAudioSource(ushort trackIndex, AudioSource source) { }
 
         public void Play()
         {
             if (string.IsNullOrEmpty(url)) return;
             isPlaying = true;
-            isPaused = false;
             if (!_players.Contains(this)) _players.Add(this);
         }
 
-        public void Pause()
-        {
-            isPlaying = false;
-            isPaused = true;
-        }
+        public void Pause() => isPlaying = false;
 
         public void Stop()
         {
             isPlaying = false;
-            isPaused = false;
             time = 0;
             _players.Remove(this);
         }
