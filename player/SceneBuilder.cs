@@ -124,11 +124,11 @@ namespace Vocalise.Player
             screen.sizeDelta = new Vector2(Screen.width, Screen.height);
             screen.position = new Vector3(Screen.width / 2f, Screen.height / 2f);
             _shared["dialogCanvas"] = Child(canvas.transform, "DialogCanvas", typeof(Canvas)).transform;
-            _shared["dialogPrefab"] = DialogPrefab();
+            _shared["dialogPrefab"] = Prefab<Dialog>("Dialog").gameObject;
             _shared["hotkeyElementPrefab"] = HotkeyRowPrefab();
             _shared["addCollectionPrefab"] = AddCollectionPrefab();
-            _shared["contextMenuPrefab"] = ContextMenuPrefab();
-            _shared["trackPrefab"] = TrackPrefab();
+            _shared["contextMenuPrefab"] = Prefab<PrefabContextMenu>("ContextMenu").gameObject;
+            _shared["trackPrefab"] = Prefab<prefabTrack>("Track").gameObject;
 
             // Настройки: вкладки и кнопки вкладок
             var tabs = Child(canvas.transform, "canvasOfTabs", typeof(Canvas));
@@ -197,35 +197,23 @@ namespace Vocalise.Player
             _ => throw new ArgumentException("no event on " + widget)
         };
 
-        private GameObject DialogPrefab()
+        // Префаб из одного компонента с его полями.
+        private T Prefab<T>(string name) where T : Component
         {
-            var root = Prefabs.Create("Dialog");
-            FillPrefab(root.AddComponent<Dialog>());
-            return root;
+            _inPrefab = true;
+            var component = Prefabs.Create(name).AddComponent<T>();
+            Fill(component);
+            _inPrefab = false;
+            return component;
         }
 
         private GameObject AddCollectionPrefab()
         {
-            var root = Prefabs.Create("AddCollection");
-            var form = root.AddComponent<AddExtCollectionFromPrefab>();
-            FillPrefab(form);
+            var form = Prefab<AddExtCollectionFromPrefab>("AddCollection");
+            var root = form.gameObject;
             Event(Field(form, "folderBtn")).AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.OpenFolder));
             ((Button)Widget(typeof(Button), root.transform, "SendBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.SendRequest));
             ((Button)Widget(typeof(Button), root.transform, "CancelBtn")).onClick.AddPersistentListener(form, nameof(AddExtCollectionFromPrefab.Destroy));
-            return root;
-        }
-
-        private GameObject ContextMenuPrefab()
-        {
-            var root = Prefabs.Create("ContextMenu");
-            FillPrefab(root.AddComponent<PrefabContextMenu>());
-            return root;
-        }
-
-        private GameObject TrackPrefab()
-        {
-            var root = Prefabs.Create("Track");
-            FillPrefab(root.AddComponent<prefabTrack>());
             return root;
         }
 
@@ -236,13 +224,6 @@ namespace Vocalise.Player
             Widget(typeof(TextMeshProUGUI), root.transform, "Keys");
             Widget(typeof(Button), root.transform, "Record");
             return root;
-        }
-
-        private void FillPrefab(Component component)
-        {
-            _inPrefab = true;
-            Fill(component);
-            _inPrefab = false;
         }
 
         // Поля сцены: общий объект с тем же именем, контроллер сцены этого типа или новый виджет.

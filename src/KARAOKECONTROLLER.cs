@@ -222,8 +222,10 @@ public class KARAOKECONTROLLER : MonoBehaviour
             panelTitle.GetComponent<CanvasGroup>().alpha = ApplicationData.hideTittle ? 0 : 1;
             ApplicationData.audioSourceBackground.FadeOut(1f);
             ApplicationData.videoPlayerBackground.FadeOut(0.3f, true);
-            string video = new[] { ".mp4", ".mov" }.Select(ext => Path.ChangeExtension(_currentPath, ext)).FirstOrDefault(File.Exists);
-            if (ApplicationData.videoFromKFNPlaying && video != null)
+            string video = ApplicationData.videoFromKFNPlaying
+                ? new[] { ".mp4", ".mov" }.Select(ext => Path.ChangeExtension(_currentPath, ext)).FirstOrDefault(File.Exists)
+                : null;
+            if (video != null)
             {
                 ApplicationData.videoPlayerBackground.StopPlaylist();
                 videoPlayerKFN.url = video;

@@ -33,6 +33,7 @@ namespace Vocalise.Tests
 
         private static void Send(GameObject form, string expectedStatus = "Загрузка коллекции завершена!")
         {
+            TestScene.WhenDatabaseIdle();
             Part<Button>(form, "SendBtn").onClick.Invoke();
             TestScene.Until(() => ApplicationData.StringInfo.text == expectedStatus);
         }
