@@ -38,7 +38,6 @@ namespace Vocalise.Player
             new[] { typeof(ResolutionSwitch) },
             new[] { typeof(DragDropReceiver) },
             new[] { typeof(TextMeshProUGUI), typeof(TextMarquee) },
-            new[] { typeof(TextMeshProUGUI), typeof(ClickTMPToOpenURL) },
             new[] { typeof(TextMeshProUGUI), typeof(TMP_LinkOpener) },
             new[] { typeof(FavouriteCollectionController) },
             new[] { typeof(SingleInstanceFileReceiver) },
@@ -152,10 +151,19 @@ namespace Vocalise.Player
             foreach (var c in _components.ToList()) Fill(c);
             marquee.transform.SetParent(((GameObject)_shared["marqueeContainer"]).transform);
             ((Component)_shared["nextTrackNameTXT"]).gameObject.AddComponent<CanvasGroup>();
+            ((Component)_shared["textUtl"]).gameObject.AddComponent<ClickTMPToOpenURL>();
+            ((Canvas)_shared["QRCanvas"]).enabled = false;
 
             var settings = _components.OfType<ViewPrefController>().First();
+            // Палитра закрыта до выбора цвета, кнопка сохранения цвета закрывает её
+            var picker = ((Component)Field(settings, "flexibleColorPickerCanvas")).gameObject;
+            picker.SetActive(false);
             foreach (var method in SettingsButtons)
-                ((Button)Widget(typeof(Button), settings.transform, method)).onClick.AddPersistentListener(settings, method);
+            {
+                var onClick = ((Button)Widget(typeof(Button), settings.transform, method)).onClick;
+                onClick.AddPersistentListener(settings, method);
+                if (method == nameof(ViewPrefController.colorSave)) onClick.AddPersistentListener(picker, nameof(GameObject.SetActive), false);
+            }
             ((TMP_Dropdown)Field(settings, "typeAnimationTMP_Dd")).AddOptions(new List<string> { "Обычное заполнение", "Заполнение с глитчами", "Заполнение тикером" });
             ((TMP_Dropdown)Field(settings, "modeScoreTMP")).AddOptions(new List<string> { "Не показывать", "Из поля", "50–75", "76–85", "86–95", "96–100" });
             Range((Slider)Field(settings, "fontSizeSlider"), 10f, 300f, true);

@@ -127,11 +127,10 @@ public class CollectionController : MonoBehaviour
         ShowCollection();
     }
 
-    // Список текущей коллекции: строка хранит (путь, название, индекс, дата создания)
+    // Список текущей коллекции (с фильтром поиска): строка хранит (путь, название, индекс, дата создания)
     private void ShowCollection()
     {
         var listView = InitUIToolkit.Instance.collectionList;
-        listView.itemsSource = _currentCollection.list;
         listView.makeItem = () => new Label();
         listView.bindItem = (element, i) =>
         {
@@ -139,7 +138,7 @@ public class CollectionController : MonoBehaviour
             ((Label)element).text = track.name;
             element.userData = (track.path, track.name, i, track.created);
         };
-        listView.Rebuild();
+        InitUIToolkit.Instance.FilterCollection();
     }
 
     public void AddToPlaylist(string name, string path, string created)

@@ -86,8 +86,8 @@ public class HotkeyManager : MonoBehaviour
         {
             foreach (var hotkey in hotkeys)
             {
-                bool primaryDown = Input.GetKeyDown(hotkey.primaryKey);
-                bool alternatePressed = hotkey.alternateKey != KeyCode.None ? Input.GetKey(hotkey.alternateKey) : false;
+                bool primaryDown = hotkey.alternateKey == KeyCode.None ? Input.GetKeyDown(hotkey.primaryKey) : Input.GetKey(hotkey.primaryKey);
+                bool alternatePressed = hotkey.alternateKey != KeyCode.None ? Input.GetKeyDown(hotkey.alternateKey) : false;
                 if (primaryDown && (hotkey.alternateKey == KeyCode.None || alternatePressed))
                 {
                     hotkey.action?.Invoke();
@@ -182,6 +182,8 @@ public class HotkeyManager : MonoBehaviour
         hotkeys.Add(new Hotkey("StartTrack", KeyCode.Return, StartTrack));
         hotkeys.Add(new Hotkey("Collection/Playlist", KeyCode.Tab, () => StartCoroutine(TabCollectionPlaylist())));
         hotkeys.Add(new Hotkey("DeleteFromPlaylist", KeyCode.Delete, DeleteTrackFromPlaylist));
+        hotkeys.Add(new Hotkey("AddToPlaylist", KeyCode.Insert, AddToPlaylist));
+        hotkeys.Add(new Hotkey("AddToFavourites", KeyCode.F, AddTrackToFavourites));
         initHotkeys();
     }
 

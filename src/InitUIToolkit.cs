@@ -50,15 +50,15 @@ public class InitUIToolkit : MonoBehaviour
         audioPhoneSliderVolume = Add(new Slider(0f, 1f) { value = 1f }, "audioPhoneSliderVolume");
 
         // Список коллекции: трек запускается щелчком или двойным щелчком (doubleClickStartTracks)
-        collectionList.selectionChanged += _ =>
+        collectionList.RegisterCallback<ClickEvent>(_ =>
         {
             if (!ApplicationData.doubleClickStartTracks) StartSelectedTrack();
-        };
+        });
         collectionList.itemsChosen += _ =>
         {
             if (ApplicationData.doubleClickStartTracks) StartSelectedTrack();
         };
-        searchField.RegisterValueChangedCallback(e => FilterCollection(e.newValue));
+        searchField.RegisterValueChangedCallback(_ => FilterCollection());
 
         playlistStartBtn.clicked += () =>
         {
@@ -102,10 +102,10 @@ public class InitUIToolkit : MonoBehaviour
             ApplicationData.KARAOKECONTROLLER.StartKFN(item.Item1);
     }
 
-    // Поиск: в списке остаются треки, в названии которых есть все слова запроса
-    private void FilterCollection(string query)
+    // Поиск: в списке остаются треки текущей коллекции, в названии которых есть все слова из поля поиска
+    public void FilterCollection()
     {
-        var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+        var words = searchField.value.Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(w => FileServer.RemoveDiacritics(w).ToLowerInvariant()).ToArray();
         collectionList.itemsSource = ApplicationData.collectionController._currentCollection.list
             .Where(t => words.All(w => FileServer.RemoveDiacritics(t.name).ToLowerInvariant().Contains(w)))

@@ -782,6 +782,10 @@ public class ViewPrefController : MonoBehaviour
             ApplicationData.audioSourceBackground.ForceMute();
             ApplicationData.audioSourceBackground.FadeOut(0.3f);
         }
+        else
+        {
+            ApplicationData.videoPlayerBackground.ForceMute();
+        }
 
         ApplicationData.videoFromKFNPlaying = PlayerPrefsHelper.GetBool("videoFromKfnToggle", false);
         SetToggleValue(videoFromKfnToggle, ApplicationData.videoFromKFNPlaying);

@@ -42,6 +42,13 @@ namespace Vocalise.Tests
                 Window.collectionList.ClickItem(1);
                 Assert.True(Player.isPlaying);
                 Assert.Equal("Band - Song", Player.titleKaraoke.text);
+                // Выбор строки кодом (Tab) трек не запускает
+                TestScene.Until(() => Player._allAudioObjects.Count > 0);
+                var song = Player._allAudioObjects[0];
+                Window.playlistList.Focus();
+                Press(KeyCode.Tab);
+                Assert.Equal(0, Window.collectionList.selectedIndex);
+                Assert.Same(song, Player._allAudioObjects.FirstOrDefault());
                 ApplicationData.doubleClickStartTracks = true;
             }
         }
@@ -57,6 +64,11 @@ namespace Vocalise.Tests
                 Window.searchField.value = token + " song";
                 Assert.Equal(new[] { Path.GetFileName(paths[0]), Path.GetFileName(paths[2]) }, Rows(Window.collectionList));
                 Window.searchField.value = "ALAND " + token.ToUpper() + " song";
+                Assert.Equal(new[] { Path.GetFileName(paths[2]) }, Rows(Window.collectionList));
+
+                Window.collectionsMenu.Q<Button>("Favourites").Click();
+                Assert.Empty(Rows(Window.collectionList));
+                Window.collectionsMenu.Q<Button>("Tracks").Click();
                 Assert.Equal(new[] { Path.GetFileName(paths[2]) }, Rows(Window.collectionList));
             }
         }
@@ -107,9 +119,18 @@ namespace Vocalise.Tests
                 Assert.Equal("Плейлист пуст!", TestScene.Dialogs().Single().messageText.text);
 
                 var qr = Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(c => c.name == "QRCanvas");
-                qr.enabled = false;
+                Assert.False(qr.enabled);
                 Window.remoteBtn.Click();
                 Assert.True(qr.enabled);
+
+                // Звук роликов: при старте выключен и отмечен, щелчок включает, следующий выключает
+                Assert.True(Window.videophoneMuteBtn.ClassListContains("active"));
+                Window.videophoneMuteBtn.Click();
+                Assert.True(ApplicationData.videoPhoneAudioToggle);
+                Assert.False(Window.videophoneMuteBtn.ClassListContains("active"));
+                Window.videophoneMuteBtn.Click();
+                Assert.False(ApplicationData.videoPhoneAudioToggle);
+                Assert.True(Window.videophoneMuteBtn.ClassListContains("active"));
 
                 Assert.True(Window.audiophoneMuteBtn.ClassListContains("active"));
                 Window.audiophoneMuteBtn.Click();
@@ -118,10 +139,6 @@ namespace Vocalise.Tests
                 Window.audiophoneMuteBtn.Click();
                 Assert.False(ApplicationData.audioPhoneCoffeeBreakeToggle);
                 Assert.True(Window.audiophoneMuteBtn.ClassListContains("active"));
-
-                Window.videophoneMuteBtn.Click();
-                Assert.True(ApplicationData.videoPhoneAudioToggle);
-                Assert.False(Window.videophoneMuteBtn.ClassListContains("active"));
 
                 Window.MainVolume.value = 0.5f;
                 Assert.Equal(0.5f, ApplicationData.masterVolume);
@@ -165,6 +182,29 @@ namespace Vocalise.Tests
             }
         }
 
+        [Fact]
+        public void InsertAndFAddTheSelectedTrackToThePlaylistAndFavourites()
+        {
+            string name;
+            using (TestScene.Start())
+            {
+                var paths = DropTracks("kept");
+                name = Path.GetFileName(paths[0]);
+                Window.collectionList.ClickItem(0);
+                Press(KeyCode.Insert);
+                Assert.Equal(new[] { name }, Rows(Window.playlistList));
+                Press(KeyCode.F);
+                Assert.Equal($"{name} добавлен в избранное", ApplicationData.StringInfo.text);
+                TestScene.WhenDatabaseIdle();
+            }
+            using (TestScene.Start(firstStart: false))
+            {
+                TestScene.Until(() => Window.collectionsMenu.Q<Button>("Favourites") != null);
+                Window.collectionsMenu.Q<Button>("Favourites").Click();
+                Assert.Contains(name, Rows(Window.collectionList));
+            }
+        }
+
         private static void Press(KeyCode key)
         {
             Input.Press(key);
@@ -179,7 +219,7 @@ namespace Vocalise.Tests
             {
                 var hotkeys = scene.Get<HotkeyManager>();
                 var rows = hotkeys.GetComponentsInChildren<Transform>(true).Where(t => t.name == "HotkeyRow").ToList();
-                Assert.Equal(new[] { "StartTrack", "Collection/Playlist", "DeleteFromPlaylist" }, rows.Select(r => r.GetComponentsInChildren<TextMeshProUGUI>()[0].text));
+                Assert.Equal(new[] { "StartTrack", "Collection/Playlist", "DeleteFromPlaylist", "AddToPlaylist", "AddToFavourites" }, rows.Select(r => r.GetComponentsInChildren<TextMeshProUGUI>()[0].text));
                 var keys = rows[0].GetComponentsInChildren<TextMeshProUGUI>()[1];
                 Assert.Equal("Return", keys.text);
 
@@ -194,6 +234,20 @@ namespace Vocalise.Tests
                 TestScene.Frames(1);
                 Assert.Equal((KeyCode.LeftControl, KeyCode.R), (hotkeys.hotkeys[0].primaryKey, hotkeys.hotkeys[0].alternateKey));
                 Assert.Equal("Успешно", ApplicationData.StringInfo.text);
+
+                // Комбинация срабатывает, когда держат первую клавишу и нажимают вторую, но не наоборот
+                DropTracks("combo");
+                Window.collectionList.ClickItem(0);
+                Input.Press(KeyCode.R);
+                TestScene.Frames(1);
+                Press(KeyCode.LeftControl);
+                Input.Release(KeyCode.R);
+                Assert.False(Player.isPlaying);
+                Input.Press(KeyCode.LeftControl);
+                TestScene.Frames(1);
+                Press(KeyCode.R);
+                Input.Release(KeyCode.LeftControl);
+                Assert.True(Player.isPlaying);
 
                 rows[1].GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
                 Press(KeyCode.Escape);

@@ -246,14 +246,15 @@ namespace Vocalise.Tests
         public void LinksAndAddressesOpenAndATrackRowDeletesItself()
         {
             var output = new StringWriter();
+            string address;
             var console = Console.Out;
             using (var scene = TestScene.Start(firstStart: false))
             {
                 Console.SetOut(output);
                 try
                 {
-                    var address = scene.Get<ClickTMPToOpenURL>().GetComponent<TMP_Text>();
-                    address.text = "http://127.0.0.1:8080/";
+                    // Адрес веб-пульта, который пишет FileServer
+                    address = scene.Get<ClickTMPToOpenURL>().GetComponent<TMP_Text>().text;
                     scene.Get<ClickTMPToOpenURL>().OnPointerClick(Pointer(0, 0));
                     var link = scene.Get<TMP_LinkOpener>().GetComponent<TMP_Text>();
                     link.text = "Пишите <link=\"https://t.me/dev_contact\">в телеграм</link>";
@@ -266,7 +267,8 @@ namespace Vocalise.Tests
                     Console.SetOut(console);
                 }
                 var opened = output.ToString().Split('\n').Where(l => l.StartsWith("OpenURL: ")).ToList();
-                Assert.Equal(new[] { "OpenURL: http://127.0.0.1:8080/", "OpenURL: https://t.me/dev_contact" }, opened);
+                Assert.Matches(@"^http://[\d.]+:80\d\d/$", address);
+                Assert.Equal(new[] { "OpenURL: " + address, "OpenURL: https://t.me/dev_contact" }, opened);
 
                 var row = Object.Instantiate(scene.Prefab("trackPrefab"), scene.Get<CommandLine>().transform).GetComponent<prefabTrack>();
                 Assert.NotNull(row.GetComponent<CanvasGroup>());

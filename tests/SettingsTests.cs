@@ -179,11 +179,13 @@ namespace Vocalise.Tests
             using (TestScene.Start())
             {
                 var picker = Field<FlexibleColorPicker>("flexibleColorPicker");
+                Assert.False(Field<Canvas>("flexibleColorPickerCanvas").gameObject.activeSelf);
                 Click("colorPastChoose");
                 Assert.True(Field<Canvas>("flexibleColorPickerCanvas").gameObject.activeSelf);
                 Assert.Equal(Color.red, picker.color);
                 picker.color = chosen;
                 Click("colorSave");
+                Assert.False(Field<Canvas>("flexibleColorPickerCanvas").gameObject.activeSelf);
                 Assert.Equal(chosen, ApplicationData.colorPast);
                 Assert.Equal("RGBA(0.200, 0.400, 0.600, 1.000)", PlayerPrefs.GetString("colorPast"));
             }

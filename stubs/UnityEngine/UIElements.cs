@@ -26,6 +26,10 @@ namespace UnityEngine.UIElements
         public VisualElement parent { get; private set; }
         public bool enabledSelf { get; private set; } = true;
 
+        private readonly List<Delegate> _callbacks = new List<Delegate>();
+        public void RegisterCallback<TEventType>(EventCallback<TEventType> callback) => _callbacks.Add(callback);
+        internal void SendEvent<TEventType>(TEventType evt) => _callbacks.OfType<EventCallback<TEventType>>().ToList().ForEach(cb => cb(evt));
+
         public FocusController focusController => parent != null ? parent.focusController : _focusController ??= new FocusController();
 
         public void Add(VisualElement child)
@@ -91,6 +95,11 @@ namespace UnityEngine.UIElements
         }
     }
 
+    public class ClickEvent
+    {
+        public int clickCount { get; internal set; }
+    }
+
     public class ChangeEvent<T>
     {
         public T newValue { get; internal set; }
@@ -98,7 +107,6 @@ namespace UnityEngine.UIElements
 
     public abstract class BaseField<T> : VisualElement
     {
-        private readonly List<EventCallback<ChangeEvent<T>>> _callbacks = new List<EventCallback<ChangeEvent<T>>>();
         private T _value;
 
         public virtual T value
@@ -110,13 +118,13 @@ namespace UnityEngine.UIElements
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 var evt = new ChangeEvent<T> { newValue = value };
                 _value = value;
-                foreach (var cb in _callbacks.ToList()) cb(evt);
+                SendEvent(evt);
             }
         }
 
         protected virtual T Coerce(T v) => v;
         public void SetValueWithoutNotify(T newValue) => _value = Coerce(newValue);
-        public bool RegisterValueChangedCallback(EventCallback<ChangeEvent<T>> callback) { _callbacks.Add(callback); return true; }
+        public bool RegisterValueChangedCallback(EventCallback<ChangeEvent<T>> callback) { RegisterCallback(callback); return true; }
     }
 
     public class TextField : BaseField<string>
@@ -190,6 +198,7 @@ namespace UnityEngine.UIElements
         {
             Focus();
             selectedIndex = index;
+            SendEvent(new ClickEvent { clickCount = clickCount });
             if (clickCount >= 2 && _selectedIndex >= 0) itemsChosen?.Invoke(new[] { itemsSource[_selectedIndex] });
         }
     }
