@@ -43,14 +43,23 @@ public class KARAOKECONTROLLER : MonoBehaviour
         ApplicationData.tmp2KaraokeLine = tmp2KaraokeLine;
         ApplicationData.textCountdown = textCountdown;
         ApplicationData.tittleKaraoke = titleKaraoke;
+        SFTPHelper.ClearTempFolder(); // копии, скачанные с SFTP при прошлых запусках
     }
 
     public async void StartKFN(string path)
     {
-        // Трек с SFTP сначала скачивается, относительный путь (web-коллекции) — от базового пути
+        // Трек с SFTP сначала скачивается (новый трек отменяет прежнее скачивание), относительный путь (web-коллекции) — от базового пути
+        SFTPHelper.CancelCurrentDownload();
         if (path.StartsWith("sftp://"))
         {
-            path = await SFTPHelper.DownloadFileAsync(path);
+            try
+            {
+                path = await SFTPHelper.DownloadFileAsync(path);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
             if (path == null)
                 return;
         }
@@ -78,7 +87,6 @@ public class KARAOKECONTROLLER : MonoBehaviour
         isPlaying = true;
         isPaused = false;
         titleKaraoke.text = string.IsNullOrEmpty(kfn.Artist) ? kfn.Title : $"{kfn.Artist} - {kfn.Title}";
-        PlayLogManager.Instance.IncrementPlayCount(titleKaraoke.text, path);
         ApplySongState(true);
         StartCoroutine(LoadAudio(kfn));
     }
@@ -121,6 +129,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
         }
         UpdateVolume();
         StartAudio();
+        PlayLogManager.Instance.IncrementPlayCount(titleKaraoke.text, _currentPath);
     }
 
     // Задержка караоке: музыка начинается на столько мс позже фона, отрицательная — с этого места трека
@@ -267,9 +276,10 @@ public class KARAOKECONTROLLER : MonoBehaviour
         }
     }
 
-    // Остановка трека: состояние перерыва; stopPlaylist — и плейлиста, showScore — показать очки
+    // Остановка трека (и скачивания): состояние перерыва; stopPlaylist — и плейлиста, showScore — показать очки
     public void StopBtn(bool stopPlaylist, bool showScore)
     {
+        SFTPHelper.CancelCurrentDownload();
         StopPlayback();
         ApplySongState(false);
         if (stopPlaylist)

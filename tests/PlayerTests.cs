@@ -38,6 +38,10 @@ namespace Vocalise.Tests
             using (var scene = TestScene.Start())
             {
                 File.Delete(Path.Combine(Application.persistentDataPath, "PlayLogs", $"playlog_{DateTime.Now:yyyy-MM}.json"));
+                // Трек, звук которого не загрузился, в журнал не попадает
+                string silent = TestTracks.Kfn(Path.Combine(TestScene.TempDir(), "silent.kfn"), songIni: "[General]\nTitle=Silent\nSource=1,I,missing.mp3\n");
+                Player.StartKFN(silent);
+                TestScene.Until(() => TestScene.Dialogs().Any(d => d.messageText.text.StartsWith("Не удалось загрузить звук трека")));
                 var score = scene.Get<ScoreKarManager>();
                 Widget<TMP_Dropdown>(score, "modeDropdown").value = 2;
                 Play(path);
@@ -66,6 +70,7 @@ namespace Vocalise.Tests
                 var log = Path.Combine(Application.persistentDataPath, "PlayLogs", $"playlog_{DateTime.Now:yyyy-MM}.json");
                 TestScene.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("Band - Song"));
                 Assert.Contains(path, File.ReadAllText(log));
+                Assert.DoesNotContain(silent, File.ReadAllText(log));
             }
         }
 
@@ -218,6 +223,36 @@ namespace Vocalise.Tests
                 else Assert.InRange(t, 0.75f, 0.85f);
                 ApplicationData.karaokeDelay = -1;
             }
+        }
+
+        [Fact]
+        public void AnotherTrackOrStopCancelsTheSftpDownloadAndTheNextStartClearsItsFolder()
+        {
+            string dir = TestScene.TempDir();
+            string remote = "/tracks/big-" + Guid.NewGuid().ToString("N") + ".kfn";
+            using var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "vocalise");
+            sftp.Connect();
+            sftp.UploadFile(File.OpenRead(TestTracks.Kfn(Path.Combine(dir, "big.kfn"), 1000f)), remote);
+            string other = TestTracks.Kfn(Path.Combine(dir, "other.kfn"), songIni: TestTracks.SongIni.Replace("Title=Song", "Title=Other"));
+            string downloads = Path.Combine(Application.persistentDataPath, "TempSFTPDownloads");
+            using (TestScene.Start())
+            using (var exceptions = new LogCapture(LogType.Exception))
+            {
+                foreach (bool stop in new[] { true, false })
+                {
+                    Player.StartKFN($"sftp://vocalise✪vocalise@127.0.0.1✪2222{remote}");
+                    TestScene.Until(() => File.Exists(Path.Combine(downloads, Path.GetFileName(remote))));
+                    if (stop) Player.StopBtn(false, false);
+                    else Play(other);
+                    TestScene.Until(() => ApplicationData.StringInfo.text == "Скачивание отменено");
+                    TestScene.Frames(5);
+                    Assert.Equal(stop ? "" : "Band - Other", Player.isPlaying ? Player.titleKaraoke.text : "");
+                }
+                Assert.Empty(exceptions.Messages);
+            }
+            using (TestScene.Start(firstStart: false))
+                Assert.False(Directory.Exists(downloads));
+            sftp.DeleteFile(remote);
         }
 
         [Fact]
