@@ -66,6 +66,7 @@ namespace Vocalise.Tests
                 Window.searchField.value = "ALAND " + token.ToUpper() + " song";
                 Assert.Equal(new[] { Path.GetFileName(paths[2]) }, Rows(Window.collectionList));
 
+                TestScene.Until(() => Window.collectionsMenu.Q<Button>("Favourites") != null);
                 Window.collectionsMenu.Q<Button>("Favourites").Click();
                 Assert.Empty(Rows(Window.collectionList));
                 Window.collectionsMenu.Q<Button>("Tracks").Click();
