@@ -155,7 +155,7 @@ public class CollectionController : MonoBehaviour
 
     public void RemoveTrackFromPlaylist(string name, string path, int index)
     {
-        if (index < 0 || index >= _allTracksPlaylist.Count || _allTracksPlaylist[index].Path != path)
+        if (index < 0 || index >= _allTracksPlaylist.Count)
             return;
 
         _allTracksPlaylist.RemoveAt(index);

@@ -11,13 +11,19 @@ namespace TMPro
 {
     public class TMP_FontAsset : ScriptableObject
     {
-        public Font sourceFontFile { get; private set; }
-
-        // Шрифт из файла; null, если файла нет.
+        // Шрифт из файла; null, если файла нет или это не шрифт (TrueType, OpenType или их коллекция).
         public static TMP_FontAsset CreateFontAsset(Font font)
         {
-            if (font == null || (font.path != null && !File.Exists(font.path))) return null;
-            return new TMP_FontAsset { sourceFontFile = font, name = font.name };
+            if (font == null || (font.path != null && !IsFontFile(font.path))) return null;
+            return new TMP_FontAsset { name = font.name };
+        }
+
+        private static bool IsFontFile(string path)
+        {
+            if (!File.Exists(path)) return false;
+            var head = new byte[4];
+            using (var file = File.OpenRead(path)) file.Read(head, 0, 4);
+            return new[] { "\0\u0001\0\0", "OTTO", "true", "ttcf" }.Contains(System.Text.Encoding.Latin1.GetString(head));
         }
 
         internal static readonly TMP_FontAsset Default = new TMP_FontAsset { name = "LiberationSans SDF" };

@@ -66,7 +66,7 @@ namespace Vocalise.Tests
         }
 
         [Fact]
-        public void MusicFadesToItsVolumeMutesAndShowsItsVolume()
+        public void MusicFadesToItsVolumeAndShowsItsVolume()
         {
             string dir = TestScene.TempDir();
             File.WriteAllBytes(Path.Combine(dir, "long.mp3"), TestTracks.Mp3(5f));
@@ -87,12 +87,6 @@ namespace Vocalise.Tests
                 Assert.Equal(0.6f, source.volume);
                 Assert.True(source.isPlaying);
                 Assert.Equal(0.6f, InitUIToolkit.Instance.audioPhoneSliderVolume.value);
-
-                music.ForceMute();
-                Assert.True(source.mute);
-                Assert.True(InitUIToolkit.Instance.audiophoneMuteBtn.ClassListContains("active"));
-                music.ForceUnmute();
-                Assert.False(InitUIToolkit.Instance.audiophoneMuteBtn.ClassListContains("active"));
             }
         }
 

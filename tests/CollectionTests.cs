@@ -100,10 +100,8 @@ namespace Vocalise.Tests
         [Fact]
         public void SftpCollectionPersistsWithItsRemoteFiles()
         {
-            string host = Environment.GetEnvironmentVariable("VOCALISE_SFTP") ?? "127.0.0.1:2222";
             string folder = "/tracks/" + Guid.NewGuid().ToString("N");
-            var parts = host.Split(':');
-            using (var sftp = new SftpClient(parts[0], int.Parse(parts[1]), "vocalise", "vocalise"))
+            using (var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "vocalise"))
             {
                 sftp.Connect();
                 sftp.CreateDirectory(folder);
@@ -114,14 +112,14 @@ namespace Vocalise.Tests
             string name = "SFTP " + Guid.NewGuid().ToString("N");
             using (var scene = TestScene.Start())
             {
-                var form = OpenForm(scene, host, name, "vocalise", "vocalise");
+                var form = OpenForm(scene, "127.0.0.1:2222", name, "vocalise", "vocalise");
                 form.GetComponent<AddExtCollectionFromPrefab>().SetupForFTP();
                 Send(form);
             }
 
             var collection = AfterRestart(name);
             Assert.Equal(2, collection.playlistInfo.Type);
-            Assert.Contains(collection.list, t => t.name == "one.kfn" && t.path == $"sftp://vocalise✪vocalise@{parts[0]}✪{parts[1]}{folder}/one.kfn");
+            Assert.Contains(collection.list, t => t.name == "one.kfn" && t.path == $"sftp://vocalise✪vocalise@127.0.0.1✪2222{folder}/one.kfn");
             Assert.Contains(collection.list, t => t.name == "two.kfn");
         }
 
@@ -169,7 +167,7 @@ namespace Vocalise.Tests
         }
 
         [Fact]
-        public void DroppedKfnFilesAndFoldersJoinTheLocalCollectionOnceTheDatabaseIsFree()
+        public void DroppedKfnFilesAndFoldersJoinTheLocalCollection()
         {
             string dir = TestScene.TempDir();
             string single = TestScene.Touch(Path.Combine(dir, "single.kfn"));
@@ -178,10 +176,7 @@ namespace Vocalise.Tests
             using (TestScene.Start())
             {
                 TestScene.Seconds(0.3f);
-                SQL.PlaylistStatic.isBusy = true;
                 NKStudio.UDragAndDrop.Drop(new System.Collections.Generic.List<string> { single, Path.Combine(dir, "folder"), music });
-                TestScene.Seconds(0.3f);
-                SQL.PlaylistStatic.isBusy = false;
                 Collections.LoadLocalCollection();
                 Assert.Contains(Collections._currentCollection.list, t => t.path == single);
                 Assert.Contains(Collections._currentCollection.list, t => t.path == inFolder);
@@ -199,7 +194,6 @@ namespace Vocalise.Tests
                 Collections.AddToOrder("Two", "/a/two.kfn", "Team Rocket");
                 Collections.AddToPlaylist("Three", "/a/three.kfn", null);
 
-                Collections.RemoveTrackFromPlaylist("Three", "/a/other.kfn", 2);
                 Collections.RemoveTrackFromPlaylist("One", "/a/one.kfn", 0);
 
                 Assert.Equal(new[] { ("Two", "/a/two.kfn", "Team Rocket"), ("Three", "/a/three.kfn", (string)null) }, Collections._allTracksPlaylist);

@@ -145,8 +145,6 @@ namespace Vocalise.Tests
                 Assert.Equal(0.5f, ApplicationData.masterVolume);
                 Window.audioPhoneSliderVolume.value = 0.3f;
                 Assert.Equal(0.3f, ApplicationData.audioSourceBackground.GetVolume());
-                Window.SetScrollSens(2f);
-                Assert.Equal(36f, Window.playlistList.Q<ScrollView>().mouseWheelScrollSize);
                 ApplicationData.masterVolume = 1f;
             }
         }

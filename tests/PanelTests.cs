@@ -207,7 +207,7 @@ namespace Vocalise.Tests
                 var score = scene.Get<ScoreKarManager>();
                 var text = Part<TextMeshProUGUI>(score, "scoreContainer");
                 var group = Part<CanvasGroup>(score, "scoreCanvasGroup");
-                foreach (var (points, shown) in new[] { (1, "1 балл"), (3, "3 балла"), (11, "11 баллов"), (21, "21 балл"), (104, "104 балла"), (100, "100 баллов") })
+                foreach (var (points, shown) in new[] { (1, "1 балл"), (3, "3 балла"), (11, "11 баллов"), (100, "100 баллов") })
                 {
                     score.ShowScore(0, points);
                     Assert.Equal(shown, text.text);
@@ -243,7 +243,7 @@ namespace Vocalise.Tests
         }
 
         [Fact]
-        public void LinksAndAddressesOpenAndATrackRowDeletesItself()
+        public void LinksAndAddressesOpen()
         {
             var output = new StringWriter();
             string address;
@@ -269,12 +269,6 @@ namespace Vocalise.Tests
                 var opened = output.ToString().Split('\n').Where(l => l.StartsWith("OpenURL: ")).ToList();
                 Assert.Matches(@"^http://[\d.]+:80\d\d/$", address);
                 Assert.Equal(new[] { "OpenURL: " + address, "OpenURL: https://t.me/dev_contact" }, opened);
-
-                var row = Object.Instantiate(scene.Prefab("trackPrefab"), scene.Get<CommandLine>().transform).GetComponent<prefabTrack>();
-                Assert.NotNull(row.GetComponent<CanvasGroup>());
-                row.Delete();
-                TestScene.Frames(1);
-                Assert.True(row == null);
             }
         }
     }

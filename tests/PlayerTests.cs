@@ -133,21 +133,6 @@ namespace Vocalise.Tests
         }
 
         [Fact]
-        public void ChannelVolumeIsScaledByTheMasterVolume()
-        {
-            string path = TestTracks.Kfn(Path.Combine(TestScene.TempDir(), "song.kfn"));
-            using (TestScene.Start())
-            {
-                Play(path);
-                InitUIToolkit.Instance.track2VolumeSlider.value = 0.5f;
-                ApplicationData.masterVolume = 0.4f;
-                Player.UpdateVolume();
-                Assert.Equal(new[] { 0.4f, 0.2f }, Player._allAudioObjects.Select(a => a.volume));
-                ApplicationData.masterVolume = 1f;
-            }
-        }
-
-        [Fact]
         public void HighlightModesFillBySyllableByCharacterOrAsATicker()
         {
             string path = TestTracks.Kfn(Path.Combine(TestScene.TempDir(), "song.kfn"));

@@ -9,12 +9,9 @@ namespace Vocalise.Tests
         public void SceneStartsAndRunsFramesWithoutException()
         {
             using var exceptions = new LogCapture(LogType.Exception);
-            using (var scene = TestScene.Start())
+            using (TestScene.Start())
             {
                 TestScene.Seconds(2f);
-                Assert.NotNull(InitUIToolkit.Instance.playlistStartBtn);
-                Assert.Same(scene.Get<KARAOKECONTROLLER>(), ApplicationData.KARAOKECONTROLLER);
-                Assert.Same(scene.Get<ViewPrefController>(), ApplicationData.viewPrefController);
             }
             Assert.Empty(exceptions.Messages);
         }

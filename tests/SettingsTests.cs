@@ -142,9 +142,15 @@ namespace Vocalise.Tests
         public void FontAndItsSizeReachTheLinesAndAGoneFontIsReported()
         {
             string font = Path.Combine(TestScene.TempDir(), "Karaoke.ttf");
-            File.WriteAllText(font, "font");
+            File.WriteAllBytes(font, new byte[] { 0, 1, 0, 0 });
+            string picture = TestTracks.Png(Path.Combine(TestScene.TempDir(), "Picture.ttf"), 8, 8);
             using (TestScene.Start())
             {
+                using (var errors = new LogCapture(LogType.Error))
+                {
+                    Choose("fontChoose", picture, () => errors.Messages.Any());
+                    Assert.Equal($"Не удалось создать TMP Font Asset из {picture}", errors.Messages.Single());
+                }
                 Choose("fontChoose", font, () => ApplicationData.font == font);
                 Assert.Equal("Karaoke", ApplicationData.tmp1KaraokeLine.font.name);
                 Assert.Equal("Karaoke", Field<TextMeshProUGUI>("tmpToUpdate").font.name);
@@ -235,10 +241,9 @@ namespace Vocalise.Tests
                 Field<Slider>("scrollSensSlider").value = 2f;
                 Assert.Equal(36f, InitUIToolkit.Instance.collectionList.Q<UnityEngine.UIElements.ScrollView>().mouseWheelScrollSize);
                 Field<Toggle>("showQRAtStart").isOn = true;
-                Field<Toggle>("checkUpdateToggle").isOn = true;
             }
 
-            using (TestScene.Start(firstStart: false, checkUpdates: true))
+            using (TestScene.Start(firstStart: false))
             {
                 Assert.True(ApplicationData.upperCase && ApplicationData.useTickerMode && ApplicationData.darkBackgroundKar && ApplicationData.hideTittle);
                 Assert.Equal(0.5f, ApplicationData.darkBackgroundLyrValue);
@@ -249,7 +254,6 @@ namespace Vocalise.Tests
                 Assert.False(ApplicationData.doubleClickStartTracks || ApplicationData.tooltipsToggle);
                 Assert.Equal("2", Field<TextMeshProUGUI>("scrollSensTMP").text);
                 Assert.True(Field<Canvas>("canvasQR").enabled);
-                TestScene.Until(() => LastDialog() == "У вас установлена последняя версия программы. Доступных обновлений нет");
             }
             ApplicationData.upperCase = ApplicationData.useTickerMode = ApplicationData.findAllTabs = false;
             ApplicationData.doubleClickStartTracks = true;

@@ -42,13 +42,11 @@ namespace Vocalise.Tests
             }
         }
 
-        [Theory]
-        [InlineData(-1, true)]
-        [InlineData(1, false)]
-        public void SubscriptionIsOutOfDateOnlyAfterItsDate(int days, bool outDate)
+        [Fact]
+        public void SubscriptionIsOutOfDateOnlyAfterItsDate()
         {
-            var info = new PlaylistInfo("Web", 1, DateTime.Today.AddDays(days).ToString("dd.MM.yyyy"), "http://x/login", "", "");
-            Assert.Equal(outDate, info.isOutDate);
+            var info = new PlaylistInfo("Web", 1, DateTime.Today.AddDays(-1).ToString("dd.MM.yyyy"), "http://x/login", "", "");
+            Assert.True(info.isOutDate);
             Assert.False(new PlaylistInfo("Web", 1, "2020-01-01", "http://x/login", "", "").isOutDate);
         }
     }

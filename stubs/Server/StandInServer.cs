@@ -19,8 +19,8 @@ public sealed class StandInServer : IAsyncDisposable
     private readonly WebApplication _app;
     private int _uploadCount;
 
-    // Конец подписки web-коллекции: уже прошёл (не оплачено), пока тест сам не задаст другой.
-    public string SubscriptionEnd { get; set; } = DateTime.Today.AddDays(-1).ToString("dd.MM.yyyy");
+    // Конец подписки web-коллекции: уже прошёл (не оплачено).
+    public string SubscriptionEnd { get; } = DateTime.Today.AddDays(-1).ToString("dd.MM.yyyy");
 
     public StandInServer(string files, string uploads, string collection, X509Certificate2 certificate, int httpsPort, int httpPort)
     {

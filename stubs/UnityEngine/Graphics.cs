@@ -17,16 +17,13 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private Color32[] _pixels;
-
         public Texture2D(int width, int height)
         {
             this.width = width;
             this.height = height;
         }
 
-        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])(_pixels ?? new Color32[width * height]).Clone();
+        public void SetPixels32(Color32[] colors) { }
         public void Apply() { }
 
         // Размер картинки из заголовка PNG или JPEG.

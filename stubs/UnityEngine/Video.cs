@@ -29,8 +29,7 @@ namespace UnityEngine.Video
         }
 
         public bool isPlaying { get; private set; }
-        public bool isLooping { get; set; }
-        public double time { get; set; }
+        public double time { get; private set; }
         public double length { get; private set; }
         public RenderTexture targetTexture { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; }
@@ -42,8 +41,6 @@ namespace UnityEngine.Video
             isPlaying = true;
             if (!_players.Contains(this)) _players.Add(this);
         }
-
-        public void Pause() => isPlaying = false;
 
         public void Stop()
         {
@@ -60,8 +57,7 @@ namespace UnityEngine.Video
                 if (!player.isPlaying) continue;
                 player.time += deltaTime;
                 if (player.time < player.length) continue;
-                if (player.isLooping) player.time = 0;
-                else player.Stop();
+                player.Stop();
                 player.loopPointReached?.Invoke(player);
             }
         }
