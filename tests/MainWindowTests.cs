@@ -124,22 +124,22 @@ namespace Vocalise.Tests
                 Window.remoteBtn.Click();
                 Assert.True(qr.enabled);
 
-                // Звук роликов: при старте выключен и отмечен, щелчок включает, следующий выключает
-                Assert.True(Window.videophoneMuteBtn.ClassListContains("active"));
-                Window.videophoneMuteBtn.Click();
-                Assert.True(ApplicationData.videoPhoneAudioToggle);
-                Assert.False(Window.videophoneMuteBtn.ClassListContains("active"));
-                Window.videophoneMuteBtn.Click();
-                Assert.False(ApplicationData.videoPhoneAudioToggle);
-                Assert.True(Window.videophoneMuteBtn.ClassListContains("active"));
-
-                Assert.True(Window.audiophoneMuteBtn.ClassListContains("active"));
-                Window.audiophoneMuteBtn.Click();
-                Assert.True(ApplicationData.audioPhoneCoffeeBreakeToggle);
-                Assert.False(Window.audiophoneMuteBtn.ClassListContains("active"));
-                Window.audiophoneMuteBtn.Click();
-                Assert.False(ApplicationData.audioPhoneCoffeeBreakeToggle);
-                Assert.True(Window.audiophoneMuteBtn.ClassListContains("active"));
+                // Звук роликов и музыки: при старте выключен и отмечен, щелчок включает, следующий выключает
+                var muteButtons = new (Button, System.Func<bool>)[]
+                {
+                    (Window.videophoneMuteBtn, () => ApplicationData.videoPhoneAudioToggle),
+                    (Window.audiophoneMuteBtn, () => ApplicationData.audioPhoneCoffeeBreakeToggle),
+                };
+                foreach (var (button, soundOn) in muteButtons)
+                {
+                    Assert.True(button.ClassListContains("active"));
+                    button.Click();
+                    Assert.True(soundOn());
+                    Assert.False(button.ClassListContains("active"));
+                    button.Click();
+                    Assert.False(soundOn());
+                    Assert.True(button.ClassListContains("active"));
+                }
 
                 Window.MainVolume.value = 0.5f;
                 Assert.Equal(0.5f, ApplicationData.masterVolume);
