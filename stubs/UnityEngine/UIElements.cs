@@ -97,7 +97,6 @@ namespace UnityEngine.UIElements
 
     public class ClickEvent
     {
-        public int clickCount { get; internal set; }
     }
 
     public class ChangeEvent<T>
@@ -156,7 +155,6 @@ namespace UnityEngine.UIElements
         public IList itemsSource { get; set; }
         public Func<VisualElement> makeItem { get; set; }
         public Action<VisualElement, int> bindItem { get; set; }
-        public event Action<IEnumerable<object>> selectionChanged;
         public event Action<IEnumerable<object>> itemsChosen;
 
         public ListView()
@@ -170,10 +168,7 @@ namespace UnityEngine.UIElements
             set
             {
                 int count = itemsSource?.Count ?? 0;
-                int v = value < 0 || value >= count ? -1 : value;
-                if (v == _selectedIndex) return;
-                _selectedIndex = v;
-                selectionChanged?.Invoke(v < 0 ? new object[0] : new[] { itemsSource[v] });
+                _selectedIndex = value < 0 || value >= count ? -1 : value;
             }
         }
 
@@ -198,7 +193,7 @@ namespace UnityEngine.UIElements
         {
             Focus();
             selectedIndex = index;
-            SendEvent(new ClickEvent { clickCount = clickCount });
+            SendEvent(new ClickEvent());
             if (clickCount >= 2 && _selectedIndex >= 0) itemsChosen?.Invoke(new[] { itemsSource[_selectedIndex] });
         }
     }
