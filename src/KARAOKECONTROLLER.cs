@@ -115,7 +115,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
         if (clips.Count == 0)
         {
             ShowDialog("Ошибка!", $"Не удалось загрузить звук трека {_currentPath}");
-            StopBtn(false, false);
+            StopBtn(false, false, false);
             yield break;
         }
 
@@ -159,7 +159,7 @@ public class KARAOKECONTROLLER : MonoBehaviour
         if (!main.isPlaying)
         {
             // Трек закончился
-            StopBtn(false, true);
+            StopBtn(false, true, false);
             if (ApplicationData.playPlaylist)
                 ApplicationData.playlistController.NextTrack(false);
             return;
@@ -276,10 +276,11 @@ public class KARAOKECONTROLLER : MonoBehaviour
         }
     }
 
-    // Остановка трека (и скачивания): состояние перерыва; stopPlaylist — и плейлиста, showScore — показать очки
-    public void StopBtn(bool stopPlaylist, bool showScore)
+    // Остановка трека: состояние перерыва; stopPlaylist — и плейлиста, showScore — показать очки, cancelDownload — и скачивания (остановка пользователем)
+    public void StopBtn(bool stopPlaylist, bool showScore, bool cancelDownload = true)
     {
-        SFTPHelper.CancelCurrentDownload();
+        if (cancelDownload)
+            SFTPHelper.CancelCurrentDownload();
         StopPlayback();
         ApplySongState(false);
         if (stopPlaylist)

@@ -211,7 +211,7 @@ namespace Vocalise.Tests
         }
 
         [Fact]
-        public void AnotherTrackOrStopCancelsTheSftpDownloadAndTheNextStartClearsItsFolder()
+        public void AnotherTrackOrStopCancelsTheSftpDownloadASongEndDoesNotAndTheNextStartClearsItsFolder()
         {
             string dir = TestScene.TempDir();
             string remote = "/tracks/big-" + Guid.NewGuid().ToString("N") + ".kfn";
@@ -223,9 +223,10 @@ namespace Vocalise.Tests
             using (TestScene.Start())
             using (var exceptions = new LogCapture(LogType.Exception))
             {
+                string track = $"sftp://vocalise✪vocalise@127.0.0.1✪2222{remote}";
                 foreach (bool stop in new[] { true, false })
                 {
-                    Player.StartKFN($"sftp://vocalise✪vocalise@127.0.0.1✪2222{remote}");
+                    Player.StartKFN(track);
                     TestScene.Until(() => File.Exists(Path.Combine(downloads, Path.GetFileName(remote))));
                     if (stop) Player.StopBtn(false, false);
                     else Play(other);
@@ -233,6 +234,11 @@ namespace Vocalise.Tests
                     TestScene.Frames(5);
                     Assert.Equal(stop ? "" : "Band - Other", Player.isPlaying ? Player.titleKaraoke.text : "");
                 }
+                // Песня, закончившаяся сама, скачивание следующего трека не отменяет: он играет
+                Play(other);
+                Player.StartKFN(track);
+                Player._allAudioObjects[0].Stop();
+                TestScene.Until(() => Player.isPlaying && Player.titleKaraoke.text == "Band - Song", 30f);
                 Assert.Empty(exceptions.Messages);
             }
             using (TestScene.Start(firstStart: false))
