@@ -25,7 +25,16 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
         {
             karaokeList = new Playlist(urlTmpro.text, loginTmpro.text, passwordTmpro.text, nameTmpro.text, true);
             var hostPort = urlTmpro.text.Split(':');
-            karaokeList.list = PlaylistStatic.GetNewList(await SFTPHelper.ScanAllFilesAsync(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : 22, loginTmpro.text, passwordTmpro.text));
+            int port = 22;
+            if (hostPort.Length > 1 && !int.TryParse(hostPort[1], out port))
+            {
+                ApplicationData.StringInfo.text = $"Неверный порт: {hostPort[1]}";
+                return;
+            }
+            var files = await SFTPHelper.ScanAllFilesAsync(hostPort[0], port, loginTmpro.text, passwordTmpro.text);
+            if (files == null)
+                return;
+            karaokeList.list = PlaylistStatic.GetNewList(files);
             await karaokeList.InitializePlaylistAsync();
 
         }
@@ -41,6 +50,8 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
             {
                 karaokeList = new Playlist(urlTmpro.text, loginTmpro.text, passwordTmpro.text, nameTmpro.text);
                 await karaokeList.LoginAndLoadDataAsync();
+                if (karaokeList.list == null)
+                    return;
                 await karaokeList.InitializePlaylistAsync();
             }
             else

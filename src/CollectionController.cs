@@ -48,7 +48,7 @@ public class CollectionController : MonoBehaviour
         InitUIToolkit.Instance.UpdateViewFromExternalCollections();
     }
 
-    // SQL сразу возвращается, пока занят другим запросом: ждём, пока освободится, чтобы не потерять вызов
+    // Вызов SQL, когда обе базы свободны от других запросов
     private static async UniTask<T> WhenFree<T>(Func<UniTask<T>> call)
     {
         while (SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy)

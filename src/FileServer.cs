@@ -173,6 +173,13 @@ public class FileServer : MonoBehaviour
         try
         {
             Debug.Log($"{request.HttpMethod} {request.Url}");
+            // Запросы со страниц других сайтов не выполняются
+            string origin = request.Headers["Origin"];
+            if (origin != null && origin != "http://" + request.UserHostName)
+            {
+                SendTextResponse(response, 403, "Forbidden");
+                return;
+            }
             // Закрываем qr
             lock (actionQueueLock)
             {
@@ -411,7 +418,7 @@ public class FileServer : MonoBehaviour
         SendSearchResults(response, results);
     }
 
-    private List<(string Name, string Path, string Teamname)> SearchFilesAll(string query)
+    private List<(string Name, string Path, string Teamname)> SearchFilesAll(string query, int max)
     {
         // весь список: текущая коллекция + все плейлисты, кроме "Избранных"
         List<(string Name, string Path, string Teamname)> all = EnumerateAllTracksExceptFavourites().ToList();
@@ -448,7 +455,7 @@ public class FileServer : MonoBehaviour
             if (match)
             {
                 tracks.Add(item);
-                if (tracks.Count >= 2000) break;
+                if (tracks.Count >= max) break;
             }
         }
 
@@ -458,8 +465,8 @@ public class FileServer : MonoBehaviour
     // Глобальный поиск: по всем трекам, кроме "Избранного", с пагинацией после фильтрации
     private List<(string Name, string Path, string Teamname)> SearchFilesAll(string query, int offset, int limit)
     {
-        // получаем все подходящие результаты
-        List<(string Name, string Path, string Teamname)> filtered = SearchFilesAll(query);
+        // получаем подходящие результаты до конца запрошенной страницы
+        List<(string Name, string Path, string Teamname)> filtered = SearchFilesAll(query, offset + limit);
         // применяем offset и limit
         return filtered.Skip(offset).Take(limit).ToList();
     }
@@ -520,6 +527,8 @@ public class FileServer : MonoBehaviour
             {
                 string requestBody = reader.ReadToEnd();
                 PlayerControlCommand command = JsonUtility.FromJson<PlayerControlCommand>(requestBody);
+                string error = null;
+                ManualResetEventSlim done = new ManualResetEventSlim();
 
                 // Execute the command on the main thread
                 lock (actionQueueLock)
@@ -549,19 +558,30 @@ public class FileServer : MonoBehaviour
                                     ApplicationData.KARAOKECONTROLLER.RestartKFN();
                                     break;
                                 default:
-                                    SendErrorResponse(response, "Unknown command: " + command.action);
+                                    error = "Unknown command: " + command.action;
                                     break;
                                   
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
-                            // ignored
+                            Debug.LogError($"Error executing player command: {ex}");
+                            error = "Failed to execute command: " + ex.Message;
+                        }
+                        finally
+                        {
+                            done.Set();
                         }
                     });
                 }
 
-                // Send immediate response
+                // Send the response once the command has run
+                done.Wait();
+                if (error != null)
+                {
+                    SendErrorResponse(response, error);
+                    return;
+                }
                 SendJsonResponse(response, new SimpleResponse { success = true });
             }
         }
@@ -657,7 +677,7 @@ public class FileServer : MonoBehaviour
                         {
                             try
                             {
-                                collectionController._allTracksPlaylist.RemoveAt(index);
+                                collectionController._allTracksPlaylist.RemoveAt(collectionController._allTracksPlaylist.FindIndex(x => x.Name == data.name && x.Path == data.path));
                                 collectionController._listViewPlaylist.Rebuild();
                             }
                             catch
@@ -960,7 +980,7 @@ public class FileServer : MonoBehaviour
         }
     }
 
-    private List<(string Name, string Path, string Teamname)> SearchFiles(string query)
+    private List<(string Name, string Path, string Teamname)> SearchFiles(string query, int max)
     {
         // если нет запроса — отдаём всё
         if (string.IsNullOrWhiteSpace(query))
@@ -995,7 +1015,7 @@ public class FileServer : MonoBehaviour
             {
                 tracks.Add(item);
 
-                if (tracks.Count >= 100)
+                if (tracks.Count >= max)
                 {
                     break;
                 }
@@ -1008,8 +1028,8 @@ public class FileServer : MonoBehaviour
     // Поиск по текущей коллекции: токенизация по пробелам + пагинация (offset, limit)
     private List<(string Name, string Path, string Teamname)> SearchFiles(string query, int offset, int limit)
     {
-        // получаем все подходящие результаты
-        List<(string Name, string Path, string Teamname)> filtered = SearchFiles(query);
+        // получаем подходящие результаты до конца запрошенной страницы
+        List<(string Name, string Path, string Teamname)> filtered = SearchFiles(query, offset + limit);
         // применяем offset и limit
         return filtered.Skip(offset).Take(limit).ToList();
     }

@@ -86,9 +86,13 @@ public class GameUpdater : MonoBehaviour
             ShowUpdateDialog(true);
             buttonForseUpdate.interactable = true;
         }
-        else
+        else if (webRequest.responseCode == 404)
         {
             ShowUpdateDialog(false);
+        }
+        else
+        {
+            ShowUpdateError($"Не удалось проверить обновления: {webRequest.error}");
         }
     }
 
@@ -103,7 +107,7 @@ public class GameUpdater : MonoBehaviour
 
             if (updateWebRequest.result != UnityWebRequest.Result.Success)
             {
-                Debug.LogError($"Ошибка загрузки обновления: {updateWebRequest.error}");
+                ShowUpdateError($"Ошибка загрузки обновления: {updateWebRequest.error}");
                 yield break;
             }
 
@@ -114,7 +118,7 @@ public class GameUpdater : MonoBehaviour
             }
             catch (Exception e)
             {
-                Debug.LogError($"Ошибка сохранения обновления: {e.Message}");
+                ShowUpdateError($"Ошибка сохранения обновления: {e.Message}");
                 yield break;
             }
         }
@@ -134,7 +138,7 @@ public class GameUpdater : MonoBehaviour
                 yield return updaterRequest.SendWebRequest();
                 if (updaterRequest.result != UnityWebRequest.Result.Success)
                 {
-                    Debug.LogError($"Ошибка загрузки Updater.exe: {updaterRequest.error}");
+                    ShowUpdateError($"Ошибка загрузки Updater.exe: {updaterRequest.error}");
                     yield break;
                 }
 
@@ -145,7 +149,7 @@ public class GameUpdater : MonoBehaviour
                 }
                 catch (Exception e)
                 {
-                    Debug.LogError($"Ошибка сохранения Updater.exe: {e.Message}");
+                    ShowUpdateError($"Ошибка сохранения Updater.exe: {e.Message}");
                     yield break;
                 }
             }
@@ -154,7 +158,7 @@ public class GameUpdater : MonoBehaviour
         // Проверяем корневую папку приложения
         if (string.IsNullOrEmpty(_appRootPath))
         {
-            Debug.LogError("Application root path is not set");
+            ShowUpdateError("Application root path is not set");
             yield break;
         }
 
@@ -174,7 +178,7 @@ public class GameUpdater : MonoBehaviour
                 chmodProcess.WaitForExit();
                 if (chmodProcess.ExitCode != 0)
                 {
-                    Debug.LogError("Failed to set executable permissions");
+                    ShowUpdateError("Failed to set executable permissions");
                     yield break;
                 }
             }
@@ -188,7 +192,7 @@ public class GameUpdater : MonoBehaviour
         }
         catch (Exception e)
         {
-            Debug.LogError($"macOS updater error: {e.Message}");
+            ShowUpdateError($"macOS updater error: {e.Message}");
             yield break;
         }
 
@@ -196,6 +200,13 @@ public class GameUpdater : MonoBehaviour
         Application.Quit();
     }
 
+
+    // Ошибка проверки или загрузки обновления: в журнал и в диалог
+    private void ShowUpdateError(string message)
+    {
+        Debug.LogError(message);
+        Instantiate(dialogPrefab, dialogCanvas).GetComponent<Dialog>().Setup("Обновление", message, 2);
+    }
 
     private void ShowUpdateDialog(bool isUpdate)
     {

@@ -159,9 +159,9 @@ public class PlayLogManager : MonoBehaviour
                 {
                     jsonData = File.ReadAllText(_currentLogPath);
                 }
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 var content = new StringContent(jsonData, Encoding.UTF8, "application/json");
-                var response = await httpClient.PostAsync("https://logs.example/Vocalize/upload_logs.php", content);
+                using var response = await httpClient.PostAsync("https://logs.example/Vocalize/upload_logs.php", content);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -169,7 +169,13 @@ public class PlayLogManager : MonoBehaviour
                     Debug.Log("Server response: " + responseText);
                     lock (_fileLock)
                     {
-                        File.Delete(_currentLogPath);
+                        // треки, записанные во время отправки, остаются в журнале
+                        PlayLog log = LoadOrCreateLog();
+                        log.tracks.RemoveRange(0, JsonUtility.FromJson<PlayLog>(jsonData).tracks.Count);
+                        if (log.tracks.Count == 0)
+                            File.Delete(_currentLogPath);
+                        else
+                            SaveLog(log);
                     }
                 }
                 else

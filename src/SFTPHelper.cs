@@ -29,6 +29,8 @@ public static class SFTPHelper
         catch (Exception ex)
         {
             Debug.LogError("SFTP Scan Error: " + ex.Message);
+            ApplicationData.StringInfo.text = "Ошибка SFTP: " + ex.Message;
+            return null;
         }
 
         return result;
@@ -67,9 +69,9 @@ public static class SFTPHelper
         try
         {
             var raw = fullSftpPath.Replace("sftp://", "");
-            var host = raw.Split('✪')[1].Split('@')[1];
+            var host = raw.Split('✪')[1].Substring(raw.Split('✪')[1].LastIndexOf('@') + 1);
             var username = raw.Split('✪')[0];
-            var password = raw.Split('✪')[1].Split('@')[0];
+            var password = raw.Split('✪')[1].Remove(raw.Split('✪')[1].LastIndexOf('@'));
             var port = int.Parse(raw.Split('✪')[2].Split('/')[0]);
             var remotePath = raw.Split($"✪{port}")[1];
 
@@ -101,6 +103,7 @@ public static class SFTPHelper
                     cts.Cancel();
                     await progressTask.SuppressCancellationThrow();
                     
+                    Interlocked.CompareExchange(ref _currentDownloadCts, null, cts);
                     cts.Dispose();
                 }
 

@@ -28,7 +28,7 @@ public static partial class SQL
 
             public static async UniTask CreateTable()
             {
-                if (isBusy) return;
+                while (isBusy) await UniTask.Delay(TimeSpan.FromMilliseconds(10));
                 isBusy = true;
                 await UniTask.SwitchToThreadPool();
 
@@ -59,7 +59,7 @@ public static partial class SQL
 
             public static async UniTask AddPlaylistInfo(string name, int type, string date = null, string url = null, string login = null, string password = null)
             {
-                if (isBusy) return;
+                while (isBusy) await UniTask.Delay(TimeSpan.FromMilliseconds(10));
                 isBusy = true;
                 await UniTask.SwitchToThreadPool();
 
@@ -104,7 +104,7 @@ public static partial class SQL
 
             public static async UniTask AddPlaylistInfo(PlaylistInfo playlistInfo)
             {
-                if (isBusy) return;
+                while (isBusy) await UniTask.Delay(TimeSpan.FromMilliseconds(10));
                 isBusy = true;
                 await UniTask.SwitchToThreadPool();
 
@@ -136,7 +136,7 @@ public static partial class SQL
 
             public static async UniTask DeletePlaylistInfo(string name)
             {
-                if (isBusy) return;
+                while (isBusy) await UniTask.Delay(TimeSpan.FromMilliseconds(10));
                 isBusy = true;
                 await UniTask.SwitchToThreadPool();
 
@@ -159,8 +159,9 @@ public static partial class SQL
 
             public static async UniTask<PlaylistInfo> GetPlaylistInfo(string name)
             {
-                if (isBusy || string.IsNullOrWhiteSpace(name)) return null;
+                if (string.IsNullOrWhiteSpace(name)) return null;
 
+                while (isBusy) await UniTask.Delay(TimeSpan.FromMilliseconds(10));
                 isBusy = true;
 
                 try
@@ -202,7 +203,7 @@ public static partial class SQL
 
             public static async UniTask<List<PlaylistInfo>> GetAllPlaylistsInfo()
             {
-                if (isBusy) return null;
+                while (isBusy) await UniTask.Delay(TimeSpan.FromMilliseconds(10));
 
                 isBusy = true;
 

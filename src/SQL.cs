@@ -38,9 +38,10 @@ public static partial class SQL
 
         public static async UniTask CreateTable(string tableName, System.Collections.Generic.List<(string name, string path, string created)> tracks = null)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName))
+            if (string.IsNullOrWhiteSpace(tableName))
                 return;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -74,9 +75,10 @@ public static partial class SQL
 
         public static async UniTask UpdateTable(string tableName, System.Collections.Generic.List<(string name, string path, string created)> tracks, bool updateExisting = false)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName) || tracks == null || tracks.Count == 0)
+            if (string.IsNullOrWhiteSpace(tableName) || tracks == null || tracks.Count == 0)
                 return;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -130,9 +132,10 @@ public static partial class SQL
 
         public static async UniTask UpdateTable(string tableName, System.Collections.Generic.List<(string name, string path)> tracks, bool updateExisting = false)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName) || tracks == null || tracks.Count == 0)
+            if (string.IsNullOrWhiteSpace(tableName) || tracks == null || tracks.Count == 0)
                 return;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -185,9 +188,10 @@ public static partial class SQL
 
         public static async UniTask UpsertIfNewerByCreated(string tableName, List<(string name, string path, string created)> incoming)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName) || incoming == null || incoming.Count == 0)
+            if (string.IsNullOrWhiteSpace(tableName) || incoming == null || incoming.Count == 0)
                 return;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -357,12 +361,13 @@ public static partial class SQL
 
         public static async UniTask DeleteTrack(string tableName, string path)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName) || string.IsNullOrWhiteSpace(path))
+            if (string.IsNullOrWhiteSpace(tableName) || string.IsNullOrWhiteSpace(path))
             {
-                Debug.LogWarning("DeleteTrack: Неверные параметры или операция уже выполняется");
+                Debug.LogWarning("DeleteTrack: Неверные параметры");
                 return;
             }
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -396,12 +401,13 @@ public static partial class SQL
 
         public static async UniTask ChangePath(string tableName, string targetPath, string newPath)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName) || string.IsNullOrWhiteSpace(targetPath) || string.IsNullOrWhiteSpace(newPath))
+            if (string.IsNullOrWhiteSpace(tableName) || string.IsNullOrWhiteSpace(targetPath) || string.IsNullOrWhiteSpace(newPath))
             {
-                Debug.LogWarning("ChangePath: Неверные параметры или операция уже выполняется");
+                Debug.LogWarning("ChangePath: Неверные параметры");
                 return;
             }
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -438,9 +444,10 @@ public static partial class SQL
         public static async UniTask CreateTable(string tableName, System.Collections.Generic.List<string> paths)
         {
             var tracks = AtoListTrack(paths);
-            if (isBusy || string.IsNullOrWhiteSpace(tableName))
+            if (string.IsNullOrWhiteSpace(tableName))
                 return;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -473,7 +480,8 @@ public static partial class SQL
 
         public static async UniTask DeleteTable(string tableName)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName)) return;
+            if (string.IsNullOrWhiteSpace(tableName)) return;
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
             
@@ -494,7 +502,8 @@ public static partial class SQL
 
         public static async UniTask ClearTable(string tableName)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName)) return;
+            if (string.IsNullOrWhiteSpace(tableName)) return;
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
             
@@ -538,9 +547,10 @@ public static partial class SQL
 
         private static async UniTask AddTracksInternal(string tableName, List<(string name, string path, string created)> tracks)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName))
+            if (string.IsNullOrWhiteSpace(tableName))
                 return;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 
@@ -671,7 +681,7 @@ public static partial class SQL
 
         public static List<(string name, string path, string created)> AtoListTrack(string path)
         {
-            string name = Path.GetFileNameWithoutExtension(path);
+            string name = Path.GetFileName(path);
             return new List<(string name, string path, string created)>
             {
                 (name, path, null)
@@ -682,12 +692,13 @@ public static partial class SQL
         /// Получает список треков из указанной таблицы
         /// </summary>
         /// <param name="tableName">Имя таблицы</param>
-        /// <returns>Список кортежей (name, path, created) или null, если операция уже выполняется или имя пустое</returns>
+        /// <returns>Список кортежей (name, path, created) или null, если имя пустое</returns>
         public static async UniTask<List<(string name, string path, string created)>> GetTracksAsync(string tableName)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName))
+            if (string.IsNullOrWhiteSpace(tableName))
                 return null;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
 
             try
@@ -748,9 +759,11 @@ public static partial class SQL
                     using var createTableCmd = conn.CreateCommand();
                     createTableCmd.CommandText = $@"
                     CREATE TABLE {QuoteIdentifier(tableName)} (
+                        id INTEGER PRIMARY KEY AUTOINCREMENT,
                         name TEXT NOT NULL,
                         path TEXT NOT NULL UNIQUE,
-                        created TEXT DEFAULT NULL
+                        created TEXT DEFAULT NULL,
+                        videopath TEXT DEFAULT ''
                     )";
                     await createTableCmd.ExecuteNonQueryAsync();
                     return;
@@ -784,9 +797,10 @@ public static partial class SQL
 
         public static async UniTask UpdatePathByOldPath(string tableName, string oldPath, string newPath)
         {
-            if (isBusy || string.IsNullOrWhiteSpace(tableName) || string.IsNullOrWhiteSpace(oldPath) || string.IsNullOrWhiteSpace(newPath))
+            if (string.IsNullOrWhiteSpace(tableName) || string.IsNullOrWhiteSpace(oldPath) || string.IsNullOrWhiteSpace(newPath))
                 return;
 
+            while (isBusy) await UniTask.Delay(System.TimeSpan.FromMilliseconds(10));
             isBusy = true;
             await UniTask.SwitchToThreadPool();
 

@@ -85,12 +85,16 @@ namespace Vocalise.Tests
             await using var server = new StandInServer(dir, Path.Combine(dir, "uploads"), dir, null, 0, port);
             await server.StartAsync();
 
+            string refused = "Refused " + Guid.NewGuid().ToString("N");
             using (var scene = TestScene.Start())
             {
+                Part<Button>(OpenForm(scene, $"http://127.0.0.1:{TestScene.FreePort()}/login", refused), "SendBtn").onClick.Invoke();
+                TestScene.Until(() => ApplicationData.StringInfo.text.StartsWith("Ошибка авторизации"));
                 Send(OpenForm(scene, $"http://127.0.0.1:{port}/login", "", "user", "secret"));
             }
 
             var collection = AfterRestart(Path.GetFileName(dir));
+            Assert.Null(Collection(refused));
             Assert.Equal(1, collection.playlistInfo.Type);
             Assert.True(collection.playlistInfo.isOutDate);
             Assert.Equal(new[] { "Artist - Song.kfn", "more/Other.kfn" }, collection.list.Select(t => t.path).OrderBy(p => p));
@@ -101,7 +105,7 @@ namespace Vocalise.Tests
         public void SftpCollectionPersistsWithItsRemoteFiles()
         {
             string folder = "/tracks/" + Guid.NewGuid().ToString("N");
-            using (var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "vocalise"))
+            using (var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "voc@lise"))
             {
                 sftp.Connect();
                 sftp.CreateDirectory(folder);
@@ -112,14 +116,14 @@ namespace Vocalise.Tests
             string name = "SFTP " + Guid.NewGuid().ToString("N");
             using (var scene = TestScene.Start())
             {
-                var form = OpenForm(scene, "127.0.0.1:2222", name, "vocalise", "vocalise");
+                var form = OpenForm(scene, "127.0.0.1:2222", name, "vocalise", "voc@lise");
                 form.GetComponent<AddExtCollectionFromPrefab>().SetupForFTP();
                 Send(form);
             }
 
             var collection = AfterRestart(name);
             Assert.Equal(2, collection.playlistInfo.Type);
-            Assert.Contains(collection.list, t => t.name == "one.kfn" && t.path == $"sftp://vocalise✪vocalise@127.0.0.1✪2222{folder}/one.kfn");
+            Assert.Contains(collection.list, t => t.name == "one.kfn" && t.path == $"sftp://vocalise✪voc@lise@127.0.0.1✪2222{folder}/one.kfn");
             Assert.Contains(collection.list, t => t.name == "two.kfn");
         }
 

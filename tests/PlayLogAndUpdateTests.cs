@@ -70,14 +70,14 @@ namespace Vocalise.Tests
         }
 
         [Fact]
-        public void UnreachableUpdateCheckShowsTheNoUpdatesDialog()
+        public void UnreachableUpdateCheckShowsItsFailure()
         {
             using (var scene = TestScene.Start(firstStart: false, checkUpdates: true))
             {
                 TestScene.Until(() => TestScene.Dialogs().Any(d => d.titleText.text == "Обновление"));
 
                 var dialog = TestScene.Dialogs().Single(d => d.titleText.text == "Обновление");
-                Assert.Equal("У вас установлена последняя версия программы. Доступных обновлений нет", dialog.messageText.text);
+                Assert.StartsWith("Не удалось проверить обновления: ", dialog.messageText.text);
                 Assert.DoesNotContain(scene.Get<GameUpdater>().GetComponentsInChildren<Button>(true), b => b.interactable);
             }
         }

@@ -215,7 +215,7 @@ namespace Vocalise.Tests
         {
             string dir = TestScene.TempDir();
             string remote = "/tracks/big-" + Guid.NewGuid().ToString("N") + ".kfn";
-            using var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "vocalise");
+            using var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "voc@lise");
             sftp.Connect();
             sftp.UploadFile(File.OpenRead(TestTracks.Kfn(Path.Combine(dir, "big.kfn"), 1000f)), remote);
             string other = TestTracks.Kfn(Path.Combine(dir, "other.kfn"), songIni: TestTracks.SongIni.Replace("Title=Song", "Title=Other"));
@@ -223,7 +223,7 @@ namespace Vocalise.Tests
             using (TestScene.Start())
             using (var exceptions = new LogCapture(LogType.Exception))
             {
-                string track = $"sftp://vocalise✪vocalise@127.0.0.1✪2222{remote}";
+                string track = $"sftp://vocalise✪voc@lise@127.0.0.1✪2222{remote}";
                 foreach (bool stop in new[] { true, false })
                 {
                     Player.StartKFN(track);
@@ -252,7 +252,7 @@ namespace Vocalise.Tests
             string dir = TestScene.TempDir();
             TestTracks.Kfn(Path.Combine(dir, "web", "song.kfn"));
             string remote = "/tracks/" + Guid.NewGuid().ToString("N") + ".kfn";
-            using (var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "vocalise"))
+            using (var sftp = new SftpClient("127.0.0.1", 2222, "vocalise", "voc@lise"))
             {
                 sftp.Connect();
                 sftp.UploadFile(File.OpenRead(Path.Combine(dir, "web", "song.kfn")), remote);
@@ -265,7 +265,7 @@ namespace Vocalise.Tests
                 Assert.Equal("Band - Song", Player.titleKaraoke.text);
                 Player.StopBtn(false, false);
 
-                Play($"sftp://vocalise✪vocalise@127.0.0.1✪2222{remote}");
+                Play($"sftp://vocalise✪voc@lise@127.0.0.1✪2222{remote}");
                 Assert.Equal("Скачивание завершено", ApplicationData.StringInfo.text);
                 Player.StopBtn(false, false);
 

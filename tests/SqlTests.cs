@@ -25,6 +25,9 @@ namespace Vocalise.Tests
 
                 var tracks = TestScene.Sql(() => PlaylistStatic.GetTracksAsync(table));
                 Assert.Equal(new[] { ("a", "/newer/a.kfn", "2025-02-02 12:00:00"), ("b", "/new/b.kfn", "2024-01-01 00:00:00") }, tracks);
+
+                TestScene.Sql(() => PlaylistStatic.UpsertIfNewerByCreated(table + " new", new List<(string, string, string)> { ("c", "/c.kfn", null) }));
+                Assert.Equal(new[] { ("c", "/c.kfn", (string)null) }, TestScene.Sql(() => PlaylistStatic.GetTracksAsync(table + " new")));
             }
         }
 
@@ -39,6 +42,23 @@ namespace Vocalise.Tests
 
                 var tracks = TestScene.Sql(() => PlaylistStatic.GetTracksAsync(table));
                 Assert.Equal(new[] { ("new.kfn", "/music/new.kfn", "2025-01-01 00:00:00"), ("old.kfn", "/music/old.kfn", (string)null) }, tracks);
+            }
+        }
+
+        // Вызов, пришедший, пока база занята, ждёт своей очереди.
+        [Fact]
+        public void PlaylistInfoCallsWaitForTheOneRunning()
+        {
+            using (TestScene.Start())
+            {
+                string a = "Info " + Guid.NewGuid().ToString("N"), b = a + "b";
+                var calls = new[] { PlaylistsInfo.AddPlaylistInfo(a, 0).GetAwaiter(), PlaylistsInfo.AddPlaylistInfo(b, 0).GetAwaiter(), PlaylistsInfo.DeletePlaylistInfo(a).GetAwaiter() };
+                TestScene.Until(() => calls.All(c => c.IsCompleted));
+                var one = PlaylistsInfo.GetPlaylistInfo(b).GetAwaiter();
+                var all = PlaylistsInfo.GetAllPlaylistsInfo().GetAwaiter();
+                TestScene.Until(() => one.IsCompleted && all.IsCompleted);
+                Assert.Equal(b, one.GetResult().Name);
+                Assert.Equal(new[] { b }, all.GetResult().Select(i => i.Name).Where(n => n.StartsWith(a)));
             }
         }
 

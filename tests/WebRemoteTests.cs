@@ -24,9 +24,10 @@ namespace Vocalise.Tests
             => owner.GetComponentsInChildren<T>(true).Single(c => c.name == name);
 
         // Запрос к веб-пульту на 127.0.0.1; кадры идут, пока ответ не придёт и пульт не выполнит действие.
-        private static (int code, string body) Send(string route, object json = null, string method = null)
+        private static (int code, string body) Send(string route, object json = null, string method = null, string origin = null)
         {
             var request = new HttpRequestMessage(new HttpMethod(method ?? (json == null ? "GET" : "POST")), $"http://127.0.0.1:{Server.port + Server.current}{route}");
+            if (origin != null) request.Headers.Add("Origin", origin);
             if (json != null) request.Content = new StringContent(json as string ?? JsonSerializer.Serialize(json), Encoding.UTF8, "application/json");
             var task = Client.SendAsync(request);
             TestScene.Until(() => task.IsCompleted);
@@ -97,7 +98,8 @@ namespace Vocalise.Tests
         {
             using (TestScene.Start(firstStart: false))
             {
-                Assert.Equal(200, Send("/addToPlaylist", new { name = "One", path = "/m/one.kfn", created = "" }).code);
+                Assert.Equal(403, Send("/addToPlaylist", new { name = "Zero", path = "/m/zero.kfn", created = "" }, origin: "http://example.com").code);
+                Assert.Equal(200, Send("/addToPlaylist", new { name = "One", path = "/m/one.kfn", created = "" }, origin: $"http://127.0.0.1:{Server.port + Server.current}").code);
                 Send("/addToOrder", new { name = "Two", path = "/m/two.kfn", teamName = "Команда" });
                 Assert.Equal(new[] { ("One", "/m/one.kfn", (string)null), ("Two", "/m/two.kfn", "Команда") }, Collections._allTracksPlaylist);
                 var list = Json("/getPlaylist").GetProperty("playlist").EnumerateArray().Select(t => t.GetProperty("name").GetString());
