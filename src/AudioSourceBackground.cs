@@ -25,6 +25,7 @@ public class AudioSourceBackground : MonoBehaviour
     private bool _paused;
     private Coroutine _fade;
     private Coroutine _load;
+    private UnityWebRequest _request; // загрузка файла: освобождается и тогда, когда её корутину остановили
 
     private void Awake()
     {
@@ -36,7 +37,7 @@ public class AudioSourceBackground : MonoBehaviour
     private void Update()
     {
         // Трек доиграл — следующий по режиму
-        if (_playlist && !_loading && !_paused && audioSource.clip != null && !audioSource.isPlaying)
+        if (_playlist && !_loading && !_paused && !audioSource.isPlaying)
             NextTrack();
     }
 
@@ -61,6 +62,7 @@ public class AudioSourceBackground : MonoBehaviour
         _playlist = true;
         if (_load != null)
             StopCoroutine(_load);
+        _request?.Dispose();
         _load = StartCoroutine(PlayFile(files[_index]));
     }
 
@@ -83,6 +85,7 @@ public class AudioSourceBackground : MonoBehaviour
     {
         _loading = true;
         using var request = UnityWebRequestMultimedia.GetAudioClip("file://" + file, AudioType.MPEG);
+        _request = request;
         yield return request.SendWebRequest();
         _loading = false;
         if (request.result != UnityWebRequest.Result.Success)
@@ -102,6 +105,7 @@ public class AudioSourceBackground : MonoBehaviour
         _playlist = false;
         _paused = false;
         StopAllCoroutines();
+        _request?.Dispose();
         _loading = false;
         audioSource.Stop();
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -63,7 +64,8 @@ public class Dialog : MonoBehaviour
 
     public void OnDestroy()
     {
-        ApplicationData.activeSearchfocus = true;
+        // поиск снова в фокусе, когда не осталось других диалогов
+        ApplicationData.activeSearchfocus = FindObjectsByType<Dialog>(FindObjectsInactive.Include, FindObjectsSortMode.None).All(d => d == this);
     }
 
     private void AddDragHandlers()

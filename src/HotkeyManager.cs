@@ -199,7 +199,7 @@ public class HotkeyManager : MonoBehaviour
                 return;
             }
 
-            var root = listView.GetRootElementForIndex(listView.selectedIndex);
+            var root = RowOf(listView, listView.selectedIndex);
             if (root.userData is ValueTuple<string, string, int, string> item)
             {
                 // Аудио
@@ -250,7 +250,7 @@ public class HotkeyManager : MonoBehaviour
                 return;
             }
 
-            var root = listView.GetRootElementForIndex(listView.selectedIndex);
+            var root = RowOf(listView, listView.selectedIndex);
             if (root.userData is ValueTuple<string, string, int, string> item)
             {
                 // Аудио
@@ -280,7 +280,7 @@ public class HotkeyManager : MonoBehaviour
                     return;
                 }
             
-                var root = listView.GetRootElementForIndex(listView.selectedIndex);
+                var root = RowOf(listView, listView.selectedIndex);
                 if (root.userData is ValueTuple<string, string, int, string> item)
                 {
                     // Аудио
@@ -305,7 +305,7 @@ public class HotkeyManager : MonoBehaviour
                 Debug.Log("selectedIndex < 0");
                 return;
             }
-            var root = listView.GetRootElementForIndex(listView.selectedIndex);
+            var root = RowOf(listView, listView.selectedIndex);
             if (root.userData is ValueTuple<string, string, int, string> item)
             {
                 // Аудио
@@ -335,7 +335,7 @@ public class HotkeyManager : MonoBehaviour
                 return;
             }
 
-            var root = listView.GetRootElementForIndex(listView.selectedIndex);
+            var root = RowOf(listView, listView.selectedIndex);
             if (root.userData is ValueTuple<string, string, int, string> item)
             {
                 // Аудио
@@ -352,6 +352,18 @@ public class HotkeyManager : MonoBehaviour
             // Вызов метода с передачей данных
             ApplicationData.collectionController.RemoveTrackFromPlaylist(album, first, id);
         }
+    }
+
+    // Строка вне видимой части списка не создана: её данные даёт привязка списка
+    private static UnityEngine.UIElements.VisualElement RowOf(UnityEngine.UIElements.ListView listView, int index)
+    {
+        var row = listView.GetRootElementForIndex(index);
+        if (row == null)
+        {
+            row = listView.makeItem();
+            listView.bindItem(row, index);
+        }
+        return row;
     }
 
     private void initHotkeys()

@@ -129,6 +129,8 @@ public class KARAOKECONTROLLER : MonoBehaviour
         }
         UpdateVolume();
         StartAudio();
+        if (isPaused)
+            foreach (var source in _allAudioObjects) source.Pause(); // пауза, нажатая во время загрузки
         PlayLogManager.Instance.IncrementPlayCount(titleKaraoke.text, _currentPath);
     }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.UI;
 
 [DisallowMultipleComponent]
 public class ResolutionSwitch : MonoBehaviour
@@ -88,6 +89,16 @@ public class ResolutionSwitch : MonoBehaviour
         dropdownTmp.onValueChanged.RemoveListener(OnDropdownChanged);
     }
 
+    private void OnDestroy()
+    {
+        // runtime-копии создал этот компонент — он их и уничтожает
+        if (makeRuntimeCopies && enabled)
+        {
+            Destroy(renderTextureA);
+            Destroy(renderTextureB);
+        }
+    }
+
     private void BuildDropdown()
     {
         dropdownTmp.ClearOptions();
@@ -153,6 +164,12 @@ public class ResolutionSwitch : MonoBehaviour
         // На всякий случай гарантируем создание
         if (copy.IsCreated()) copy.Release();
         copy.Create();
+
+        // Камеры и картинки, что выводили исходную текстуру, выводят копию
+        foreach (var cam in FindObjectsByType<Camera>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            if (cam.targetTexture == source) cam.targetTexture = copy;
+        foreach (var image in FindObjectsByType<RawImage>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            if (image.texture == source) image.texture = copy;
         return copy;
     }
 

@@ -73,6 +73,7 @@ public class ScoreKarManager : MonoBehaviour {
     }
 
     public void HideScore() {
+        StopAllCoroutines(); // и вложенные затухания прежнего показа
         if(fadeCoroutine != null)
             StopCoroutine(fadeCoroutine);
 
@@ -97,6 +98,7 @@ public class ScoreKarManager : MonoBehaviour {
 
         scoreContainer.text = $"{score} {ending}";
 
+        StopAllCoroutines(); // и вложенные затухания прежнего показа
         if(audioFadeCoroutine != null)
             StopCoroutine(audioFadeCoroutine);
 

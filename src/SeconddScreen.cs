@@ -86,6 +86,7 @@ public class SeconddScreen : MonoBehaviour
     else if (Display.displays.Length <= 1 && isSecondDisplayActive)
     {
       wasSecondDisplayActiveBeforeDisconnect = true;
+      isSecondDisplayActive = false; // второго монитора нет: вывод уходит на первый
       ToggleSecondDisplay(InitUIToolkit.Instance.secscreenBtn);
     }
   }
@@ -142,6 +143,12 @@ public class SeconddScreen : MonoBehaviour
       canvasSecScreen.targetDisplay = currentScreen;
       if (currentScreen != 0)
         displayInfos[currentScreen].ShowDisplay();
+      else
+      {
+        // вывод вернулся на первый монитор: второй дисплей больше не активен
+        isSecondDisplayActive = false;
+        UpdateButtonColor(InitUIToolkit.Instance.secscreenBtn);
+      }
     }
 
     Debug.Log($"Выбран экран: {currentScreen}");

@@ -52,16 +52,16 @@ public class TextMarquee : MonoBehaviour
         textRectTransform.anchoredPosition -= new Vector2(scrollSpeed * Time.deltaTime, 0);
 
         // Если текст полностью вышел за левую границу
-        if (textRectTransform.anchoredPosition.x <= -containerWidth)
+        if (textRectTransform.anchoredPosition.x <= -Mathf.Max(containerWidth, tmpText.preferredWidth))
         {
             if (loop)
             {
+                ResetPosition();
                 if (endDelay > 0f)
                 {
                     isInDelay = true;
                     delayTimer = endDelay;
                 }
-                ResetPosition();
             }
             else
             {

@@ -31,6 +31,7 @@ public class UIToolkitToCanvas : MonoBehaviour {
 
     void OnDisable() {
         ReleaseTexture();
+        Destroy(_uiDocument.panelSettings); // копия из OnEnable; при включении создаётся новая
     }
 
     void Update() {

@@ -82,6 +82,8 @@ public class VideoPlayerBackground : MonoBehaviour
         _index = AudioSourceBackground.NextIndex((int)_mode, _index, _files.Count);
         string file = _files[_index];
         string ext = Path.GetExtension(file).ToLowerInvariant();
+        if (rawImage.texture is Texture2D shown)
+            Destroy(shown); // картинка прежнего файла больше не показывается
         if (ext == ".png" || ext == ".jpg" || ext == ".jpeg")
         {
             videoPlayer.Stop();
@@ -106,6 +108,8 @@ public class VideoPlayerBackground : MonoBehaviour
         _index = -1;
         _pictureLeft = -1f;
         videoPlayer.Stop();
+        if (rawImage.texture is Texture2D shown)
+            Destroy(shown);
         rawImage.texture = null;
     }
 

@@ -152,6 +152,8 @@ public class ViewPrefController : MonoBehaviour
         try
         {
             ApplicationData.videoPhoneDurationPicture = int.Parse(strVideoPhoneDurationPicture);
+            if (ApplicationData.videoPhoneDurationPicture <= 0)
+                throw new Exception();
         }
         catch
         {
@@ -457,6 +459,8 @@ public class ViewPrefController : MonoBehaviour
         try
         {
             score = int.Parse(tMP_InputField.text);
+            if (score < 0 || score > 100)
+                throw new Exception();
             PlayerPrefs.SetInt("scorePointsTMP", score);
         }
         catch
@@ -687,8 +691,18 @@ public class ViewPrefController : MonoBehaviour
     // Длительность заставки в плейлисте
     public void playlistDelayChoose()
     {
-        ApplicationData.playlistDelay = int.Parse(playlistDelay.text);
-        PlayerPrefs.SetInt("playlistDelay", int.Parse(playlistDelay.text));
+        try
+        {
+            ApplicationData.playlistDelay = int.Parse(playlistDelay.text);
+        }
+        catch
+        {
+            var dialog = Instantiate(dialogPrefab, dialogCanvas);
+            dialog.GetComponent<Dialog>().Setup("Внимание!", "Значение должно быть целым числом");
+            playlistDelay.text = "1000";
+            ApplicationData.playlistDelay = 1000;
+        }
+        PlayerPrefs.SetInt("playlistDelay", ApplicationData.playlistDelay);
         PlayerPrefs.Save();
     }
 
@@ -812,11 +826,14 @@ public class ViewPrefController : MonoBehaviour
                 {
                     ApplicationData.font = font.text;
                     var temp = FontLoader.LoadTTF(ApplicationData.font);
-                    isReadySuccess = true;
-                    ApplicationData.tmp1KaraokeLine.font = temp;
-                    ApplicationData.tmp2KaraokeLine.font = temp;
-                    ApplicationData.tittleKaraoke.font = temp;
-                    ApplicationData.textCountdown.font = temp;
+                    isReadySuccess = temp != null;
+                    if (isReadySuccess)
+                    {
+                        ApplicationData.tmp1KaraokeLine.font = temp;
+                        ApplicationData.tmp2KaraokeLine.font = temp;
+                        ApplicationData.tittleKaraoke.font = temp;
+                        ApplicationData.textCountdown.font = temp;
+                    }
                 }
             }
             if (!isReadySuccess)
@@ -1121,6 +1138,8 @@ public class ViewPrefController : MonoBehaviour
         }
     }
 
+    private Sprite loadedSprite; // картинка, загруженная LoadImageFromPath
+
     public void LoadImageFromPath(Image targetImage, string filePath)
     {
         if (!File.Exists(filePath))
@@ -1137,9 +1156,17 @@ public class ViewPrefController : MonoBehaviour
             Sprite sprite =
                 Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
             targetImage.sprite = sprite;
+            // прежняя загруженная картинка больше не показывается
+            if (loadedSprite != null)
+            {
+                Destroy(loadedSprite.texture);
+                Destroy(loadedSprite);
+            }
+            loadedSprite = sprite;
         }
         else
         {
+            Destroy(texture);
             Debug.LogError($"Failed to load image: {filePath}");
         }
     }

@@ -114,11 +114,13 @@ namespace Vocalise.Tests
                 TestScene.Seconds(1.05f);
                 Assert.False(video.isPlaying);
                 Assert.Equal(64, image.texture.width);
+                var first = image.texture;
 
                 TestScene.Seconds(0.9f);
                 Assert.Equal(64, image.texture.width);
                 TestScene.Seconds(0.15f);
                 Assert.Equal(16, image.texture.width);
+                Assert.True(first == null);
             }
         }
 

@@ -129,11 +129,16 @@ namespace Vocalise.Tests
             using (var scene = TestScene.Start(firstStart: false))
             {
                 var text = scene.Get<TextMarquee>().GetComponent<RectTransform>();
+                var shown = scene.Get<TextMarquee>().GetComponent<TextMeshProUGUI>();
+                shown.text = "ab";
                 Assert.Equal(100f, text.anchoredPosition.x);
                 TestScene.Seconds(3f - Time.time);
                 Assert.InRange(text.anchoredPosition.x, 45f, 55f);
                 TestScene.Seconds(3.1f);
                 Assert.InRange(text.anchoredPosition.x, 90f, 100f);
+                // Текст шире контейнера (100) уходит за левый край целиком
+                shown.text = "0123456789";
+                TestScene.Until(() => text.anchoredPosition.x < -150f);
             }
         }
 
@@ -143,6 +148,18 @@ namespace Vocalise.Tests
             RenderTexture Texture(ResolutionSwitch s) => (RenderTexture)typeof(ResolutionSwitch).GetField("renderTextureA", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(s);
             using (var scene = TestScene.Start())
             {
+                // Картинка, что выводила текстуру, выводит её копию выбранного размера
+                var source = new RenderTexture(1920, 1080, 24);
+                var image = new GameObject("screen").AddComponent<RawImage>();
+                image.texture = source;
+                var own = new GameObject("switch");
+                own.SetActive(false);
+                var resolution = own.AddComponent<ResolutionSwitch>();
+                foreach (var (field, value) in new (string, Object)[] { ("dropdownTmp", new GameObject().AddComponent<TMP_Dropdown>()), ("renderTextureA", source), ("renderTextureB", source) })
+                    typeof(ResolutionSwitch).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(resolution, value);
+                own.SetActive(true);
+                Assert.Equal(480, image.texture.height);
+
                 var dropdown = Part<TMP_Dropdown>(scene.Get<ResolutionSwitch>(), "dropdownTmp");
                 Assert.Equal(5, dropdown.options.Count);
                 Assert.Equal((854, 480), (Texture(scene.Get<ResolutionSwitch>()).width, Texture(scene.Get<ResolutionSwitch>()).height));
@@ -178,6 +195,14 @@ namespace Vocalise.Tests
                 InitUIToolkit.Instance.secscreenBtn.Click();
                 Assert.Equal(1, Display.displays[1].renderingWidth);
                 Assert.False(InitUIToolkit.Instance.secscreenBtn.ClassListContains("active"));
+
+                // Второй монитор отключён во время вывода: полноэкранный режим не мигает
+                InitUIToolkit.Instance.secscreenBtn.Click();
+                Display.SetDisplays((1920, 1080));
+                TestScene.Frames(2);
+                var mode = Screen.fullScreenMode;
+                TestScene.Frames(1);
+                Assert.Equal(mode, Screen.fullScreenMode);
             }
 
             using (var scene = TestScene.Start(firstStart: false))
@@ -239,6 +264,14 @@ namespace Vocalise.Tests
                 TestScene.Seconds(2.4f);
                 Assert.Equal(0f, group.alpha);
                 Assert.False(sound.isPlaying);
+
+                // Новые очки, пока прежние гаснут: показаны и звучат
+                score.ShowScore(0, 5);
+                TestScene.Seconds(2.35f);
+                score.ShowScore(0, 7);
+                TestScene.Seconds(0.35f);
+                Assert.Equal(1f, group.alpha);
+                Assert.True(sound.isPlaying);
             }
         }
 

@@ -102,7 +102,10 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
     }
 
-    public class Camera : Behaviour { }
+    public class Camera : Behaviour
+    {
+        public RenderTexture targetTexture { get; set; }
+    }
 
     public class Canvas : Behaviour
     {
