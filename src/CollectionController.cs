@@ -36,7 +36,7 @@ public class CollectionController : MonoBehaviour
         // Локальная коллекция, избранное и все сохранённые коллекции из базы
         _localCollection.list = await LoadTracks(LocalName);
         _favouriteCollection.list = await LoadTracks(FavouritesName);
-        var infos = await WhenFree(() => SQL.PlaylistsInfo.GetAllPlaylistsInfo()) ?? new List<SQL.PlaylistInfo>();
+        var infos = await SQL.PlaylistsInfo.GetAllPlaylistsInfo();
         foreach (var info in infos)
         {
             if (ApplicationData.globalKaraokeLists.Any(p => p.playlistInfo.Name == info.Name))
@@ -48,25 +48,10 @@ public class CollectionController : MonoBehaviour
         InitUIToolkit.Instance.UpdateViewFromExternalCollections();
     }
 
-    // Вызов SQL, когда обе базы свободны от других запросов
-    private static async UniTask<T> WhenFree<T>(Func<UniTask<T>> call)
-    {
-        while (SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy)
-            await UniTask.Delay(TimeSpan.FromMilliseconds(10));
-        return await call();
-    }
-
-    private static async UniTask WhenFree(Func<UniTask> call)
-    {
-        while (SQL.PlaylistStatic.isBusy || SQL.PlaylistsInfo.isBusy)
-            await UniTask.Delay(TimeSpan.FromMilliseconds(10));
-        await call();
-    }
-
     private static async UniTask<List<(string name, string path, string created)>> LoadTracks(string tableName)
     {
-        await WhenFree(() => SQL.PlaylistStatic.CreateTable(tableName));
-        return await WhenFree(() => SQL.PlaylistStatic.GetTracksAsync(tableName)) ?? new List<(string name, string path, string created)>();
+        await SQL.PlaylistStatic.CreateTable(tableName);
+        return await SQL.PlaylistStatic.GetTracksAsync(tableName);
     }
 
     public List<string> FindAllKfnFiles(string path)
@@ -88,7 +73,7 @@ public class CollectionController : MonoBehaviour
         _localCollection.AddTracks(paths);
         ShowCollection();
         ApplicationData.StringInfo.text = $"Добавлено треков: {paths.Count}";
-        await WhenFree(() => SQL.PlaylistStatic.AddTracks(LocalName, paths));
+        await SQL.PlaylistStatic.AddTracks(LocalName, paths);
     }
 
     public async void AddTrackToFavourite(string name, string path, VisualElement element)
@@ -99,7 +84,7 @@ public class CollectionController : MonoBehaviour
         _favouriteCollection.list.Add((name, path, null));
         ShowCollection();
         ApplicationData.StringInfo.text = $"{name} добавлен в избранное";
-        await WhenFree(() => SQL.PlaylistStatic.AddTracks(FavouritesName, name, path));
+        await SQL.PlaylistStatic.AddTracks(FavouritesName, name, path);
     }
 
     public void LoadLocalCollection()
