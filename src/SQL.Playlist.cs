@@ -52,7 +52,7 @@ public static partial class SQL
 
             var paths = ApplicationData.collectionController.FindAllKfnFiles(path);
 
-            list = PlaylistStatic.AtoListTrack(paths);
+            list = PlaylistStatic.ToTrackList(paths);
         }
 
         public async UniTask InitializePlaylistAsync()
@@ -172,12 +172,12 @@ public static partial class SQL
         {
             var paths = ApplicationData.collectionController.FindAllKfnFiles(path);
 
-            list.AddRange(PlaylistStatic.AtoListTrack(paths));
+            list.AddRange(PlaylistStatic.ToTrackList(paths));
         }
 
         public void AddTracks(List<string> path)
         {
-            list.AddRange(PlaylistStatic.AtoListTrack(path));
+            list.AddRange(PlaylistStatic.ToTrackList(path));
         }
 
         public void AddTracks(List<(string name, string path)> values)

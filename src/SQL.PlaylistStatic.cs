@@ -443,7 +443,7 @@ public static partial class SQL
 
         public static async UniTask CreateTable(string tableName, System.Collections.Generic.List<string> paths)
         {
-            var tracks = AtoListTrack(paths);
+            var tracks = ToTrackList(paths);
             if (string.IsNullOrWhiteSpace(tableName))
                 return;
 
@@ -529,20 +529,20 @@ public static partial class SQL
 
         public static UniTask AddTracks(string tableName, List<(string name, string path)> tracks)
         {
-            return AddTracksInternal(tableName, AtoListTrack(tracks));
+            return AddTracksInternal(tableName, ToTrackList(tracks));
         }
 
         public static UniTask AddTracks(string tableName, List<string> paths)
         {
-            return AddTracksInternal(tableName, AtoListTrack(paths));
+            return AddTracksInternal(tableName, ToTrackList(paths));
         }
         public static UniTask AddTracks(string tableName, string name, string path)
         {
-            return AddTracksInternal(tableName, AtoListTrack(name, path));
+            return AddTracksInternal(tableName, ToTrackList(name, path));
         }
         public static UniTask AddTracks(string tableName, string path)
         {
-            return AddTracksInternal(tableName, AtoListTrack(path));
+            return AddTracksInternal(tableName, ToTrackList(path));
         }
 
         private static async UniTask AddTracksInternal(string tableName, List<(string name, string path, string created)> tracks)
@@ -654,7 +654,7 @@ public static partial class SQL
             await idxCmd.ExecuteNonQueryAsync();
         }
 
-        public static List<(string name, string path, string created)> AtoListTrack(List<string> paths)
+        public static List<(string name, string path, string created)> ToTrackList(List<string> paths)
         {
             List<(string name, string path, string created)> returnValue = new();
             foreach (var path in paths)
@@ -666,7 +666,7 @@ public static partial class SQL
             return returnValue;
         }
 
-        public static List<(string name, string path, string created)> AtoListTrack(string name, string path)
+        public static List<(string name, string path, string created)> ToTrackList(string name, string path)
         {
             return new List<(string name, string path, string created)>
             {
@@ -674,12 +674,12 @@ public static partial class SQL
             };
         }
 
-        public static List<(string name, string path, string created)> AtoListTrack(List<(string name, string path)> tracks)
+        public static List<(string name, string path, string created)> ToTrackList(List<(string name, string path)> tracks)
         {
             return GetNewList(tracks);
         }
 
-        public static List<(string name, string path, string created)> AtoListTrack(string path)
+        public static List<(string name, string path, string created)> ToTrackList(string path)
         {
             string name = Path.GetFileName(path);
             return new List<(string name, string path, string created)>

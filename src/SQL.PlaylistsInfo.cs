@@ -79,20 +79,20 @@ public static partial class SQL
                         }
                     }
 
-                    using (var checkCmd = conn.CreateCommand())
+                    using (var insertCmd = conn.CreateCommand())
                     {
-                        checkCmd.CommandText = @"
+                        insertCmd.CommandText = @"
                             INSERT INTO PlaylistsInfo (NameTable, DateOfEnd, Type, url, login, password)
                             VALUES (@name, @date, @type, @url, @login, @password)";
 
-                        checkCmd.Parameters.Add("@name", System.Data.DbType.String).Value = ToDbValue(name);
-                        checkCmd.Parameters.Add("@date", System.Data.DbType.String).Value = ToDbValue(date);
-                        checkCmd.Parameters.Add("@type", System.Data.DbType.Int32).Value = type;
-                        checkCmd.Parameters.Add("@url", System.Data.DbType.String).Value = ToDbValue(url);
-                        checkCmd.Parameters.Add("@login", System.Data.DbType.String).Value = ToDbValue(login);
-                        checkCmd.Parameters.Add("@password", System.Data.DbType.String).Value = ToDbValue(password);
+                        insertCmd.Parameters.Add("@name", System.Data.DbType.String).Value = ToDbValue(name);
+                        insertCmd.Parameters.Add("@date", System.Data.DbType.String).Value = ToDbValue(date);
+                        insertCmd.Parameters.Add("@type", System.Data.DbType.Int32).Value = type;
+                        insertCmd.Parameters.Add("@url", System.Data.DbType.String).Value = ToDbValue(url);
+                        insertCmd.Parameters.Add("@login", System.Data.DbType.String).Value = ToDbValue(login);
+                        insertCmd.Parameters.Add("@password", System.Data.DbType.String).Value = ToDbValue(password);
 
-                        await checkCmd.ExecuteNonQueryAsync();
+                        await insertCmd.ExecuteNonQueryAsync();
                     }
                 }
                 finally
