@@ -413,15 +413,15 @@ public class FileServer : MonoBehaviour
         int limit;
         limit = int.TryParse(request.QueryString["limit"], out int limitVal) ? limitVal : 100;
 
-        List<(string Name, string Path, string Teamname)> results = SearchFilesAll(query, offset, limit);
+        List<(string Name, string Path, string Created)> results = SearchFilesAll(query, offset, limit);
 
         SendSearchResults(response, results);
     }
 
-    private List<(string Name, string Path, string Teamname)> SearchFilesAll(string query, int max)
+    private List<(string Name, string Path, string Created)> SearchFilesAll(string query, int max)
     {
         // весь список: текущая коллекция + все плейлисты, кроме "Избранных"
-        List<(string Name, string Path, string Teamname)> all = EnumerateAllTracksExceptFavourites().ToList();
+        List<(string Name, string Path, string Created)> all = EnumerateAllTracksExceptFavourites().ToList();
 
         if (string.IsNullOrWhiteSpace(query))
         {
@@ -435,9 +435,9 @@ public class FileServer : MonoBehaviour
             .ToArray();
 
         // фильтр AND по всем токенам
-        List<(string Name, string Path, string Teamname)> tracks = new();
+        List<(string Name, string Path, string Created)> tracks = new();
 
-        foreach ((string Name, string Path, string Teamname) item in all)
+        foreach ((string Name, string Path, string Created) item in all)
         {
             bool match = true;
             string lowerName = (item.Name ?? "").ToLowerInvariant();
@@ -463,16 +463,16 @@ public class FileServer : MonoBehaviour
     }
 
     // Глобальный поиск: по всем трекам, кроме "Избранного", с пагинацией после фильтрации
-    private List<(string Name, string Path, string Teamname)> SearchFilesAll(string query, int offset, int limit)
+    private List<(string Name, string Path, string Created)> SearchFilesAll(string query, int offset, int limit)
     {
         // получаем подходящие результаты до конца запрошенной страницы
-        List<(string Name, string Path, string Teamname)> filtered = SearchFilesAll(query, offset + limit);
+        List<(string Name, string Path, string Created)> filtered = SearchFilesAll(query, offset + limit);
         // применяем offset и limit
         return filtered.Skip(offset).Take(limit).ToList();
     }
-    private List<(string Name, string Path, string Teamname)> EnumerateAllTracksExceptFavourites()
+    private List<(string Name, string Path, string Created)> EnumerateAllTracksExceptFavourites()
     {
-        List<(string Name, string Path, string Teamname)> tracks = new();
+        List<(string Name, string Path, string Created)> tracks = new();
 
         // 1. Текущая коллекция
         if (collectionController?._currentCollection.list != null)
@@ -503,11 +503,11 @@ public class FileServer : MonoBehaviour
                     continue;
                 }
 
-                // list у SQL.Playlist — это кортежи (string Name, string Path, string Teamname)
-                foreach ((string Name, string Path, string Teamname) item in pl.list)
+                // list у SQL.Playlist — это кортежи (string Name, string Path, string Created)
+                foreach ((string Name, string Path, string Created) item in pl.list)
                 {
                     // Явно конвертируем в кортеж C# с нужными именами
-                    tracks.Add((item.Name, item.Path, item.Teamname));
+                    tracks.Add((item.Name, item.Path, item.Created));
                 }
             }
             catch
@@ -622,7 +622,7 @@ public class FileServer : MonoBehaviour
         int limit;
         limit = int.TryParse(request.QueryString["limit"], out int limitVal) ? limitVal : 100;
 
-        List<(string Name, string Path, string Teamname)> results = SearchFiles(query, offset, limit);
+        List<(string Name, string Path, string Created)> results = SearchFiles(query, offset, limit);
 
         SendSearchResults(response, results);
     }
@@ -947,11 +947,11 @@ public class FileServer : MonoBehaviour
         }
     }
 
-    private void SendSearchResults(HttpListenerResponse response, List<(string Name, string Path, string Teamname)> results)
+    private void SendSearchResults(HttpListenerResponse response, List<(string Name, string Path, string Created)> results)
     {
         SearchResponse searchResponse = new SearchResponse { results = new List<FileData>() };
 
-        foreach ((string Name, string Path, string Teamname) tuple in results)
+        foreach ((string Name, string Path, string Created) tuple in results)
         {
             searchResponse.results.Add(new FileData
             {
@@ -980,12 +980,12 @@ public class FileServer : MonoBehaviour
         }
     }
 
-    private List<(string Name, string Path, string Teamname)> SearchFiles(string query, int max)
+    private List<(string Name, string Path, string Created)> SearchFiles(string query, int max)
     {
         // если нет запроса — отдаём всё
         if (string.IsNullOrWhiteSpace(query))
         {
-            return new List<(string Name, string Path, string Teamname)>(collectionController._currentCollection.list);
+            return new List<(string Name, string Path, string Created)>(collectionController._currentCollection.list);
         }
 
         // разбиваем запрос на отдельные слова
@@ -995,9 +995,9 @@ public class FileServer : MonoBehaviour
             .Select(w => w.Trim().ToLower())
             .ToArray();
 
-        List<(string Name, string Path, string Teamname)> tracks = new();
+        List<(string Name, string Path, string Created)> tracks = new();
 
-        foreach ((string Name, string Path, string Teamname) item in collectionController._currentCollection.list)
+        foreach ((string Name, string Path, string Created) item in collectionController._currentCollection.list)
         {
             bool match = true;
             string lowerName = item.Name.ToLower();
@@ -1026,10 +1026,10 @@ public class FileServer : MonoBehaviour
     }
 
     // Поиск по текущей коллекции: токенизация по пробелам + пагинация (offset, limit)
-    private List<(string Name, string Path, string Teamname)> SearchFiles(string query, int offset, int limit)
+    private List<(string Name, string Path, string Created)> SearchFiles(string query, int offset, int limit)
     {
         // получаем подходящие результаты до конца запрошенной страницы
-        List<(string Name, string Path, string Teamname)> filtered = SearchFiles(query, offset + limit);
+        List<(string Name, string Path, string Created)> filtered = SearchFiles(query, offset + limit);
         // применяем offset и limit
         return filtered.Skip(offset).Take(limit).ToList();
     }
