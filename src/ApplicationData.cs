@@ -9,7 +9,7 @@ using UnityEngine.UI;
 // Общие данные приложения: ссылки на контроллеры сцены и текущие настройки
 public static class ApplicationData
 {
-    public const string CurrrentVersion = "1.0.0";
+    public const string CurrentVersion = "1.0.0";
 
     // Контроллеры сцены (регистрируются сами)
     public static KARAOKECONTROLLER KARAOKECONTROLLER;

@@ -23,13 +23,13 @@ public class CommandLine : MonoBehaviour
         // Get the command line arguments
         string[] args = Environment.GetCommandLineArgs();
         // Retrieve the value of a specific argument
-        string groupCode = GetArgumentValue(args, "-mode");
-        Debug.Log("Selected mode: " + groupCode);
-        if (!PlayerPrefs.HasKey(ApplicationData.CurrrentVersion))
+        string mode = GetArgumentValue(args, "-mode");
+        Debug.Log("Selected mode: " + mode);
+        if (!PlayerPrefs.HasKey(ApplicationData.CurrentVersion))
         {
             var dialog = Instantiate(dialogPrefab, dialogCanvas).GetComponent<Dialog>();
-            dialog.Setup("Добро пожаловать в Vocalise " + ApplicationData.CurrrentVersion, $"Однократное навязчивое приглашаение поддержать автора\n\rПриятного пользования!", 2);
-            PlayerPrefs.SetInt(ApplicationData.CurrrentVersion, 1);
+            dialog.Setup("Добро пожаловать в Vocalise " + ApplicationData.CurrentVersion, $"Однократное навязчивое приглашаение поддержать автора\n\rПриятного пользования!", 2);
+            PlayerPrefs.SetInt(ApplicationData.CurrentVersion, 1);
         }
         
         PlayLogManager.Instance.SendLogToServer();

@@ -28,7 +28,7 @@ public class GameUpdater : MonoBehaviour
     [SerializeField] private Button buttonForseUpdate;
 
     private string VersionCheckUrl =
-        "https://downloads.example/versions/FREE/MAC/" + ApplicationData.CurrrentVersion + ".txt";
+        "https://downloads.example/versions/FREE/MAC/" + ApplicationData.CurrentVersion + ".txt";
 
     private bool update = true;
     [SerializeField] private TextMeshProUGUI currentVersionTMP;
@@ -39,7 +39,7 @@ public class GameUpdater : MonoBehaviour
     {
         ApplicationData.GameUpdater = this;
         InitializePaths();
-        currentVersionTMP.text = ApplicationData.CurrrentVersion;
+        currentVersionTMP.text = ApplicationData.CurrentVersion;
     }
 
     public void CheckUpdate()

@@ -210,8 +210,8 @@ public class HotkeyManager : MonoBehaviour
                 return;
             }
 
-            (string first, string album, _, _) = item;
-            ApplicationData.collectionController.AddTrackToFavourite(album, first, root);
+            (string path, string name, _, _) = item;
+            ApplicationData.collectionController.AddTrackToFavourite(name, path, root);
         }
     }
 
@@ -261,8 +261,8 @@ public class HotkeyManager : MonoBehaviour
                 return;
             }
 
-            (string first, string album, _, string secName) = item;
-            ApplicationData.collectionController.AddToPlaylist(album, first, secName);
+            (string path, string name, _, string created) = item;
+            ApplicationData.collectionController.AddToPlaylist(name, path, created);
         }
     }
     
@@ -291,8 +291,8 @@ public class HotkeyManager : MonoBehaviour
                     return;
                 }
 
-                (string first, string album, _, _) = item;
-                ApplicationData.KARAOKECONTROLLER.StartKFN(first);
+                (string path, string name, _, _) = item;
+                ApplicationData.KARAOKECONTROLLER.StartKFN(path);
             }
         }
         else if(InitUIToolkit.Instance.root.focusController.focusedElement ==
@@ -316,9 +316,9 @@ public class HotkeyManager : MonoBehaviour
                 return;
             }
 
-            (string first2, string album, int f, _) = item;
-            ApplicationData.KARAOKECONTROLLER.StartKFN(first2);
-            ApplicationData.collectionController.RemoveTrackFromPlaylist(album, first2, f);
+            (string path, string name, int index, _) = item;
+            ApplicationData.KARAOKECONTROLLER.StartKFN(path);
+            ApplicationData.collectionController.RemoveTrackFromPlaylist(name, path, index);
         }
     }
 
@@ -348,9 +348,9 @@ public class HotkeyManager : MonoBehaviour
 
 
             // Получение данных
-            (string first, string album, int id, _) = item;
+            (string path, string name, int index, _) = item;
             // Вызов метода с передачей данных
-            ApplicationData.collectionController.RemoveTrackFromPlaylist(album, first, id);
+            ApplicationData.collectionController.RemoveTrackFromPlaylist(name, path, index);
         }
     }
 

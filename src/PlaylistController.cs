@@ -19,8 +19,8 @@ public class PlaylistController : MonoBehaviour
         {
             if (!ApplicationData.KARAOKECONTROLLER.isPlaying) StopPlaylist(true);
             GameObject newDialog = Instantiate(dialogPrefab, dialogCanvas.transform);
-            var subscriber = newDialog.GetComponent<Dialog>();
-            subscriber.Setup("Внимание!", "Плейлист пуст!", 2);
+            var dialog = newDialog.GetComponent<Dialog>();
+            dialog.Setup("Внимание!", "Плейлист пуст!", 2);
             InitUIToolkit.Instance.playlistStartBtn.RemoveFromClassList("active");
             return;
         }
@@ -50,26 +50,26 @@ public class PlaylistController : MonoBehaviour
         if (ApplicationData.collectionController._allTracksPlaylist.Count == 0)
         {
             GameObject newDialog = Instantiate(dialogPrefab, dialogCanvas.transform);
-            var subscriber = newDialog.GetComponent<Dialog>();
-            subscriber.Setup("Внимание!", "Плейлист закончился!", 2);
+            var dialog = newDialog.GetComponent<Dialog>();
+            dialog.Setup("Внимание!", "Плейлист закончился!", 2);
             StopPlaylist(false);
             return;
         }
         while (ApplicationData.collectionController._allTracksPlaylist.Count != 0)
         {
-            var pathTwoEncoding = ApplicationData.collectionController._allTracksPlaylist[0];
+            var track = ApplicationData.collectionController._allTracksPlaylist[0];
 
-            if (!File.Exists(pathTwoEncoding.Item2))
+            if (!File.Exists(track.Item2))
             {
                 GameObject newDialog = Instantiate(dialogPrefab, dialogCanvas.transform);
-                var subscriber = newDialog.GetComponent<Dialog>();
-                subscriber.Setup("Ошибка!", $"Файл {pathTwoEncoding.Item2} не найден", 2);
+                var dialog = newDialog.GetComponent<Dialog>();
+                dialog.Setup("Ошибка!", $"Файл {track.Item2} не найден", 2);
                 ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
                 ApplicationData.collectionController.ShowPlaylist();
             }
             else
             {
-                ApplicationData.KARAOKECONTROLLER.StartKFN(pathTwoEncoding.Item2);
+                ApplicationData.KARAOKECONTROLLER.StartKFN(track.Item2);
                 ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
                 ApplicationData.collectionController.ShowPlaylist();
                 break;
@@ -82,8 +82,8 @@ public class PlaylistController : MonoBehaviour
         if (ApplicationData.collectionController._allTracksPlaylist.Count == 0)
         {
             GameObject newDialog = Instantiate(dialogPrefab, dialogCanvas.transform);
-            var subscriber = newDialog.GetComponent<Dialog>();
-            subscriber.Setup("Внимание!", "Плейлист пуст!", 2);
+            var dialog = newDialog.GetComponent<Dialog>();
+            dialog.Setup("Внимание!", "Плейлист пуст!", 2);
             return;
         }
         Button btn = InitUIToolkit.Instance.playlistStartBtn;
@@ -114,26 +114,26 @@ public class PlaylistController : MonoBehaviour
         if (ApplicationData.collectionController._allTracksPlaylist.Count == 0)
         {
             GameObject newDialog = Instantiate(dialogPrefab, dialogCanvas.transform);
-            var subscriber = newDialog.GetComponent<Dialog>();
-            subscriber.Setup("Внимание!", "Плейлист закончился!", 2);
+            var dialog = newDialog.GetComponent<Dialog>();
+            dialog.Setup("Внимание!", "Плейлист закончился!", 2);
             StopPlaylist(false);
             yield break;
         }
         while (ApplicationData.collectionController._allTracksPlaylist.Count != 0)
         {
-            var pathTwoEncoding = ApplicationData.collectionController._allTracksPlaylist[0];
+            var track = ApplicationData.collectionController._allTracksPlaylist[0];
 
-            if (!File.Exists(pathTwoEncoding.Item2))
+            if (!File.Exists(track.Item2))
             {
                 GameObject newDialog = Instantiate(dialogPrefab, dialogCanvas.transform);
-                var subscriber = newDialog.GetComponent<Dialog>();
-                subscriber.Setup("Ошибка!", $"Файл {pathTwoEncoding.Item2} не найден", 2);
+                var dialog = newDialog.GetComponent<Dialog>();
+                dialog.Setup("Ошибка!", $"Файл {track.Item2} не найден", 2);
                 ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
                 ApplicationData.collectionController.ShowPlaylist();
             }
             else
             {
-                ApplicationData.KARAOKECONTROLLER.StartKFN(pathTwoEncoding.Item2);
+                ApplicationData.KARAOKECONTROLLER.StartKFN(track.Item2);
                 ApplicationData.collectionController._allTracksPlaylist.RemoveAt(0);
                 ApplicationData.collectionController.ShowPlaylist();
                 break;

@@ -26,7 +26,7 @@ public class ViewPrefController : MonoBehaviour
     [SerializeField] private Image colorFuture; //цвет будущих символов
     [SerializeField] private Image colorPast; // цвет уже пропетых
     [SerializeField] private Image colorNext; // цвет будущей строки
-    private int furureColorChoose; // 1 - цвет будущих символов; 2 - цвет уже пропетых; 3 - цвет будущей строки
+    private int colorChoose; // 1 - цвет будущих символов; 2 - цвет уже пропетых; 3 - цвет будущей строки
     private Color selectedColor; // выбранный цвет
     [SerializeField] private FlexibleColorPicker flexibleColorPicker; // color Picker
     [SerializeField] private Canvas flexibleColorPickerCanvas;
@@ -432,7 +432,7 @@ public class ViewPrefController : MonoBehaviour
     public void colorFutureChoose()
     {
         flexibleColorPickerCanvas.gameObject.SetActive(true);
-        furureColorChoose = 1;
+        colorChoose = 1;
         flexibleColorPicker.SetColor(colorFuture.color);
     }
 
@@ -440,7 +440,7 @@ public class ViewPrefController : MonoBehaviour
     public void colorPastChoose()
     {
         flexibleColorPickerCanvas.gameObject.SetActive(true);
-        furureColorChoose = 2;
+        colorChoose = 2;
         flexibleColorPicker.SetColor(colorPast.color);
     }
 
@@ -448,7 +448,7 @@ public class ViewPrefController : MonoBehaviour
     public void colorNextChoose()
     {
         flexibleColorPickerCanvas.gameObject.SetActive(true);
-        furureColorChoose = 3;
+        colorChoose = 3;
         flexibleColorPicker.SetColor(colorNext.color);
     }
 
@@ -1174,21 +1174,21 @@ public class ViewPrefController : MonoBehaviour
     // кнопка Сохранить выбранный цвет
     public void colorSave()
     {
-        if (furureColorChoose == 1)
+        if (colorChoose == 1)
         {
             ApplicationData.colorFuture = selectedColor;
             colorFuture.color = selectedColor;
             PlayerPrefs.SetString("colorFuture", selectedColor.ToString());
             PlayerPrefs.Save();
         }
-        else if (furureColorChoose == 2)
+        else if (colorChoose == 2)
         {
             ApplicationData.colorPast = selectedColor;
             colorPast.color = selectedColor;
             PlayerPrefs.SetString("colorPast", selectedColor.ToString());
             PlayerPrefs.Save();
         }
-        else if (furureColorChoose == 3)
+        else if (colorChoose == 3)
         {
             ApplicationData.colorNext = selectedColor;
             colorNext.color = selectedColor;

@@ -44,7 +44,7 @@ namespace Vocalise.Tests
                 var log = ReadLog();
                 Assert.Equal(new[] { "Song A", "Song B" }, log.tracks.Select(t => t.trackName));
                 Assert.Equal(new[] { "/music/a.kfn", "/music/b.kfn" }, log.tracks.Select(t => t.trackPath));
-                Assert.Equal(ApplicationData.CurrrentVersion, log.appVersion);
+                Assert.Equal(ApplicationData.CurrentVersion, log.appVersion);
                 Assert.Equal(SystemInfo.deviceUniqueIdentifier, log.deviceId);
                 Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), log.logDate);
             }

@@ -22,7 +22,7 @@ namespace Vocalise.Tests
             using (TestScene.Start(firstStart: true))
             {
                 var welcome = Assert.Single(TestScene.Dialogs());
-                Assert.Equal("Добро пожаловать в Vocalise " + ApplicationData.CurrrentVersion, welcome.titleText.text);
+                Assert.Equal("Добро пожаловать в Vocalise " + ApplicationData.CurrentVersion, welcome.titleText.text);
             }
             using (TestScene.Start(firstStart: false))
             {
