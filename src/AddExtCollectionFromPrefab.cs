@@ -79,7 +79,7 @@ public class AddExtCollectionFromPrefab : MonoBehaviour
             yield break;
         }
 
-        Debug.Log($"Подписка : {karaokeList.playlistInfo.isOutDate.ToString()}");
+        Debug.Log($"Подписка : {karaokeList.playlistInfo.isOutDate}");
         Debug.Log($"Название коллекции: {karaokeList.playlistInfo.Name}");
 
         foreach (var i in ApplicationData.globalKaraokeLists)

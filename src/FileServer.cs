@@ -421,7 +421,7 @@ public class FileServer : MonoBehaviour
     private List<(string Name, string Path, string Created)> SearchFilesAll(string query, int max)
     {
         // весь список: текущая коллекция + все плейлисты, кроме "Избранных"
-        List<(string Name, string Path, string Created)> all = EnumerateAllTracksExceptFavourites().ToList();
+        List<(string Name, string Path, string Created)> all = EnumerateAllTracksExceptFavourites();
 
         if (string.IsNullOrWhiteSpace(query))
         {
@@ -506,8 +506,7 @@ public class FileServer : MonoBehaviour
                 // list у SQL.Playlist — это кортежи (string Name, string Path, string Created)
                 foreach ((string Name, string Path, string Created) item in pl.list)
                 {
-                    // Явно конвертируем в кортеж C# с нужными именами
-                    tracks.Add((item.Name, item.Path, item.Created));
+                    tracks.Add(item);
                 }
             }
             catch
@@ -634,13 +633,10 @@ public class FileServer : MonoBehaviour
             List<TrackData> tracks = new();
             foreach ((string Name, string Path, string Teamname) in collectionController._allTracksPlaylist)
             {
-                string name = Name;
-                string fullPath = Path;
-
                 tracks.Add(new TrackData
                 {
-                    name = name,
-                    path = fullPath
+                    name = Name,
+                    path = Path
                 });
             }
 
@@ -1172,7 +1168,7 @@ public class FileServer : MonoBehaviour
             CollectionListResponse resp = new CollectionListResponse
             {
                 success = true,
-                collections = names.ToList()
+                collections = names
             };
 
             SendJsonResponse(response, resp);
@@ -1304,9 +1300,7 @@ public class FileServer : MonoBehaviour
     private void ProcessChannelVolume(HttpListenerRequest request, HttpListenerResponse response)
     {
         ChannelVolumeCommand data = ReadPostData<ChannelVolumeCommand>(request);
-        int ch = data.channel;
-        int value = data.value;
-        SetChannelVolume(ch, value);
+        SetChannelVolume(data.channel, data.value);
         SendOk(response);
     }
 
@@ -1320,8 +1314,8 @@ public class FileServer : MonoBehaviour
             {
                 mainThreadActions.Enqueue(() =>
                 {
-                    InitUIToolkit.Instance.MainVolume.value = Convert.ToInt32(value) / 100f;
-                    ApplicationData.masterVolume = (Convert.ToInt32(value)/100f);
+                    InitUIToolkit.Instance.MainVolume.value = value / 100f;
+                    ApplicationData.masterVolume = value / 100f;
                     ApplicationData.KARAOKECONTROLLER.UpdateVolume();
                 });
             }
@@ -1343,17 +1337,17 @@ public class FileServer : MonoBehaviour
 
                 if (channel == 1)
                 {
-                    InitUIToolkit.Instance.track1VolumeSlider.value = Convert.ToInt32(value) / 100f;
+                    InitUIToolkit.Instance.track1VolumeSlider.value = value / 100f;
                 }
 
                 if (channel == 2)
                 {
-                    InitUIToolkit.Instance.track2VolumeSlider.value = Convert.ToInt32(value) / 100f;
+                    InitUIToolkit.Instance.track2VolumeSlider.value = value / 100f;
                 }
 
                 if (channel == 3)
                 {
-                    InitUIToolkit.Instance.track3VolumeSlider.value = Convert.ToInt32(value) / 100f;
+                    InitUIToolkit.Instance.track3VolumeSlider.value = value / 100f;
                 }
             });
         }

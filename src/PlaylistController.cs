@@ -25,7 +25,7 @@ public class PlaylistController : MonoBehaviour
             return;
         }
 
-        ((TMP_Text)ApplicationData.tittleKaraoke).text = System.IO.Path.GetFileNameWithoutExtension(ApplicationData.collectionController._allTracksPlaylist[0].Item2).Replace("=", "-").Replace("·", " (БЭК)");
+        ApplicationData.tittleKaraoke.text = System.IO.Path.GetFileNameWithoutExtension(ApplicationData.collectionController._allTracksPlaylist[0].Item2).Replace("=", "-").Replace("·", " (БЭК)");
 
         if (ApplicationData.collectionController._allTracksPlaylist.Count > 1)
         {
@@ -160,7 +160,7 @@ public class PlaylistController : MonoBehaviour
         if (ApplicationData.collectionController._allTracksPlaylist.Count > 0 && ApplicationData.showNextTrackTittle && ApplicationData.playPlaylist)
         {
             var nextTrackPath = ApplicationData.collectionController._allTracksPlaylist[0].Item2;
-            nextTrackNameTXT.text = "Следующий трек: " + Path.GetFileNameWithoutExtension(nextTrackPath).Replace("=", "-") + "; через " + ApplicationData.KARAOKECONTROLLER.GetComponent<KARAOKECONTROLLER>().timeRemaning;
+            nextTrackNameTXT.text = "Следующий трек: " + Path.GetFileNameWithoutExtension(nextTrackPath).Replace("=", "-") + "; через " + ApplicationData.KARAOKECONTROLLER.timeRemaning;
         }
         else
         {

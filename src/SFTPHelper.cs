@@ -84,9 +84,8 @@ public static class SFTPHelper
                 await client.ConnectAsync(cts.Token);
 
                 float lastProgress = -1f;
-                var ct = cts.Token;
                 
-                var progressTask = UpdateProgressAsync(() => lastProgress, ct);
+                var progressTask = UpdateProgressAsync(() => lastProgress, cts.Token);
 
                 try
                 {

@@ -931,7 +931,7 @@ public class ViewPrefController : MonoBehaviour
             ? PlayerPrefsHelper.GetBool("showQRAtStart", false)
             : false)
         {
-            canvasQR.GetComponent<Canvas>().enabled = true;
+            canvasQR.enabled = true;
         }
 
         // tooltips Toggle
