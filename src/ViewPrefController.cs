@@ -525,8 +525,8 @@ public class ViewPrefController : MonoBehaviour
         ApplicationData.logoToggle = logoToggle.isOn;
         PlayerPrefsHelper.SetBool("logoToggle", ApplicationData.logoToggle);
         logoImage.color = ApplicationData.logoToggle
-            ? new Color(1f, 1f, 1f, 1f)
-            : new Color(0f, 0f, 0f, 0f);
+            ? Color.white
+            : Color.clear;
         ApplicationData.logoCoffeeBreakeToggle = false;
         SetToggleValue(logoToggleCoffee, false);
         PlayerPrefsHelper.SetBool("logoCoffeeBreakeToggle", false);
@@ -542,14 +542,14 @@ public class ViewPrefController : MonoBehaviour
             ApplicationData.KARAOKECONTROLLER.isPaused == false)
         {
             logoImage.color = ApplicationData.logoCoffeeBreakeToggle
-                ? new Color(1f, 1f, 1f, 1f)
-                : new Color(0f, 0f, 0f, 0f);
+                ? Color.white
+                : Color.clear;
         }
 
         if (ApplicationData.KARAOKECONTROLLER.isPlaying == true ||
             ApplicationData.KARAOKECONTROLLER.isPaused == true)
         {
-            logoImage.color = new Color(0f, 0f, 0f, 0f);
+            logoImage.color = Color.clear;
         }
 
         ApplicationData.logoToggle = false;
@@ -568,7 +568,7 @@ public class ViewPrefController : MonoBehaviour
         PlayerPrefs.Save();
         darkBackgroundKarContainer.color =
             ApplicationData.darkBackgroundKar ? new Color(0f, 0f, 0f, ApplicationData.darkBackgroundLyrValue) :
-            new Color(0f, 0f, 0f, 0f);
+            Color.clear;
     }
 
     // прозрачность фона строк караоке
@@ -579,7 +579,7 @@ public class ViewPrefController : MonoBehaviour
         PlayerPrefs.Save();
         darkBackgroundKarContainer.color =
             ApplicationData.darkBackgroundKar ? new Color(0f, 0f, 0f, ApplicationData.darkBackgroundLyrValue) :
-            new Color(0f, 0f, 0f, 0f);
+            Color.clear;
     }
 
     // верхний регистр перед подсветкой строки казраоке
@@ -884,7 +884,7 @@ public class ViewPrefController : MonoBehaviour
         SetToggleValue(darkBackgroundKar, ApplicationData.darkBackgroundKar);
         darkBackgroundKarContainer.color =
             ApplicationData.darkBackgroundKar ? new Color(0f, 0f, 0f, ApplicationData.darkBackgroundLyrValue) :
-            new Color(0f, 0f, 0f, 0f);
+            Color.clear;
 
         darkBackgroundKarContainer.GetComponent<CanvasGroup>().alpha = 0f;
         // upperCase
@@ -964,8 +964,8 @@ public class ViewPrefController : MonoBehaviour
             : false; // логотип не будет виден на перерыве
         SetToggleValue(logoToggleCoffee, ApplicationData.logoCoffeeBreakeToggle);
         logoImage.color = ApplicationData.logoCoffeeBreakeToggle || ApplicationData.logoToggle
-            ? new Color(1f, 1f, 1f, 1f)
-            : new Color(0f, 0f, 0f, 0f);
+            ? Color.white
+            : Color.clear;
 
         //marqee route or marquee toggle or marquee toggle coffee
         ApplicationData.marquee =
