@@ -35,7 +35,7 @@ public class SeconddScreen : MonoBehaviour
   private float lastClickTime = 0f;
   private const float doubleClickThreshold = 0.3f; // Порог двойного клика (в секундах)
 
-  bool fullscreeen = false;
+  bool fullscreen = false;
 
   private class DisplayInfo
   {
@@ -166,7 +166,7 @@ public class SeconddScreen : MonoBehaviour
 
     CheckSecondDisplayStatus();
 
-    if (Input.GetKey(KeyCode.Escape) && fullscreeen)
+    if (Input.GetKey(KeyCode.Escape) && fullscreen)
     {
       ToggleSecondDisplay(InitUIToolkit.Instance.secscreenBtn);
     }
@@ -218,11 +218,11 @@ public class SeconddScreen : MonoBehaviour
 
     else
     {
-      if (fullscreeen)
+      if (fullscreen)
       {
         canvasSecScreen.targetDisplay = 1;
         // Вернуть в оконный режим:
-        fullscreeen = false;
+        fullscreen = false;
         Screen.fullScreen = false;
         Screen.SetResolution(oldScreenWidth, oldScreenHeight, FullScreenMode.Windowed);
       }
@@ -231,7 +231,7 @@ public class SeconddScreen : MonoBehaviour
         // Из оконного режима - в полноэкранный:
         // ставлю на первый дисплей, чтобы он разворачиялся на весь монитор
         canvasSecScreen.targetDisplay = 0;
-        fullscreeen = true;
+        fullscreen = true;
         oldScreenWidth = Screen.width;
         oldScreenHeight = Screen.height;
 
@@ -308,7 +308,7 @@ public class SeconddScreen : MonoBehaviour
     _button.RemoveFromClassList("active");
     _button.RemoveFromClassList("error");
 
-    if (Display.displays.Length > 1 || fullscreeen)
+    if (Display.displays.Length > 1 || fullscreen)
     {
       if (isSecondDisplayActive)
         _button.AddToClassList("active");
